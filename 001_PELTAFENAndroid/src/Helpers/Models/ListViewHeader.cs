@@ -1,0 +1,11 @@
+namespace PELTAFEN.Android.Helpers.Models
+{
+	public class ListViewHeader
+	{
+		public string Name;
+		public int SectionIndex;
+
+		public  ListViewHeader() {
+		}		
+	}
+}

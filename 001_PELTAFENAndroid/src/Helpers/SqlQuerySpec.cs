@@ -1,0 +1,34 @@
+using System.Collections.Generic;
+
+namespace PELTAFEN.Android.Helpers
+{
+	// A SQL query model.
+	internal class SqlQuerySpec
+	{
+		public string query { get; set; }
+		public List<SqlQueryParams> parameters { get; set; }
+
+		public SqlQuerySpec()
+		{
+			this.parameters = new List<SqlQueryParams>();
+		}
+	};
+
+	// A SQL query parameter model.
+	internal class SqlQueryParams
+	{
+		public string name { get; set; }
+		public string value { get; set; }
+
+		public SqlQueryParams()
+		{
+		
+		}
+
+		public SqlQueryParams(string nm, string val)
+		{
+			name = nm;
+			value = val;
+		}
+	};
+}

@@ -1,0 +1,77 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using SQLite;
+using PELTAFEN.Shared.DataObjects;
+using PELTAFEN.Service.EventArgs;
+using SQLiteNetExtensions.Extensions;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using System.Net.Http;
+using System.Collections.Concurrent;
+using System.Net.Http.Headers;
+using Newtonsoft.Json.Linq;
+using PELTAFEN.Shared.DataObjects.DocDb;
+
+namespace PELTAFEN.Service
+{
+    public partial class Manager
+    {
+               
+        private partial class LogicManager : ILogicManager
+        {
+            public async Task GetTournamentGroupsDocDb(TournamentFull tournament, Action<DataEventArgs<List<TournamentGroup>>> attach, bool pulled = false)
+            {
+                List<TournamentGroup> dbGroups = null;
+                var tourneyId = tournament.Id.ToString();
+
+                Dictionary<string, string> data = new Dictionary<string, string>();
+                data.Add("id", tourneyId);
+                data.Add("d", Instance.AppDetails.DeviceStoreId);
+
+                try
+                {
+                    var local = await Instance.Connection.Table<TournamentGroup>().Where(w => w.TournamentId == tourneyId).ToListAsync();
+                    if (local == null || local.Count == 0)
+                    {
+                        dbGroups = await LoadTournamentGroupsDocDbAsync(tournament, data, true);
+                        attach(new DataEventArgs<List<TournamentGroup>> { data = dbGroups });
+                        return;
+                    }
+
+                    try
+                    {
+                        foreach (var g in local)
+                        {
+                            g.GroupTeams = await Instance.Connection.Table<TournamentGroupTeam>().Where(w => w.TournamentGroupId == g.Id).ToListAsync();
+                            g.GroupSections = await Instance.Connection.Table<TournamentSection>().Where(w => w.TournamentGroupId == g.Id).ToListAsync();
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Instance.OnErrorOccurred(this, new ErrorEventArgs(ex, data));
+                    }
+
+                    dbGroups = local.OrderBy(o => o.SortIndex).ToList();
+
+                    attach(new DataEventArgs<List<TournamentGroup>> { data = dbGroups });
+
+                    if (pulled || dbGroups.Min(s => s.ReceivedDate) < DateTime.UtcNow.AddMinutes(-10))
+                    {
+                        var web = await LoadTournamentGroupsDocDbAsync(tournament, data, false);
+                        attach(new DataEventArgs<List<TournamentGroup>> { data = web });
+                    }
+
+                }
+                catch (Exception ex)
+                {
+                    Instance.OnErrorOccurred(this, new ErrorEventArgs(ex, data));
+                    var web = await LoadTournamentGroupsDocDbAsync(tournament, data, true);
+                    attach(new DataEventArgs<List<TournamentGroup>> { data = web });
+                }
+            }
+        }
+    }
+
+}
