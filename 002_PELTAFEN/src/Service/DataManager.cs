@@ -52,7 +52,7 @@ namespace PELTAFEN.Service
                     }
                     catch (SQLiteException ex)
                     {
-                        if (ex.Message.Contains("Constraint"))
+                        if (ex.Message.IndexOf("constraint", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             await Instance.Connection.UpdateAsync(item);
                         }

@@ -2,7 +2,6 @@
 
 using PELTAFEN.Service.EventArgs;
 using PELTAFEN.Shared.DataObjects.DocDb;
-using PELTAFEN.Shared.DataObjects.DocDb.Request;
 using Microsoft.AppCenter.Crashes;
 using Newtonsoft.Json;
 using SQLite;

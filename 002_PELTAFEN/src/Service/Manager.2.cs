@@ -15,8 +15,15 @@ using System.Net.Http.Headers;
 using PELTAFEN.Service.Interfaces;
 using PELTAFEN.Shared.DataObjects;
 using PELTAFEN.Shared.DataObjects.DocDb;
+using Tournament = PELTAFEN.Shared.DataObjects.DocDb.Tournament;
+using TournamentGroup = PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup;
+using TournamentSection = PELTAFEN.Shared.DataObjects.DocDb.TournamentSection;
+using TournamentGroupTeam = PELTAFEN.Shared.DataObjects.DocDb.TournamentGroupTeam;
+using TournamentVenue = PELTAFEN.Shared.DataObjects.DocDb.TournamentVenue;
+using TournamentDocument = PELTAFEN.Shared.DataObjects.DocDb.TournamentDocument;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
+using Microsoft.WindowsAzure.MobileServices;
 
 namespace PELTAFEN.Service
 {
@@ -26,7 +33,7 @@ namespace PELTAFEN.Service
         private partial class DocDbManager : IDocDbManager
         {
             #region Fields
-            private static readonly Uri baseUri = new Uri("https://docdb-account.example:443/");
+            private static Uri baseUri { get { return new Uri(Shared.Settings.AppSettings.DocDbUrl); } }
             private static readonly string utc_date = DateTime.UtcNow.ToString("r");
             private static bool idBased = true;
             #endregion
@@ -48,10 +55,12 @@ namespace PELTAFEN.Service
                                 foreach (var t in rtResult.GroupSections)
                                 {
                                     t.ReceivedDate = DateTime.UtcNow;
+                                    t.TournamentGroupId = rtResult.Id;
                                     tasks.Add(Instance.Data.SaveAsync(t));
                                     foreach (var p in t.Placements)
                                     {
                                         p.ReceivedDate = DateTime.UtcNow;
+                                        p.TournamentSectionId = t.Id;
                                         tasks.Add(Instance.Data.SaveAsync(p));
                                     }
                                 }
@@ -66,13 +75,14 @@ namespace PELTAFEN.Service
                                 foreach (var t in rtResult.GroupTeams)
                                 {
                                     t.ReceivedDate = DateTime.UtcNow;
+                                    t.TournamentGroupId = rtResult.Id;
                                     tasks.Add(Instance.Data.SaveAsync(t));
                                 }
                                 if (tasks.Count > 0)
                                     await Task.WhenAll(tasks);
                             }
                             rtResult.ReceivedDate = DateTime.UtcNow;
-                            await Instance.Data.SaveAsync<TournamentGroup>(rtResult);
+                            await Instance.Data.SaveAsync(rtResult);
                             return rtResult;
                         }
                         catch (Exception ex)
@@ -110,7 +120,7 @@ namespace PELTAFEN.Service
                             foreach (var t in rtResult)
                             {
                                 t.ReceivedDate = DateTime.UtcNow;
-                                tasks.Add(Instance.Data.SaveAsync<TournamentGroup>(t));
+                                tasks.Add(Instance.Data.SaveAsync(t));
                             }
                             if (tasks.Count > 0)
                                 await Task.WhenAll(tasks);
@@ -152,7 +162,7 @@ namespace PELTAFEN.Service
                             {
                                 t.TournamentId = tournamentId;
                                 t.ReceivedDate = DateTime.UtcNow;
-                                tasks.Add(Instance.Data.SaveAsync<TournamentVenueLocations>(t));
+                                tasks.Add(Instance.Data.SaveAsync(t));
                             }
                             if (tasks.Count > 0)
                                 await Task.WhenAll(tasks);
@@ -193,7 +203,8 @@ namespace PELTAFEN.Service
                             foreach (var t in rtResult)
                             {
                                 t.ReceivedDate = DateTime.UtcNow;
-                                tasks.Add(Instance.Data.SaveAsync<TournamentVenue>(t));
+                                t.TournamentId = reqParams["id"];
+                                tasks.Add(Instance.Data.SaveAsync(t));
                             }
                             if (tasks.Count > 0)
                                 await Task.WhenAll(tasks);
@@ -234,7 +245,8 @@ namespace PELTAFEN.Service
                             foreach (var t in rtResult)
                             {
                                 t.ReceivedDate = DateTime.UtcNow;
-                                tasks.Add(Instance.Data.SaveAsync<TournamentDocument>(t));
+                                t.TournamentId = reqParams["id"];
+                                tasks.Add(Instance.Data.SaveAsync(t));
                             }
                             if (tasks.Count > 0)
                                 await Task.WhenAll(tasks);
@@ -273,7 +285,7 @@ namespace PELTAFEN.Service
                             rtTourney.ReceivedDate = DateTime.UtcNow;
                             rtTourney.StartDate = DateTime.SpecifyKind(rtTourney.StartDate.ToUniversalTime(), DateTimeKind.Utc);
                             rtTourney.EndDate = DateTime.SpecifyKind(rtTourney.EndDate.ToUniversalTime(), DateTimeKind.Utc);
-                            await Instance.Data.SaveAsync<Tournament>(rtTourney);
+                            await Instance.Data.SaveAsync(rtTourney);
                             return rtTourney;
                         }
                         catch (Exception ex)
@@ -482,7 +494,7 @@ namespace PELTAFEN.Service
                 var req = new HttpRequestMessage();
                 string relativePath = apiName.StartsWith("/", StringComparison.OrdinalIgnoreCase) ? apiName : String.Format(CultureInfo.InvariantCulture, "api/{0}/", apiName);
                 string relativeQueryString = GetQueryString(parameters, false);
-                req.RequestUri = new Uri(new Uri("https://mobile-api.example"), CombinePathAndQuery(relativePath, relativeQueryString));
+                req.RequestUri = new Uri(new Uri(Shared.Settings.AppSettings.ApiUrl), CombinePathAndQuery(relativePath, relativeQueryString));
                 req.Method = method;
 
                 if (requestHeaders != null)

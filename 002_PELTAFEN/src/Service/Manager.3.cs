@@ -11,6 +11,14 @@ namespace PELTAFEN.Service
     using System.Globalization;
     using PELTAFEN.Shared.DataObjects;
     using PELTAFEN.Shared.DataObjects.DocDb;
+    using Tournament = PELTAFEN.Shared.DataObjects.DocDb.Tournament;
+    using TournamentDocument = PELTAFEN.Shared.DataObjects.DocDb.TournamentDocument;
+    using TournamentVenue = PELTAFEN.Shared.DataObjects.DocDb.TournamentVenue;
+    using TournamentGroup = PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup;
+    using TournamentGroupTeam = PELTAFEN.Shared.DataObjects.DocDb.TournamentGroupTeam;
+    using Matchup = PELTAFEN.Shared.DataObjects.DocDb.Matchup;
+    using TournamentSection = PELTAFEN.Shared.DataObjects.DocDb.TournamentSection;
+    using Placement = PELTAFEN.Shared.DataObjects.DocDb.Placement;
     using SQLite;
     using Microsoft.AppCenter.Crashes;
     using System.Collections;
@@ -93,6 +101,31 @@ namespace PELTAFEN.Service
                     path = string.Format(CultureInfo.InvariantCulture, "{0}?{1}", path, queryString.TrimStart(new char[] { '?' }));
                 }
                 return path;
+            }
+
+            private Task ThrowInvalidResponse(HttpRequestMessage request, HttpResponseMessage response)
+            {
+                return HandleRemoteClientException(response, request);
+            }
+
+            public Task<List<TournamentGroup>> GetTournamentBracketsAsync(Guid tournamentId)
+            {
+                return GetApiAsync<List<TournamentGroup>>("RTGroups", new Dictionary<string, string> { { "id", tournamentId.ToString() } });
+            }
+
+            public async Task<List<TournamentGroupTeam>> GetTournamentGroupTeamsAsync(Guid tournamentId, Guid groupId)
+            {
+                return (await GetTournamentGroupAsync(tournamentId, groupId))?.GroupTeams;
+            }
+
+            public async Task<List<TournamentSection>> GetTournamentSectionAsync(Guid tournamentId, Guid groupId)
+            {
+                return (await GetTournamentGroupAsync(tournamentId, groupId))?.GroupSections;
+            }
+
+            private Task<TournamentGroup> GetTournamentGroupAsync(Guid tournamentId, Guid groupId)
+            {
+                return GetApiAsync<TournamentGroup>("RTGroup", new Dictionary<string, string> { { "id", groupId.ToString() }, { "t", tournamentId.ToString() } });
             }
 
             private async Task HandleRemoteClientException(HttpResponseMessage response, HttpRequestMessage request)
@@ -529,7 +562,7 @@ namespace PELTAFEN.Service
             /// </summary>
             public Task ClearExpiredDataAsync()
             {
-                return Task.FromResult(0);
+                return DeleteMDTournaments();
             }
         }
     }

@@ -1,8 +1,4 @@
 using PELTAFEN.Shared.DataObjects;
-using PELTAFEN.Shared.Service;
-using PELTAFEN.Service.FormObjects;
-using PELTAFEN.Service.Interface;
-using PELTAFEN.Service.RealmObjects;
 using Newtonsoft.Json;
 using PCLCrypto;
 using System;
@@ -13,8 +9,15 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
-using SQLiteNetExtensions.Extensions;
 using PELTAFEN.Shared.DataObjects.DocDb;
+using Tournament = PELTAFEN.Shared.DataObjects.DocDb.Tournament;
+using TournamentDocument = PELTAFEN.Shared.DataObjects.DocDb.TournamentDocument;
+using TournamentVenue = PELTAFEN.Shared.DataObjects.DocDb.TournamentVenue;
+using TournamentGroup = PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup;
+using TournamentGroupTeam = PELTAFEN.Shared.DataObjects.DocDb.TournamentGroupTeam;
+using Matchup = PELTAFEN.Shared.DataObjects.DocDb.Matchup;
+using TournamentSection = PELTAFEN.Shared.DataObjects.DocDb.TournamentSection;
+using Placement = PELTAFEN.Shared.DataObjects.DocDb.Placement;
 
 namespace PELTAFEN.Service
 {

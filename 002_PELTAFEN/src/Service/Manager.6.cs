@@ -7,7 +7,6 @@ using System;
 using SQLite;
 using System.Collections.Generic;
 using System.Net.Http;
-using SQLiteNetExtensions.Extensions;
 using System.Threading;
 using System.Threading.Tasks;
 using PELTAFEN.Service.Interfaces;
@@ -87,7 +86,7 @@ namespace PELTAFEN.Service
 					}
 				}
 			}
-			private async Task<PELTAFEN.Shared.DataObjects.DocDb.Tournament> LoadTournamentInfoDocDbAsync(Tournament tournament, Dictionary<string, string> tourneyParams, bool showLoading)
+			private async Task<PELTAFEN.Shared.DataObjects.DocDb.Tournament> LoadTournamentInfoDocDbAsync(Tournament tournament, Dictionary<string, string> tourneyParams, bool showLoading = true)
 			{
 				PELTAFEN.Shared.DataObjects.DocDb.Tournament ret = null;
 
@@ -182,7 +181,7 @@ namespace PELTAFEN.Service
 					}
 				}
 			}
-			private async Task<List<PELTAFEN.Shared.DataObjects.DocDb.TournamentDocument>> LoadTournamentDocumentsDocDbAsync(DateTime startDate, DateTime endDate, Dictionary<string, string> tourneyParams, bool showLoading)
+			private async Task<List<PELTAFEN.Shared.DataObjects.DocDb.TournamentDocument>> LoadTournamentDocumentsDocDbAsync(DateTime startDate, DateTime endDate, Dictionary<string, string> tourneyParams, bool showLoading = true)
 			{
 				List<PELTAFEN.Shared.DataObjects.DocDb.TournamentDocument> ret = null;
 
@@ -242,7 +241,7 @@ namespace PELTAFEN.Service
 
 						try
 						{
-							MobileDeviceTournament list = await Instance.Api.GetApiAsync<MobileDeviceTournament>("DeviceTournaments", mdReqParams, cancelToken: default(CancellationToken));
+							MobileDeviceTournament list = await Instance.Api.GetApiAsync<MobileDeviceTournament>("DeviceTournaments", mdReqParams, cancellationToken: default(CancellationToken));
 
 							DataEventArgs<MobileDeviceTournament> args = new DataEventArgs<MobileDeviceTournament>(list);
 
@@ -271,6 +270,7 @@ namespace PELTAFEN.Service
 
 			public async Task LoadTournamentGroupsDataAsync(PELTAFEN.Shared.DataObjects.TournamentFull tournament, Action<DataEventArgs<List<PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup>>> attach, bool pulled = false)
 			{
+				await LoadTournamentGroupsDataAsync((Tournament)tournament, attach, pulled);
 			}
 
 			public async Task LoadTournamentGroupsDataAsync(Tournament tournament, Action<DataEventArgs<List<PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup>>> attach, bool pulled = false)
@@ -435,6 +435,7 @@ namespace PELTAFEN.Service
 					if (Instance.AppDetails.IsNetworkAvailable)
 					{
 						Dictionary<string, string> tourneyParams = new Dictionary<string, string>();
+						tourneyParams.Add("id", tournamentId.ToString());
 
 						List<TournamentVenueLocations> venues = await LoadTournamentVenueLocationsDocDbAsync(tournamentId, tourneyParams, false);
 
@@ -590,6 +591,7 @@ namespace PELTAFEN.Service
 					{
 						Dictionary<string, string> tourneyParams = new Dictionary<string, string>();
 						tourneyParams.Add("id", group.Id.ToString());
+						tourneyParams.Add("t", group.TournamentId);
 
 						PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup list = await LoadTournamentGroupDocDbAsync(tournamentStart, tournamentEnd, tourneyParams, false, realtime);
 
@@ -860,7 +862,7 @@ namespace PELTAFEN.Service
 
 				try
 				{
-					sections = await Instance.Api.GetApiAsync<List<PELTAFEN.Shared.DataObjects.TournamentSection>>("Sections", tourneyParams, cancelToken: default(CancellationToken));
+					sections = await Instance.Api.GetApiAsync<List<PELTAFEN.Shared.DataObjects.TournamentSection>>("Sections", tourneyParams, cancellationToken: default(CancellationToken));
 
 					Instance.AppDetails.NetworkActivityIndicatorVisible = false;
 					Instance.AppDetails.DismissLoading();
@@ -922,7 +924,7 @@ namespace PELTAFEN.Service
 
 				try
 				{
-					groups = await Instance.Api.GetApiAsync<List<PELTAFEN.Shared.DataObjects.TournamentGroup>>("Groups", tourneyParams, cancelToken: default(CancellationToken));
+					groups = await Instance.Api.GetApiAsync<List<PELTAFEN.Shared.DataObjects.TournamentGroup>>("Groups", tourneyParams, cancellationToken: default(CancellationToken));
 
 					Instance.AppDetails.NetworkActivityIndicatorVisible = false;
 					Instance.AppDetails.DismissLoading();

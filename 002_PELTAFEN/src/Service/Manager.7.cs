@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using PELTAFEN.Shared.DataObjects;
-using PELTAFEN.Shared.Shared;
 using System.Net;
 using System.Net.Http;
 using Newtonsoft.Json;
 using System.Net.Http.Headers;
 using Newtonsoft.Json.Linq;
 using PELTAFEN.Service.EventArgs;
-using PELTAFEN.Service.Managers;
 using DocDbTournament = PELTAFEN.Shared.DataObjects.DocDb.Tournament;
 using TournamentDocument = PELTAFEN.Shared.DataObjects.DocDb.TournamentDocument;
 

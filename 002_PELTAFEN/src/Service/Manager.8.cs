@@ -1,7 +1,6 @@
 using PELTAFEN.Service.EventArgs;
 using PELTAFEN.Shared.DataObjects;
 using PELTAFEN.Shared.DataObjects.DocDb;
-using PELTAFEN.Shared.Services;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;

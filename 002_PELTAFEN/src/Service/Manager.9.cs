@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using PELTAFEN.Service.DataObjects;
-using PELTAFEN.Service.Utilities;
 using PCLCrypto;
 using SQLite;
 using System.IO;
@@ -18,7 +16,6 @@ using Tournament = PELTAFEN.Shared.DataObjects.DocDb.Tournament;
 using TournamentSection = PELTAFEN.Shared.DataObjects.DocDb.TournamentSection;
 using TournamentGroup = PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup;
 using TournamentGroupTeam = PELTAFEN.Shared.DataObjects.DocDb.TournamentGroupTeam;
-using TournamentTeam = PELTAFEN.Shared.DataObjects.DocDb.TournamentTeam;
 using Matchup = PELTAFEN.Shared.DataObjects.DocDb.Matchup;
 namespace PELTAFEN.Service
 {

@@ -8,13 +8,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Converters;
 
-using PELTAFEN.Service.ExtensionMethods;
-using PELTAFEN.Shared.Constants;
 using PELTAFEN.Shared.DataObjects.DocDb;
 using PELTAFEN.Service.EventArgs;
-using PELTAFEN.Service.Web;
-using PELTAFEN.Shared.GPSData;
-using PELTAFEN.Shared.DataObjects;
 
 namespace PELTAFEN.Service
 {

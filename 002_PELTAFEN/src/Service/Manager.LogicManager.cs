@@ -5,7 +5,6 @@ using System.Linq;
 using SQLite;
 using PELTAFEN.Shared.DataObjects;
 using PELTAFEN.Service.EventArgs;
-using SQLiteNetExtensions.Extensions;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using System.Net.Http;
@@ -13,6 +12,9 @@ using System.Collections.Concurrent;
 using System.Net.Http.Headers;
 using Newtonsoft.Json.Linq;
 using PELTAFEN.Shared.DataObjects.DocDb;
+using TournamentGroup = PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup;
+using TournamentGroupTeam = PELTAFEN.Shared.DataObjects.DocDb.TournamentGroupTeam;
+using TournamentSection = PELTAFEN.Shared.DataObjects.DocDb.TournamentSection;
 
 namespace PELTAFEN.Service
 {

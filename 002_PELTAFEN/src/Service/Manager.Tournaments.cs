@@ -138,8 +138,8 @@ namespace PELTAFEN.Service
 
 				foreach (var g in list)
 				{
-					g.Teams = await Instance.Api.GetTournamentGroupTeamsAsync(tournament.Id, g.Id);
-					g.Sections = await Instance.Api.GetTournamentSectionAsync(tournament.Id, g.Id);
+					g.GroupTeams = await Instance.Api.GetTournamentGroupTeamsAsync(tournament.Id, g.Id);
+					g.GroupSections = await Instance.Api.GetTournamentSectionAsync(tournament.Id, g.Id);
 				}
 
 				attach(new Service.EventArgs.DataEventArgs<List<Shared.DataObjects.DocDb.TournamentGroup>>

@@ -8,13 +8,11 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Converters;
 
-using PELTAFEN.Service.ExtensionMethods;
-using PELTAFEN.Shared.Constants;
 using PELTAFEN.Service.EventArgs;
-using PELTAFEN.Service.Web;
-using PELTAFEN.Shared.GPSData;
 using PELTAFEN.Shared.DataObjects;
 using PELTAFEN.Shared.DataObjects.DocDb;
+using Tournament = PELTAFEN.Shared.DataObjects.DocDb.Tournament;
+using TournamentVenue = PELTAFEN.Shared.DataObjects.DocDb.TournamentVenue;
 
 namespace PELTAFEN.Service
 {

@@ -12,7 +12,6 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
 using PELTAFEN.Shared.DataObjects;
-using PELTAFEN.Shared.Extensions;
 using Microsoft.AppCenter.Crashes;
 using DocDbTournament = PELTAFEN.Shared.DataObjects.DocDb.Tournament;
 using DocDbPlacement = PELTAFEN.Shared.DataObjects.DocDb.Placement;
@@ -22,7 +21,6 @@ using DocDbMatchup = PELTAFEN.Shared.DataObjects.DocDb.Matchup;
 using DocDbTournamentGroup = PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup;
 using DocDbTournamentGroupTeam = PELTAFEN.Shared.DataObjects.DocDb.TournamentGroupTeam;
 using DocDbTournamentDocument = PELTAFEN.Shared.DataObjects.DocDb.TournamentDocument;
-using PELTAFEN.Shared.Interfaces;
 using Microsoft.WindowsAzure.MobileServices;
 using PELTAFEN.Shared.Settings;
 
@@ -222,7 +220,7 @@ namespace PELTAFEN.Service
                     }
                 }
 
-                List<DocDbMatchup> docDbResult = await queryDocumentDb<List<DocDbMatchup>>(query);
+                List<DocDbMatchup> docDbResult = await queryJoinDocumentDb<DocDbMatchup>(query, "m");
 
                 if (docDbResult != null && docDbResult.Count > 0)
                 {
@@ -278,6 +276,7 @@ namespace PELTAFEN.Service
                         foreach (var doc in docDbResult)
                         {
                             doc.ReceivedDate = DateTime.UtcNow;
+                            doc.TournamentId = reqParams["id"];
                             tasks.Add(Instance.Data.SaveAsync(doc));
                         }
 
@@ -323,6 +322,7 @@ namespace PELTAFEN.Service
                         foreach(var venue in docDbResult)
                         {
                             venue.ReceivedDate = DateTime.UtcNow;
+                            venue.TournamentId = reqParams["id"];
                             tasks.Add(Instance.Data.SaveAsync(venue));
                         }
 
@@ -379,6 +379,7 @@ namespace PELTAFEN.Service
                             foreach (var scr in docDbResultDiv.GroupSections)
                             {
                                 scr.ReceivedDate = DateTime.UtcNow;
+                                scr.TournamentGroupId = docDbResultDiv.Id;
                                 tasks.Add(Instance.Data.SaveAsync(scr));
 
                                 var pl = new List<Task>();
@@ -386,6 +387,7 @@ namespace PELTAFEN.Service
                                 foreach(var p in scr.Placements)
                                 {
                                     p.ReceivedDate = DateTime.UtcNow;
+                                    p.TournamentSectionId = scr.Id;
                                     tasks.Add(Instance.Data.SaveAsync(p)); 
                                 }
 
@@ -406,6 +408,7 @@ namespace PELTAFEN.Service
                             foreach (var ctm in docDbResultDiv.GroupTeams)
                             {
                                 ctm.ReceivedDate = DateTime.UtcNow;
+                                ctm.TournamentGroupId = docDbResultDiv.Id;
                                 tasks.Add(Instance.Data.SaveAsync(ctm));
                             }
                             

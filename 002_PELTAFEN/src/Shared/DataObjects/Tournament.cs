@@ -137,6 +137,13 @@ namespace PELTAFEN.Shared.DataObjects
         [JsonProperty(PropertyName = "l")]
         public List<KeyValuePair<Guid, string>> Locations { get; set; }
 
+        [JsonIgnore]
+        public string VenueId { get { return Id; } set { Id = value; } }
+        public int GameIndex { get; set; }
+        public string Abbreviation { get; set; }
+        public string Color { get; set; }
+        public string Type { get; set; }
+
     }
 
     [Table("VNU")]

@@ -48,6 +48,15 @@ namespace PELTAFEN.Shared.DataObjects
         [JsonProperty(PropertyName = "md")]
         public DateTime ModifiedDate { get; set; }
 
+        [JsonIgnore]
+        public Guid Id { get { return TournamentId; } set { TournamentId = value; } }
+        public string DeviceId { get; set; }
+        public string Name { get; set; }
+        public string ProtectionStatus { get; set; }
+        public string ShortDescription { get; set; }
+        public DateTime StartDate { get; set; }
+        public DateTime EndDate { get; set; }
+        public DateTime ReceivedDate { get; set; }
     }
 
     /// <summary>
@@ -125,6 +134,12 @@ namespace PELTAFEN.Shared.DataObjects
         /// </summary>
         /// 
         public DateTime DownloadDate { get; set; }
+
+        public string SubFolder { get; set; }
+        public int FileSize { get; set; }
+        public int SortOrder { get; set; }
+        public DateTime ModifiedDate { get; set; }
+        public DateTime ReceivedDate { get; set; }
 
     }
 
@@ -369,6 +384,12 @@ namespace PELTAFEN.Shared.DataObjects
         [JsonProperty(PropertyName = "t")]
         [Ignore]
         public Tournament Tournament { get; set; }
+
+        public Guid Id { get; set; }
+        public string DeviceId { get; set; }
+        public string AccessCode { get; set; }
+        public int AccessCount { get; set; }
+        public DateTime? LastAccess { get; set; }
         
         #endregion
     }

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace PELTAFEN.Android.Helpers
+namespace PELTAFEN.Service
 {
 	// A SQL query model.
 	internal class SqlQuerySpec
