@@ -11,6 +11,7 @@ using Android.App;
 using PELTAFEN.Shared.DataObjects;
 using Android.Support.V4.View;
 using PELTAFEN.Shared.DataObjects.DocDb;
+using TournamentGroup = PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup;
 using Android.Support.V7.App;
 using PELTAFEN.Android.Helpers.Models;
 using System.Collections.Generic;

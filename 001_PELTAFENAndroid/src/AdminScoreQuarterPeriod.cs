@@ -12,6 +12,7 @@ using Android.Support.V7.Widget;
 using PELTAFEN.Android.Helpers;
 using Android.Views;
 using PELTAFEN.Shared.DataObjects.DocDb;
+using Matchup = PELTAFEN.Shared.DataObjects.Matchup;
 using Xamarin.Auth;
 using PELTAFEN.Service;
 using System.Linq;

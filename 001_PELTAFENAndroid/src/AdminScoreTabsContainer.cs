@@ -15,7 +15,10 @@ using Plugin.CurrentActivity;
 using PELTAFEN.Android.Helpers;
 using PELTAFEN.Shared.DataObjects;
 using PELTAFEN.Shared.DataObjects.DocDb;
-using PELTAFEN.Shared.Http;
+using Matchup = PELTAFEN.Shared.DataObjects.Matchup;
+using TournamentGroup = PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup;
+using TournamentSection = PELTAFEN.Shared.DataObjects.DocDb.TournamentSection;
+using TournamentGroupTeam = PELTAFEN.Shared.DataObjects.DocDb.TournamentGroupTeam;
 using PELTAFEN.Service;
 
 using Newtonsoft.Json;

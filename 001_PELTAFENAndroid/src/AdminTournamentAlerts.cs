@@ -16,7 +16,6 @@ using AndroidSwipeLayout;
 using System.Threading.Tasks;
 using System;
 using AndroidHUD;
-using PELTAFEN.Android.Api;
 using Xamarin.Auth;
 using System.Linq;
 

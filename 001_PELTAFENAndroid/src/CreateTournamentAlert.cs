@@ -99,9 +99,9 @@ namespace PELTAFEN.Android
 
             messageText.AfterTextChanged += (sender, e) =>
             {
-                if (messageText.Text.Contains(Environment.NewLine))
+                if (messageText.Text.Contains(System.Environment.NewLine))
                 {
-                    messageText.Text = messageText.Text.Replace(Environment.NewLine, "");
+                    messageText.Text = messageText.Text.Replace(System.Environment.NewLine, "");
                     var imm = (InputMethodManager)GetSystemService(InputMethodService);
                     imm.HideSoftInputFromWindow(CurrentFocus.WindowToken, HideSoftInputFlags.NotAlways);
                     messageText.SetSelection(messageText.Text.Length);

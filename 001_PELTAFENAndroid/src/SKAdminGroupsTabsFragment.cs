@@ -14,6 +14,7 @@ using Android.Widget;
 using PELTAFEN.Android.Helpers;
 using PELTAFEN.Shared.DataObjects;
 using PELTAFEN.Shared.DataObjects.DocDb;
+using TournamentGroup = PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup;
 using Newtonsoft.Json;
 
 namespace PELTAFEN.Android
@@ -324,11 +325,11 @@ namespace PELTAFEN.Android
             var item = items[position];
             View view = convertView; // re-use an existing view, if one is available
             if (view == null) // otherwise create a new one
-                view = LayoutInflater.From(context).Inflate(Android.Resource.Layout.SimpleListItem1, null);
+                view = LayoutInflater.From(context).Inflate(global::Android.Resource.Layout.SimpleListItem1, null);
 
-            TextView nameTv = view.FindViewById<TextView>(Android.Resource.Id.Text1);
+            TextView nameTv = view.FindViewById<TextView>(global::Android.Resource.Id.Text1);
             nameTv.Text = item.Name;
-            nameTv.SetTextColor(Android.Graphics.Color.Black);
+            nameTv.SetTextColor(global::Android.Graphics.Color.Black);
 
             return view;
         }
@@ -434,8 +435,8 @@ namespace PELTAFEN.Android
                         break;
 
                     case 2:
-                        convertView = LayoutInflater.From(context).Inflate(Android.Resource.Layout.SimpleListItem1, null);
-                        holder.name = convertView.FindViewById<TextView>(Android.Resource.Id.Text1);
+                        convertView = LayoutInflater.From(context).Inflate(global::Android.Resource.Layout.SimpleListItem1, null);
+                        holder.name = convertView.FindViewById<TextView>(global::Android.Resource.Id.Text1);
                         break;
                 }
                 convertView.Tag = holder;

@@ -20,6 +20,8 @@ using PELTAFEN.Android.Helpers.Models;
 using PELTAFEN.Service.Interfaces;
 using PELTAFEN.Shared.DataObjects;
 using PELTAFEN.Shared.DataObjects.DocDb;
+using TournamentVenue = PELTAFEN.Shared.DataObjects.DocDb.TournamentVenue;
+using TournamentDocument = PELTAFEN.Shared.DataObjects.DocDb.TournamentDocument;
 using ModernHttpClient;
 using Newtonsoft.Json;
 using SQLite;
@@ -796,7 +798,7 @@ namespace PELTAFEN.Android
                                     currentToken = new CancellationTokenSource();
 									handler.DisableCaching = true;
 
-									var url = string.Format("{0}/tournamentfiles/{1}/{2}", "https://files.tournaments.example", fragment.Tourney.Id, doc.FullFileName);
+									var url = string.Format("{0}/tournamentfiles/{1}/{2}", global::PELTAFEN.Shared.Settings.AppSettings.FilesUrl, fragment.Tourney.Id, doc.FullFileName);
 
                                     if (doc.FileExt.ToLower() != "pdf" && doc.FileExt.ToLower() != ".pdf") {
                                         dialog.Dismiss();

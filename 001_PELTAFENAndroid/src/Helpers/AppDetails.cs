@@ -10,7 +10,6 @@ using PELTAFEN.Shared.DataObjects;
 using PELTAFEN.Android.Helpers;
 using AndroidHUD;
 using PELTAFEN.Service.Interfaces;
-using PELTAFEN.Android.Infrastructure;
 using Java.Util;
 using Plugin.CurrentActivity;
 

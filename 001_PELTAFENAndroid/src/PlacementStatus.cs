@@ -1,0 +1,7 @@
+namespace PELTAFEN.Android
+{
+    public enum PlacementStatus
+    {
+        PlacementOverrideConflicted = 7
+    }
+}
