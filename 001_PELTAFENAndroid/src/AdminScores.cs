@@ -50,19 +50,19 @@ namespace PELTAFEN.Android
             if (!string.IsNullOrEmpty(json))
             {
                 selectedTournamentGroup = JsonConvert.DeserializeObject<TournamentGroup>(json);
-                SupportActionBar.Title = selectedTournamentGroup.Name;
+                if (selectedTournamentGroup != null) SupportActionBar.Title = selectedTournamentGroup.Name;
             }
             json = Intent.GetStringExtra("TourneySection");
             if (!string.IsNullOrEmpty(json))
             {
                 selectedTournamentSection = JsonConvert.DeserializeObject<TournamentSection>(json);
-                SupportActionBar.Title = selectedTournamentSection.Name;
+                if (selectedTournamentSection != null) SupportActionBar.Title = selectedTournamentSection.Name;
             }
             json = Intent.GetStringExtra("TourneyGroupTeam");
             if (!string.IsNullOrEmpty(json))
             {
                 selectedTournamentGroupTeam = JsonConvert.DeserializeObject<TournamentGroupTeam>(json);
-                SupportActionBar.Title = selectedTournamentGroupTeam.Name;
+                if (selectedTournamentGroupTeam != null) SupportActionBar.Title = selectedTournamentGroupTeam.Name;
             }
             json = Intent.GetStringExtra("TourneyVenueLocId");
             if (!string.IsNullOrEmpty(json))

@@ -522,6 +522,7 @@ namespace PELTAFEN.Android
 							nextScreen.PutExtra("TourneySection", fragment.selectedTournamentSection != null ? Newtonsoft.Json.JsonConvert.SerializeObject(fragment.selectedTournamentSection) : "");
 							nextScreen.PutExtra("TourneyGroupTeam", fragment.selectedTournamentGroupTeam != null ? Newtonsoft.Json.JsonConvert.SerializeObject(fragment.selectedTournamentGroupTeam) : "");
 							nextScreen.PutExtra("Access", Newtonsoft.Json.JsonConvert.SerializeObject(fragment.Access));
+							nextScreen.PutExtra("TourneyVenueLocId", fragment.selectedTournamentVenueLocId.HasValue ? fragment.selectedTournamentVenueLocId.Value.ToString() : "");
 							fragment.Activity.NavigateUpTo(nextScreen);
 						}
 						catch (PELTAFEN.Service.MobileServiceInvalidOperationException mex)

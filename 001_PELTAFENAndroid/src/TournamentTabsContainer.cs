@@ -41,10 +41,7 @@ namespace PELTAFEN.Android
             {
                 selectedTournament = await LoadTournamentAsync(tourneyId);
                 if (selectedTournament == null)
-                {
-                    UI.ShowAlert("Tournament Not Found", string.Format("There is no tournament with the id \"{0}\".", tourneyId), this);
-                    return;
-                }
+                    return; // the service has shown its error
             }
             else
             {
@@ -65,7 +62,10 @@ namespace PELTAFEN.Android
         {
             Guid id;
             if (!Guid.TryParse(tourneyId, out id))
+            {
+                UI.ShowAlert("Tournament Not Found", string.Format("There is no tournament with the id \"{0}\".", tourneyId), this);
                 return null;
+            }
 
             Tournament ret = null;
             AndHUD.Shared.Show(this, "Loading...", -1, MaskType.Black);

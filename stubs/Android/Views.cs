@@ -709,6 +709,8 @@ namespace Android.Webkit
         public void StopLoading() { }
         // Stand-in hook: what a page's JavaScript alert() would raise.
         internal bool JsAlert(string message) => chrome?.OnJsAlert(this, Url, message, new JsResult()) ?? false;
+        // A tap on the app's pdf.js viewer page presses its print button, which raises the viewer's print alert.
+        public override bool PerformClick() => Url != null && Url.Contains("pdfjs/web/viewer.html") ? JsAlert("PdfViewer_app_scheme:print") : base.PerformClick();
     }
 }
 

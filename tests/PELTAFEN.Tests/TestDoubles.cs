@@ -26,9 +26,11 @@ namespace PELTAFEN.Tests
         public Task ClearExpiredDocumentsAsync() => Task.CompletedTask;
     }
 
+    // Records the alerts shown; IsNetworkAvailable is off unless a test turns it on.
     public class FakeAppDetails : IAppDetails
     {
-        public void ShowAlert(string title, string message) { }
+        public List<string> Alerts = new List<string>();
+        public void ShowAlert(string title, string message) => Alerts.Add(title + ": " + message);
         public void ShowLoading() { }
         public void ShowLoading(bool showNetworkActivityIndicator) { }
         public void ShowLoading(string message) { }
@@ -40,7 +42,7 @@ namespace PELTAFEN.Tests
         public string LastRegistered { get; set; }
         public string FirebaseToken { get; set; }
         public string PushDeviceToken { get; set; }
-        public bool IsNetworkAvailable => false;
+        public bool IsNetworkAvailable { get; set; }
         public bool NetworkActivityIndicatorVisible { get; set; }
     }
 }
