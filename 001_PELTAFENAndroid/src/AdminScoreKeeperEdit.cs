@@ -294,6 +294,7 @@ namespace PELTAFEN.Android
 					}
 
 					var upIntent = ParentActivityIntent;
+					upIntent.PutExtra("Tourney", JsonConvert.SerializeObject(SelectedTournament));
 					NavigateUpTo(upIntent);
 				}
 				catch (Service.MobileServiceInvalidOperationException ex)
