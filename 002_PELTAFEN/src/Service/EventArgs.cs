@@ -40,9 +40,11 @@ namespace PELTAFEN.Service.EventArgs
         {
         }
 
+        // The data of a load that went to the tables (the remote source).
         public DataEventArgs(T data)
         {
             this.data = data;
+            IsTableRefresh = true;
         }
 
         public T data { get; set; }

@@ -1,0 +1,134 @@
+using System.IO;
+using Android.StandIn;
+using Newtonsoft.Json.Linq;
+using PELTAFEN.Android;
+using Xunit;
+
+namespace PELTAFEN.Tests
+{
+    // The public tournament flow (issue 4) from the launcher's Tournament entry.
+    public class PublicFlowTests : AppTest
+    {
+        const string Tid = "10000000-0000-4000-8000-000000000001";
+
+        public PublicFlowTests(ServerFixture server) : base(server) { }
+
+        string Open(string id = Tid) => Run("type txtTourneyId " + id, "tap btnTournament");
+
+        // The sample with a change to its tournament or its alerts.
+        string Sample(System.Action<JObject, JObject> change)
+        {
+            var db = JObject.Parse(Server.SampleJson);
+            change(db, (JObject)db["tournaments"][0]);
+            return db.ToString();
+        }
+
+        [Fact]
+        public void P1_TournamentInfo_ShowsNameSportAlertSwitches_AndOpensNotificationInfo()
+        {
+            Open();
+            Shows("TournamentTabsContainer \"Peltafen Spring Cup\"", "\"Info\"", "\"Docs\"", "tournament_info_page_tournament_name  TextView  \"Peltafen Spring Cup\"",
+                "\"Soccer - ", "tournament_alert_text  TextView  \"Check-in opens at 8:00", "tournament_info_page_silent_push_switch  ToggleButton  \"\"  [x]");
+            DoesNotShow("tournament_info_page_layout_alerts");
+            Assert.NotEmpty(Server.Seen("/api/DeviceTournaments"));
+            Run("tap tournament_info_page_push_button");
+            Shows("WebContainer \"Administrator Notifications\"", "DeviceSettingsAdminAlert");
+        }
+
+        [Fact]
+        public void P2_Groups_GroupSectionScores_BracketOpensItsPage()
+        {
+            Open();
+            Run("page 1");
+            Shows("[0] U12 Boys", "[1] U12 Girls");
+            Run("pick listView 0");
+            Shows("TournamentGroupTabsContainer \"U12 Boys\"", "[0] Pool A", "[1] Championship");
+            Run("pick sectionsList 1");
+            Shows("Scores \"Championship\"", "btnSectionWeb  Button  \"Bracket\"", "1st Pool A  -  2nd Pool A | Championship Final");
+            Run("tap btnSectionWeb");
+            Shows("WebSingleContainer \"Bracket\"", "loaded: ", "/tournament/bracket/50000000-0000-4000-8000-000000000002");
+        }
+
+        [Fact]
+        public void P3_Venues_ATapOpensTheMap()
+        {
+            Open();
+            Run("page 2");
+            Shows("[0] Riverside Park | 1 River Rd", "[1] North Complex");
+            Run("pick listView 0");
+            Shows("opened: geo:44.0462,-123.0220?q=1 River Rd,Springfield,OR");
+        }
+
+        [Fact]
+        public void P4_Documents_DownloadSaveShowThenReuse_AndPrint()
+        {
+            Open();
+            Run("page 3");
+            Shows("[0] Rules");
+            Run("pick listView 0");
+            var saved = Path.Combine(DataDir, "external", "Download", Tid, "Rules.pdf");
+            Shows("WebContainer \"Rules\"", "pdfjs/web/viewer.html?file=file://" + saved);
+            Assert.StartsWith("%PDF-1.4", File.ReadAllText(saved));
+            Assert.Single(Server.Seen("/tournamentfiles/" + Tid + "/Rules.pdf"));
+
+            Run("tap WebView1");
+            Shows("printed: ");
+            var printed = Screen.Substring(Screen.IndexOf("printed: ") + 9).Split('\n')[0].Trim();
+            Assert.Equal(File.ReadAllText(saved), File.ReadAllText(printed));
+
+            Run("up", "pick listView 0");
+            Shows("WebContainer \"Rules\"");
+            Assert.Single(Server.Seen("/tournamentfiles"));
+        }
+
+        [Fact]
+        public void P5_TwoAlerts_TheBannerOpensTournamentAlertsWithImportanceIcons()
+        {
+            Server.Reset(Sample((db, t) =>
+            {
+                var second = (JObject)db["alerts"][0].DeepClone();
+                second["id"] = "c0000000-0000-4000-8000-000000000002"; second["m"] = "Field 2 is closed."; second["im"] = 3;
+                ((JArray)db["alerts"]).Add(second);
+            }));
+            Open();
+            Shows("tournament_alert_text_two  TextView  \"Check-in opens at 8:00");
+            Run("tap tournament_info_page_layout_alerts");
+            Shows("TournamentAlerts \"Tournament Alerts\"", "[0] @exclamation_yellow | Check-in opens at 8:00", "[1] @exclamation_red | Field 2 is closed.");
+        }
+
+        [Fact]
+        public void P6_PushAlert_OpensTheTournamentWithGoToClose_GoToOpensItAgain()
+        {
+            Run("push PELTAFEN_TOURNEY_GCM title=Weather \"message=Games paused for lightning\" tourneyId=" + Tid);
+            Shows("TournamentTabsContainer \"Peltafen Spring Cup\"", "dialog \"Weather\"", "Games paused for lightning", "[Go To] [Close]");
+            var first = Device.Current;
+            Run("dialog \"Go To\"");
+            DoesNotShow("dialog \"Weather\"");
+            Shows("TournamentTabsContainer \"Peltafen Spring Cup\"", "tournament_info_page_tournament_name");
+            Assert.IsType<TournamentTabsContainer>(Device.Current);
+            Assert.NotSame(first, Device.Current);
+        }
+
+        [Fact]
+        public void Errors_UnknownId_NoGroups_DocumentMissingOnTheServer()
+        {
+            Open("not-a-tournament");
+            Shows("dialog \"Tournament Not Found\"", "There is no tournament with the id \"not-a-tournament\".");
+            Run("dialog Ok", "up");
+
+            Server.Reset(Sample((db, t) => t["g"] = new JArray()));
+            Open();
+            Run("page 1");
+            Shows("No Groups");
+            DoesNotShow("No Connection");
+            DoesNotShow("U12 Boys");
+
+            Run("page 3");
+            Shows("[0] Rules");
+            Server.Reset(Sample((db, t) => { t["g"] = new JArray(); t["f"] = new JArray(); }));
+            Run("pick listView 0");
+            Shows("dialog \"Download Error\"", "There was a problem downloading the file, try again later.");
+            Assert.False(File.Exists(Path.Combine(DataDir, "external", "Download", Tid, "Rules.pdf")));
+        }
+    }
+}
