@@ -325,6 +325,7 @@ namespace PELTAFEN.Android
                             }
                             else
                             {
+                                matchup.LastATeamPoints = matchup.LastBTeamPoints = null; matchup.LastQuarterPeriodId = matchup.LastQuarterPeriodName = matchup.LastInningTopBottom = null;
                                 Intent iScoreUp = new Intent(this, typeof(AdminScores));
                                 iScoreUp.PutExtra("Matchup", JsonConvert.SerializeObject(matchup));
                                 iScoreUp.PutExtra("MatchupAdmin", JsonConvert.SerializeObject(matchupAdmin));

@@ -1,0 +1,64 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Android.StandIn;
+using PELTAFEN.Android;
+using PELTAFEN.Shared.DataObjects;
+using Xunit;
+
+namespace PELTAFEN.Tests
+{
+    // Issue 7 on the device: placement groups, placements and the drag-to-reorder override (A8).
+    public class PlacementTests : AppTest
+    {
+        public PlacementTests(ServerFixture server) : base(server) { }
+
+        // The menu starts the save without awaiting it (as written), out of sight of the device's idle wait: wait for its outcome.
+        void WaitFor(string text)
+        {
+            for (int i = 0; i < 100 && !Screen.Contains(text); i++) { Thread.Sleep(100); Device.WaitIdle(); Screen = Device.Screen(); }
+            Shows(text);
+        }
+
+        [Fact]
+        public void A8_DragATeam_SaveWithAReason_AndReopeningShowsTheSavedOrder()
+        {
+            Run(AdminScoringTests.SignIn);
+            Run("tap btnPlacements");
+            Shows("AdminPlacementGroups", "[0] U12 Boys placements | Alert: 1 of 2 total override sections");
+            Run("pick listMain 0");
+            Shows("Individual Pool Placements  (header)", "[1] Pool A standings", "Group Placements  (header)", "[3] Bracket seeding");
+            Run("pick groupList 1");
+            Shows("AdminPlacementOverride", "[0] 1: Red Hawks", "[3] 4: Gold Bears");
+            Run("drag placements_list 3 0", "menu save_group_placements");
+            Shows("Missing Override Reason");
+            Run("dialog Ok", "type newOrder Gold Bears won the appeal");
+            using (new CannedApi(200, "{\"r\":\"AlreadyInPlay\"}"))
+            {
+                Run("menu save_group_placements");
+                WaitFor("One of the teams is already playing");
+            }
+            Run("dialog Ok", "menu save_group_placements");
+            WaitFor("AdminTournament \"Peltafen Spring Cup\"");
+            Run("tap btnPlacements", "pick listMain 0", "pick groupList 1");
+            Shows("newOrder  EditText  \"Gold Bears won the appeal\"", "[0] 1: Gold Bears", "[1] 2: Red Hawks", "[2] 3: Blue Jays", "[3] 4: Green Wolves");
+        }
+
+        [Fact]
+        public void Reorder_MovesOneTeamPastTheOthers_AndRenumbersAllFromOne()
+        {
+            // Red Hawks and Blue Jays tied for 1st: the override gives every team its own place.
+            var teams = new[] { "Red Hawks", "Blue Jays", "Green Wolves", "Gold Bears" }
+                .Select((n, i) => new PlacementTeam { Name = n, Placement = i < 2 ? 1 : i + 1, IsDuplicatePlacement = i < 2 }).ToList();
+            var adapter = new AdminPlacementsDraggableListAdapter(Device.Current, teams);
+            var list = new AdminPlacementsOverrideListView(Device.Current, null) { Adapter = adapter };
+
+            list.MoveRow(0, 2);
+            Assert.Equal(new[] { "1 Blue Jays", "2 Green Wolves", "3 Red Hawks", "4 Gold Bears" }, adapter.Items.Select(t => t.Placement + " " + t.Name));
+            list.MoveRow(3, 0);
+            Assert.Equal(new[] { "1 Gold Bears", "2 Blue Jays", "3 Green Wolves", "4 Red Hawks" }, adapter.Items.Select(t => t.Placement + " " + t.Name));
+            Assert.All(adapter.Items, t => Assert.True(t.PlacementFound));
+            Assert.Equal(int.MinValue, adapter.mMobileCellPosition);
+        }
+    }
+}
