@@ -104,7 +104,7 @@ namespace PELTAFEN.Android
                 {
                     foreach (var t in activity.Group.GroupTeams ?? new List<PELTAFEN.Shared.DataObjects.DocDb.TournamentGroupTeam>()) names.Add(t.Name);
                 }
-                listView.Adapter = new NamesAdapter(container.Context, names);
+                listView.Adapter = new TournamentGroupTabsContainer.NamesAdapter(container.Context, names);
                 listView.ItemClick += (sender, e) =>
                 {
                     var intent = new Intent(activity, typeof(AdminScores));
@@ -127,31 +127,6 @@ namespace PELTAFEN.Android
             public override void DestroyItem(ViewGroup container, int position, Java.Lang.Object objectValue)
             {
                 container.RemoveView((View)objectValue);
-            }
-        }
-
-        public class NamesAdapter : BaseAdapter<string>
-        {
-            List<string> items;
-            Context context;
-
-            public NamesAdapter(Context ctx, List<string> items)
-            {
-                this.context = ctx;
-                this.items = items;
-            }
-
-            public override long GetItemId(int position) { return position; }
-
-            public override string this[int position] { get { return items[position]; } }
-
-            public override int Count { get { return items.Count; } }
-
-            public override View GetView(int position, View convertView, ViewGroup parent)
-            {
-                View view = convertView ?? LayoutInflater.From(context).Inflate(global::Android.Resource.Layout.SimpleListItem1, null);
-                view.FindViewById<TextView>(global::Android.Resource.Id.Text1).Text = items[position];
-                return view;
             }
         }
     }

@@ -113,7 +113,7 @@ namespace PELTAFEN.Android
                 var view = LayoutInflater.From(container.Context).Inflate(Resource.Layout.AdminGroupsTabsGroupContentLayout, container, false);
                 var listView = view.FindViewById<ListView>(Resource.Id.list_view);
                 var names = position == 0 ? activity.Sections.Select(s => s.Name).ToList() : activity.Teams.Select(t => t.Name).ToList();
-                listView.Adapter = new AdminGroupTabsContainer.NamesAdapter(container.Context, names);
+                listView.Adapter = new TournamentGroupTabsContainer.NamesAdapter(container.Context, names);
                 listView.ItemClick += (sender, e) =>
                 {
                     var intent = new Intent(activity, typeof(SKAdminScores));
