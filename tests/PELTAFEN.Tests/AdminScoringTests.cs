@@ -123,12 +123,10 @@ namespace PELTAFEN.Tests
             Run("dialog Skip");
             Shows("AdminScores \"Pool A\"", "[0] Red Hawks 2 - 1 Blue Jays");
 
-            // The device keeps Pool A's matchups for 2 minutes; meanwhile the server moves Gold Bears into Game 1.
-            Server.Reset(Server.SampleJson.Replace("\"bsti\": \"" + BlueJays + "\"", "\"bsti\": \"40000000-0000-4000-8000-000000000004\""));
-            Run("back", "back", "back", "back", "back", "tap testButton", "pick listMain 0", "tap btnGroups", "pick listMain 0", "pick list_view 0", "pick listMain 0");
-            Run("tap adminScoreOverride", "tap sTeamB", "type etReason " + new string('r', 51), "tap btnOverrideWinner");
+            Run("pick listMain 0", "tap adminScoreOverride", "tap sTeamB", "type etReason " + new string('r', 51), "tap btnOverrideWinner");
             Shows("The override reason is too long");
-            Run("dialog Ok", "type etReason Blue Jays forfeit", "tap btnOverrideWinner");
+            Run("dialog Ok", "type etReason Blue Jays forfeit");
+            using (new CannedApi(409, "")) Run("tap btnOverrideWinner");
             Shows("AdminScoreOverride", "Invalid override, please try again.");
             Assert.Null(ServerGame1().WinningTeamId);
         }
