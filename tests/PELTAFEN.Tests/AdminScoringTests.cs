@@ -87,7 +87,7 @@ namespace PELTAFEN.Tests
         [Fact]
         public void A7_OverrideTheWinner_ThenReset_ShowInTheList_AndOnTheServer()
         {
-            Server.Reset(Server.SampleJson.Replace("\"bsti\": \"" + BlueJays + "\"", "\"bsti\": \"" + BlueJays + "\", \"lqpid\": \"H\", \"lqp\": \"Halftime\", \"latp\": 1, \"lbtp\": 0"));
+            Server.Reset(Server.SampleJson.Replace("\"bsti\": \"" + BlueJays + "\"", "\"bsti\": \"" + BlueJays + "\", \"lqpid\": \"H\", \"lqp\": \"1st Half\", \"latp\": 1, \"lbtp\": 0"));
             OpenGame1();
             Run("tap adminScoreOverride", "tap sTeamB", "type etReason Ineligible player", "tap btnOverrideWinner");
             Shows("AdminScores", "[0] Red Hawks 1 - 0 Blue Jays");

@@ -118,7 +118,7 @@ namespace PELTAFEN.Tests
             var token = Api(HttpMethod.Post, "Auth/?e=admin@peltafen.test&p=peltafen1").Content.ReadAsStringAsync().Result;
             Assert.True(Api(HttpMethod.Delete, "SKAdmin/?id=" + Tid + "&skid=" + Skid, token).IsSuccessStatusCode);
 
-            Score(1, 0, "Halftime");
+            Score(1, 0, "1st Half");
             Shows("Invalid Access", "The access code used is expired or deleted.");
             Run("dialog Ok", "page 1", "tap skLocationButton");
             Shows("The access code used is expired or deleted.");
@@ -171,7 +171,7 @@ namespace PELTAFEN.Tests
             Score(3, 1, "Final");
             Shows("requires you to first enter a halftime score");
             Run("dialog Ok");
-            Score(1, 0, "Halftime");
+            Score(1, 0, "1st Half");
             Shows("SKAdminScores", "Red Hawks 1 - 0 Blue Jays");
             Run("pick listMain 0");
             Score(3, 1, "Final");
@@ -190,7 +190,7 @@ namespace PELTAFEN.Tests
             {
                 SignIn();
                 OpenMatchup(0);
-                Score(1, 0, "Halftime");
+                Score(1, 0, "1st Half");
                 Shows("SKAdminScores", "Red Hawks 1 - 0 Blue Jays");
                 Assert.Single(Server.Seen("POST /api/SKPlacementAlert"));
 
@@ -200,7 +200,7 @@ namespace PELTAFEN.Tests
                 SignIn();
                 Shows("btnSKPlacements");
                 OpenMatchup(0);
-                Score(1, 0, "Halftime");
+                Score(1, 0, "1st Half");
                 Shows("Override Required", "take you to the override menu", "[OK]", "[Skip]");
                 Run("dialog OK");
                 Shows("SKAdminTournament \"Peltafen Spring Cup\"", "btnSKPlacements");
