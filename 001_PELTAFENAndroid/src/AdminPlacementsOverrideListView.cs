@@ -1,5 +1,6 @@
 using Android.Content;
 using Android.Util;
+using Android.Views;
 using Android.Widget;
 
 namespace PELTAFEN.Android
@@ -11,18 +12,25 @@ namespace PELTAFEN.Android
         {
         }
 
-        public override void MoveRow(int from, int to)
+        public override bool OnTouchEvent(MotionEvent e)
         {
             var adapter = (IDraggableListAdapter)Adapter;
-            adapter.mMobileCellPosition = from;
-            while (from != to)
+            int position = PointToPosition((int)e.GetX(), (int)e.GetY());
+            switch (e.Action)
             {
-                int next = from < to ? from + 1 : from - 1;
-                adapter.SwapItems(from, next);
-                from = next;
+                case MotionEventActions.Down:
+                    adapter.mMobileCellPosition = position;
+                    break;
+                case MotionEventActions.Move:
+                    while (adapter.mMobileCellPosition >= 0 && position >= 0 && position != adapter.mMobileCellPosition)
+                        adapter.SwapItems(adapter.mMobileCellPosition, adapter.mMobileCellPosition + (position > adapter.mMobileCellPosition ? 1 : -1));
+                    break;
+                default:
+                    adapter.mMobileCellPosition = int.MinValue;
+                    ((BaseAdapter)Adapter).NotifyDataSetChanged();
+                    break;
             }
-            adapter.mMobileCellPosition = int.MinValue;
-            ((BaseAdapter)Adapter).NotifyDataSetChanged();
+            return true;
         }
     }
 }

@@ -642,7 +642,10 @@ namespace Android.StandIn
                         var lv = Target(a, null) as ListView ?? throw Fail(a[0] + " is not a list");
                         int from = Int(a, 1, "FROM"), to = Int(a, 2, "TO");
                         if (from < 0 || to < 0 || from >= lv.Rows.Count || to >= lv.Rows.Count) throw Fail($"{a[0]} has {lv.Rows.Count} rows");
-                        try { lv.MoveRow(from, to); } catch (NotSupportedException) { throw Fail(a[0] + " does not support dragging"); }
+                        // a finger down on row FROM, moved to row TO, lifted
+                        Func<MotionEventActions, int, bool> touch = (act, row) => lv.OnTouchEvent(MotionEvent.Obtain(0, 0, act, 0, row * AdapterView.RowHeight + AdapterView.RowHeight / 2, 0));
+                        if (!touch(MotionEventActions.Down, from)) throw Fail(a[0] + " does not support dragging");
+                        touch(MotionEventActions.Move, to); touch(MotionEventActions.Up, to);
                         return null;
                     }
                 case "swipe":

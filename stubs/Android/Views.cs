@@ -111,6 +111,15 @@ namespace Android.Views.InputMethods
 namespace Android.Views
 {
     public enum ViewStates { Visible = 0, Invisible = 4, Gone = 8 }
+    public enum MotionEventActions { Down = 0, Up = 1, Move = 2, Cancel = 3 }
+    public sealed class MotionEvent : Java.Lang.Object
+    {
+        float x, y;
+        public MotionEventActions Action { get; private set; }
+        public float GetX() => x;
+        public float GetY() => y;
+        public static MotionEvent Obtain(long downTime, long eventTime, MotionEventActions action, float x, float y, int metaState) => new MotionEvent { Action = action, x = x, y = y };
+    }
     [Flags] public enum GravityFlags { NoGravity = 0, CenterHorizontal = 1, Left = 3, Right = 5, CenterVertical = 16, Center = 17, Top = 48, Bottom = 80 }
     public enum SoftInput { StateUnspecified = 0, StateHidden = 2, StateAlwaysHidden = 3, AdjustResize = 16, AdjustPan = 32 }
     public enum ShowAsAction { Never = 0, IfRoom = 1, Always = 2, WithText = 4 }
@@ -144,6 +153,7 @@ namespace Android.Views
         public IBinder WindowToken => Host.Token;
         public event EventHandler Click;
         public event EventHandler<KeyEventArgs> KeyPress;
+        public virtual bool OnTouchEvent(MotionEvent e) => false;
         public virtual bool PerformClick()
         {
             if (Click == null) return false;
@@ -565,6 +575,9 @@ namespace Android.Widget
         public int Count => RawAdapter?.Count ?? 0;
         public int SelectedItemPosition { get; private set; } = -1;
         public Java.Lang.Object GetItemAtPosition(int position) => RawAdapter?.GetItem(position);
+        // Rows are laid out top-down, RowHeight pixels each (the stand-in's geometry).
+        internal const int RowHeight = 100;
+        public int PointToPosition(int x, int y) => y >= 0 && y / RowHeight < Count ? y / RowHeight : -1;
         public bool PerformItemClick(View view, int position, long id)
         {
             if (ItemClick == null) return false;
@@ -632,8 +645,6 @@ namespace Android.Widget
         public ListView(Context context, IAttributeSet attrs) : base(context, attrs) { }
         public ListView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
         public IListAdapter Adapter { get => RawAdapter; set => SetRawAdapter(value); }
-        // Stand-in hook: the device's "drag ID FROM TO" calls this; a drag-to-reorder list view overrides it.
-        public virtual void MoveRow(int from, int to) => throw new NotSupportedException("this list does not support dragging");
     }
     public class GridView : AdapterView
     {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Android.StandIn;
+using Android.Views;
 using PELTAFEN.Android;
 using PELTAFEN.Shared.DataObjects;
 using Xunit;
@@ -53,12 +54,19 @@ namespace PELTAFEN.Tests
             var adapter = new AdminPlacementsDraggableListAdapter(Device.Current, teams);
             var list = new AdminPlacementsOverrideListView(Device.Current, null) { Adapter = adapter };
 
-            list.MoveRow(0, 2);
+            Drag(list, 0, 2);
             Assert.Equal(new[] { "1 Blue Jays", "2 Green Wolves", "3 Red Hawks", "4 Gold Bears" }, adapter.Items.Select(t => t.Placement + " " + t.Name));
-            list.MoveRow(3, 0);
+            Drag(list, 3, 0);
             Assert.Equal(new[] { "1 Gold Bears", "2 Blue Jays", "3 Green Wolves", "4 Red Hawks" }, adapter.Items.Select(t => t.Placement + " " + t.Name));
             Assert.All(adapter.Items, t => Assert.True(t.PlacementFound));
             Assert.Equal(int.MinValue, adapter.mMobileCellPosition);
+        }
+
+        // A finger down on row FROM, moved to row TO and lifted; the stand-in lays rows out 100 pixels high.
+        static void Drag(AdminPlacementsOverrideListView list, int from, int to)
+        {
+            foreach (var (action, row) in new[] { (MotionEventActions.Down, from), (MotionEventActions.Move, to), (MotionEventActions.Up, to) })
+                list.OnTouchEvent(MotionEvent.Obtain(0, 0, action, 0, row * 100 + 50, 0));
         }
     }
 }
