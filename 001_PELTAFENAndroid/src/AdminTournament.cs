@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 
 using Android.App;
 using Android.Content;
@@ -16,7 +17,6 @@ using Newtonsoft.Json;
 using Xamarin.Auth;
 
 using PELTAFEN.Android.Helpers;
-using PELTAFEN.Service;
 using PELTAFEN.Shared.DataObjects;
 
 namespace PELTAFEN.Android
@@ -29,7 +29,6 @@ namespace PELTAFEN.Android
 
         global::Android.Support.V7.Widget.Toolbar mToolbar;
         TournamentFull Tourney;
-        string authToken;
 
         protected override void OnCreate(Bundle savedInstanceState)
         {
@@ -45,16 +44,6 @@ namespace PELTAFEN.Android
             Tourney = JsonConvert.DeserializeObject<TournamentFull>(lastTourney);
             SupportActionBar.Title = Tourney.Name;
 
-            var account = AccountStore.Create(this).FindAccountsForService("PELTAFEN").FirstOrDefault();
-            if (account != null)
-            {
-                var eBTok = account.Properties.SingleOrDefault(w => w.Key == "EBAToken");
-                if (!eBTok.Equals(default(KeyValuePair<string, string>)))
-                {
-                    authToken = eBTok.Value;
-                }
-            }
-
             FindViewById<Button>(Resource.Id.btnGroups).Click += (sender, e) =>
             {
                 var intent = new Intent(this, typeof(AdminGroups));
@@ -64,38 +53,7 @@ namespace PELTAFEN.Android
 
             FindViewById<Button>(Resource.Id.btnEditScores).Click += (sender, e) => Open(typeof(AdminGroupsTabsContainer));
 
-            FindViewById<Button>(Resource.Id.btnPlacements).Click += async (sender, e) =>
-            {
-                AndHUD.Shared.Show(this, "Loading...", -1, MaskType.Clear);
-                try
-                {
-                    var parameters = new Dictionary<string, string> { { "id", Tourney.Id.ToString() } };
-                    var groups = await MainApplication.Current.Manager.Api.GetApiAsync<List<PlacementGroup>>("AdminGroupPlacements", parameters, authToken);
-                    AndHUD.Shared.Dismiss(this);
-                    var intent = new Intent(this, typeof(AdminPlacementGroups));
-                    intent.PutExtra("Tourney", JsonConvert.SerializeObject(Tourney));
-                    intent.PutExtra("PlacementGroups", JsonConvert.SerializeObject(groups));
-                    StartActivity(intent);
-                }
-                catch (MobileServiceInvalidOperationException ex)
-                {
-                    AndHUD.Shared.Dismiss(this);
-                    Crashes.TrackError(ex);
-                    if (ex.Response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
-                    {
-                        UI.ShowAlert("Unauthorized", "Invalid UserId or Password", this);
-                    }
-                    else
-                    {
-                        UI.ShowAlert("Error", "The server is busy, please try again.", this);
-                    }
-                }
-                catch (Exception ex)
-                {
-                    AndHUD.Shared.Dismiss(this);
-                    Crashes.TrackError(ex);
-                }
-            };
+            FindViewById<Button>(Resource.Id.btnPlacements).Click += async (sender, e) => await OpenPlacementGroupsAsync(this, Tourney);
 
             FindViewById<Button>(Resource.Id.btnScoreKeepers).Click += (sender, e) => Open(typeof(AdminScoreKeepers));
 
@@ -119,6 +77,52 @@ namespace PELTAFEN.Android
                     Crashes.TrackError(ex);
                 }
             };
+        }
+
+        // The tournament's placement groups (with the admin's token) open AdminPlacementGroups; the score keeper's menu opens them too.
+        internal static async Task OpenPlacementGroupsAsync(Activity activity, TournamentFull tourney)
+        {
+            string authToken = null;
+            var account = AccountStore.Create(activity).FindAccountsForService("PELTAFEN").FirstOrDefault();
+            if (account != null)
+            {
+                var eBTok = account.Properties.SingleOrDefault(w => w.Key == "EBAToken");
+                if (!eBTok.Equals(default(KeyValuePair<string, string>)))
+                {
+                    authToken = eBTok.Value;
+                }
+            }
+
+            AndHUD.Shared.Show(activity, "Loading...", -1, MaskType.Clear);
+            try
+            {
+                var parameters = new Dictionary<string, string> { { "id", tourney.Id.ToString() } };
+                var resp = await MainApplication.Current.Manager.Api.GetApiAsync("AdminGroupPlacements", parameters, authToken);
+                string content = await resp.Content.ReadAsStringAsync();
+                AndHUD.Shared.Dismiss(activity);
+                if (!resp.IsSuccessStatusCode)
+                {
+                    if (resp.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                    {
+                        UI.ShowAlert("Unauthorized", "Invalid UserId or Password", activity);
+                    }
+                    else
+                    {
+                        UI.ShowAlert("Error", "The server is busy, please try again.", activity);
+                    }
+                    return;
+                }
+
+                var intent = new Intent(activity, typeof(AdminPlacementGroups));
+                intent.PutExtra("Tourney", JsonConvert.SerializeObject(tourney));
+                intent.PutExtra("PlacementGroups", content);
+                activity.StartActivity(intent);
+            }
+            catch (Exception ex)
+            {
+                AndHUD.Shared.Dismiss(activity);
+                Crashes.TrackError(ex);
+            }
         }
 
         void Open(Type screen)

@@ -14,7 +14,6 @@ using Android.Support.V7.App;
 using AndroidHUD;
 using Microsoft.AppCenter.Crashes;
 using Newtonsoft.Json;
-using Xamarin.Auth;
 using PELTAFEN.Android.Helpers;
 using PELTAFEN.Service;
 using PELTAFEN.Shared.DataObjects;
@@ -64,7 +63,7 @@ namespace PELTAFEN.Android
                 StartActivity(intent);
             };
 
-            FindViewById<Button>(Resource.Id.btnSKPlacements).Click += async (sender, e) => await OpenPlacementGroupsAsync();
+            FindViewById<Button>(Resource.Id.btnSKPlacements).Click += async (sender, e) => await AdminTournament.OpenPlacementGroupsAsync(this, tournament);
 
             var t = Intent.GetStringExtra("Tourney");
             if (!string.IsNullOrEmpty(t))
@@ -157,50 +156,6 @@ namespace PELTAFEN.Android
                 Crashes.TrackError(err);
             }
             ShowMenu();
-        }
-
-        async Task OpenPlacementGroupsAsync()
-        {
-            string authToken = null;
-            var account = AccountStore.Create(this).FindAccountsForService("PELTAFEN").FirstOrDefault();
-            if (account != null)
-            {
-                var keyValuePair = account.Properties.SingleOrDefault(w => w.Key == "EBAToken");
-                if (!keyValuePair.Equals(default(KeyValuePair<string, string>)))
-                {
-                    authToken = keyValuePair.Value;
-                }
-            }
-
-            AndHUD.Shared.Show(this, "Loading...", maskType: MaskType.Clear);
-            IDictionary<string, string> param = new Dictionary<string, string>();
-            param.Add("id", tournament.Id.ToString());
-            try
-            {
-                HttpResponseMessage resp = await MainApplication.Current.Manager.Api.GetApiAsync("AdminGroupPlacements", param, authToken);
-                string content = await resp.Content.ReadAsStringAsync();
-                AndHUD.Shared.Dismiss(this);
-                if (!resp.IsSuccessStatusCode)
-                {
-                    if (resp.StatusCode == System.Net.HttpStatusCode.Unauthorized)
-                    {
-                        UI.ShowAlert("Unauthorized", "Invalid UserId or Password", this);
-                        return;
-                    }
-                    UI.ShowAlert("Error", "The server is busy, please try again.", this);
-                    return;
-                }
-
-                var intent = new Intent(this, typeof(AdminPlacementGroups));
-                intent.PutExtra("Tourney", JsonConvert.SerializeObject(tournament));
-                intent.PutExtra("PlacementGroups", content);
-                StartActivity(intent);
-            }
-            catch (Exception ex)
-            {
-                AndHUD.Shared.Dismiss(this);
-                Crashes.TrackError(ex);
-            }
         }
     }
 }

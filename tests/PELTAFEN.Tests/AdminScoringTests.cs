@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading.Tasks;
 using PELTAFEN.Android;
 using Xunit;
@@ -31,7 +28,7 @@ namespace PELTAFEN.Tests
         public void A3_Groups_OpenAGroupsSectionsAndTeams_AndASectionsMatchups()
         {
             Run(SignIn);
-            using (new CannedApi(401, "")) Run("tap btnGroups");
+            using (Canned(401, "")) Run("tap btnGroups");
             Shows("Unauthorized", "Invalid UserId or Password");
             Run("dialog Ok", "up", "tap btnGroups");
             Shows("AdminGroups", "U12 Boys | 4 Teams", "U12 Girls | 2 Teams");
@@ -110,62 +107,25 @@ namespace PELTAFEN.Tests
             Run("dialog Ok", "tap adminScoreQuarterPeriodButton", "pick lvMyOptions 0");
             foreach (var (code, body) in new[] { (403, ""), (200, "{\"r\":\"AlreadyInPlay\"}") })
             {
-                using (new CannedApi(code, body)) Run("tap adminScoreSubmit");
+                using (Canned(code, body)) Run("tap adminScoreSubmit");
                 Shows("\"Error\"", "One of the teams is already playing");
                 Run("dialog Ok");
             }
-            using (new CannedApi(200, "{\"Placements\":[]}")) Run("tap adminScoreSubmit");
+            using (Canned(200, "{\"Placements\":[]}")) Run("tap adminScoreSubmit");
             Shows("Override Required", "placements are undetermined");
             Run("dialog OK");
             Shows("AdminTournament \"Peltafen Spring Cup\"");
             Run("back");
-            using (new CannedApi(200, "{\"Placements\":[]}")) Run("tap adminScoreSubmit");
+            using (Canned(200, "{\"Placements\":[]}")) Run("tap adminScoreSubmit");
             Run("dialog Skip");
             Shows("AdminScores \"Pool A\"", "[0] Red Hawks 2 - 1 Blue Jays");
 
             Run("pick listMain 0", "tap adminScoreOverride", "tap sTeamB", "type etReason " + new string('r', 51), "tap btnOverrideWinner");
             Shows("The override reason is too long");
             Run("dialog Ok", "type etReason Blue Jays forfeit");
-            using (new CannedApi(409, "")) Run("tap btnOverrideWinner");
+            using (Canned(409, "")) Run("tap btnOverrideWinner");
             Shows("AdminScoreOverride", "Invalid override, please try again.");
             Assert.Null(ServerGame1().WinningTeamId);
-        }
-    }
-
-    // Stands in for the API host for one call: every request gets the reply the real server's rules (not rebuilt) would send.
-    internal sealed class CannedApi : IDisposable
-    {
-        readonly HttpListener http = new HttpListener();
-        readonly string api = Environment.GetEnvironmentVariable("PELTAFEN_API_URL");
-
-        public CannedApi(int code, string body)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            http.Prefixes.Add(url + "/");
-            http.Start();
-            Task.Run(async () =>
-            {
-                while (true)
-                {
-                    HttpListenerContext c;
-                    try { c = await http.GetContextAsync(); } catch (Exception) { return; }
-                    c.Response.StatusCode = code;
-                    c.Response.ContentType = "application/json";
-                    var bytes = Encoding.UTF8.GetBytes(body);
-                    await c.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
-                    c.Response.Close();
-                }
-            });
-            Environment.SetEnvironmentVariable("PELTAFEN_API_URL", url);
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("PELTAFEN_API_URL", api);
-            http.Close();
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Android.StandIn;
+using Microsoft.AspNetCore.Http;
 using PELTAFEN.Android;
 using Xunit;
 
@@ -29,6 +30,15 @@ namespace PELTAFEN.Tests
             foreach (var c in commands) Screen = Device.Run(c);
             return Screen;
         }
+
+        // Every API call gets this reply while the result is held: what the server's rules (not rebuilt) would answer.
+        protected IDisposable Canned(int code, string body) => Server.Answer(async (ctx, server) =>
+        {
+            if (!ctx.Request.Path.StartsWithSegments("/api")) { await server(); return; }
+            ctx.Response.StatusCode = code;
+            ctx.Response.ContentType = "application/json";
+            await ctx.Response.WriteAsync(body);
+        });
 
         protected void Shows(params string[] texts)
         {

@@ -34,7 +34,7 @@ namespace PELTAFEN.Tests
             Run("drag placements_list 3 0", "menu save_group_placements");
             Shows("Missing Override Reason");
             Run("dialog Ok", "type newOrder Gold Bears won the appeal");
-            using (new CannedApi(200, "{\"r\":\"AlreadyInPlay\"}"))
+            using (Canned(200, "{\"r\":\"AlreadyInPlay\"}"))
             {
                 Run("menu save_group_placements");
                 WaitFor("One of the teams is already playing");

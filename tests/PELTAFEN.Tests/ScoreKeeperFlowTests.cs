@@ -3,11 +3,11 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
 using Android.StandIn;
 using PELTAFEN.Android;
 using PELTAFEN.Shared.DataObjects;
@@ -186,7 +186,7 @@ namespace PELTAFEN.Tests
         [Fact]
         public void K3_PlacementsReply_OverrideMenuWhenAllowed_ElseTheAdminIsAlerted()
         {
-            using (new PlacementsProxy(Server.BaseUrl))
+            using (PlacementsReply())
             {
                 SignIn();
                 OpenMatchup(0);
@@ -259,48 +259,18 @@ namespace PELTAFEN.Tests
 
         // Stands between the app and the server and adds "Placements" to a score keeper's period score reply,
         // as the real server does when its tie-breakers (not rebuilt here) cannot settle the placements.
-        sealed class PlacementsProxy : IDisposable
+        // The server's reply to a period score, with "Placements" as its placement rules (not rebuilt) would add.
+        IDisposable PlacementsReply() => Server.Answer(async (ctx, server) =>
         {
-            readonly HttpListener listener = new HttpListener();
-            readonly string target, old = Environment.GetEnvironmentVariable("PELTAFEN_API_URL");
-
-            public PlacementsProxy(string target)
-            {
-                this.target = target;
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-                listener.Prefixes.Add(url + "/");
-                listener.Start();
-                Environment.SetEnvironmentVariable("PELTAFEN_API_URL", url);
-                Task.Run(Loop);
-            }
-
-            async Task Loop()
-            {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext ctx;
-                    try { ctx = await listener.GetContextAsync(); } catch (Exception) { return; }
-                    var rq = ctx.Request;
-                    var req = new HttpRequestMessage(new HttpMethod(rq.HttpMethod), target + rq.RawUrl);
-                    foreach (var h in new[] { "X-ZUMO-APPLICATION", "X-Token" }) if (rq.Headers[h] != null) req.Headers.Add(h, rq.Headers[h]);
-                    var resp = await Http.SendAsync(req);
-                    var body = await resp.Content.ReadAsByteArrayAsync();
-                    if (rq.HttpMethod == "POST" && rq.Url.AbsolutePath.Contains("/api/SKScores") && rq.QueryString["lqpid"] != null && resp.IsSuccessStatusCode)
-                        body = Encoding.UTF8.GetBytes("Placements");
-                    ctx.Response.StatusCode = (int)resp.StatusCode;
-                    await ctx.Response.OutputStream.WriteAsync(body);
-                    ctx.Response.Close();
-                }
-            }
-
-            public void Dispose()
-            {
-                Environment.SetEnvironmentVariable("PELTAFEN_API_URL", old);
-                listener.Close();
-            }
-        }
+            var rq = ctx.Request;
+            if (rq.Method != "POST" || !rq.Path.Value.Contains("/api/SKScores") || !rq.Query.ContainsKey("lqpid")) { await server(); return; }
+            var body = ctx.Response.Body;
+            var reply = new MemoryStream();
+            ctx.Response.Body = reply;
+            await server();
+            ctx.Response.Body = body;
+            if (ctx.Response.StatusCode < 300) await ctx.Response.WriteAsync("Placements");
+            else await body.WriteAsync(reply.ToArray());
+        });
     }
 }

@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using PELTAFEN.Server;
 using Xunit;
@@ -15,6 +17,7 @@ namespace PELTAFEN.Tests
     {
         private readonly WebApplication app;
         private Srv srv;
+        private Func<HttpContext, Func<Task>, Task> answer;
 
         public string BaseUrl { get; }
         public string SampleJson { get; }
@@ -33,8 +36,13 @@ namespace PELTAFEN.Tests
             app = builder.Build();
             app.Run(ctx =>
             {
-                lock (Requests) Requests.Add(ctx.Request.Method + " " + ctx.Request.Path);
-                return srv.Handle(ctx);
+                Func<Task> server = () =>
+                {
+                    lock (Requests) Requests.Add(ctx.Request.Method + " " + ctx.Request.Path);
+                    return srv.Handle(ctx);
+                };
+                var a = answer;
+                return a != null ? a(ctx, server) : server();
             });
             app.StartAsync().Wait();
             BaseUrl = app.Urls.First().TrimEnd('/');
@@ -46,6 +54,21 @@ namespace PELTAFEN.Tests
         {
             srv = new Srv(json ?? SampleJson);
             lock (Requests) Requests.Clear();
+        }
+
+        // While the result is held, a test answers the requests: a reply that the server's own rules (not rebuilt) would give,
+        // or the server's reply (the second argument) as it is or changed.
+        public IDisposable Answer(Func<HttpContext, Func<Task>, Task> answer)
+        {
+            this.answer = answer;
+            return new Undo(() => this.answer = null);
+        }
+
+        private sealed class Undo : IDisposable
+        {
+            private readonly Action undo;
+            public Undo(Action undo) { this.undo = undo; }
+            public void Dispose() => undo();
         }
 
         public List<string> Seen(string path)
