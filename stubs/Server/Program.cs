@@ -32,6 +32,7 @@ namespace PELTAFEN.Server
         readonly JsonArray T, M, U, SK, A;
         readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
         readonly Dictionary<string, string> devices = new Dictionary<string, string>();
+        readonly Dictionary<string, JsonObject> deviceTournaments = new Dictionary<string, JsonObject>(StringComparer.OrdinalIgnoreCase);
         readonly Dictionary<string, JsonObject> periods = new Dictionary<string, JsonObject>(StringComparer.OrdinalIgnoreCase);
         HttpContext c;
 
@@ -211,7 +212,12 @@ namespace PELTAFEN.Server
                 case "GET DeviceTournamentSettings":
                     var dt = Q("t") ?? Q("id");
                     if (name == "DeviceTournamentSettings" && Tour(dt) == null) return new R(404);
-                    return J(new JsonObject { ["tid"] = dt, ["aa"] = false, ["as"] = false, ["ss"] = true, ["md"] = Iso(DateTime.UtcNow) });
+                    return J(deviceTournaments.TryGetValue(dt ?? "", out var kept) ? kept.DeepClone()
+                        : new JsonObject { ["tid"] = dt, ["aa"] = false, ["as"] = false, ["ss"] = true, ["md"] = Iso(DateTime.UtcNow) });
+                case "POST DeviceTournaments":
+                    if (Tour(Q("tid")) == null) return Err(404, "Unknown tournament");
+                    deviceTournaments[Q("tid")] = new JsonObject { ["tid"] = Q("tid"), ["aa"] = B(Q("aa")), ["as"] = B(Q("as")), ["ss"] = B(Q("ss")), ["md"] = Iso(DateTime.UtcNow) };
+                    return new R(200);
                 case "GET RTTournament":
                     return t == null ? Err(404, "Unknown tournament") : J(Head(t));
                 case "GET RTGroups":

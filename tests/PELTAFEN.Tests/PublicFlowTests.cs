@@ -36,6 +36,16 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
+        public void P1_PushSwitch_IsKeptWhenTheTournamentReopens()
+        {
+            Open();
+            Run("tap tournament_info_page_push_switch", "up");
+            Open();
+            Shows("tournament_info_page_push_switch  ToggleButton  \"\"  [x]", "tournament_info_page_silent_push_switch  ToggleButton  \"\"  [x]");
+            Assert.Single(Server.Seen("POST /api/DeviceTournaments"));
+        }
+
+        [Fact]
         public void P2_Groups_GroupSectionScores_BracketOpensItsPage()
         {
             Open();

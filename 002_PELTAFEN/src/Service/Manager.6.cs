@@ -833,9 +833,32 @@ namespace PELTAFEN.Service
 			{
 				if (settings != null)
 				{
-					await Task.Run(() =>
+					settings.ModifiedDate = DateTime.UtcNow;
+					await Instance.Data.UpsertMobileDeviceTournament(settings);
+
+					if (Instance.AppDetails.IsNetworkAvailable)
 					{
-					});
+						Dictionary<string, string> mdParams = new Dictionary<string, string>();
+						mdParams.Add("tid", settings.TournamentId.ToString());
+						mdParams.Add("aa", settings.AllowAdminPN.ToString());
+						mdParams.Add("as", settings.AllowFavPN.ToString());
+						mdParams.Add("ss", settings.AllowSilentPN.ToString());
+						mdParams.Add("i", Instance.AppDetails.DeviceStoreId ?? "");
+
+						try
+						{
+							HttpResponseMessage resp = await Instance.Api.PostApiAsync("DeviceTournaments", mdParams);
+							resp.EnsureSuccessStatusCode();
+						}
+						catch (TaskCanceledException)
+						{
+							// Swallow - the settings are kept on the phone and sent again the next time they change.
+						}
+						catch (Exception ex)
+						{
+							Instance.OnErrorOccurred(this, new ErrorEventArgs(ex, mdParams));
+						}
+					}
 				}
 			}
 
