@@ -137,6 +137,8 @@ namespace PELTAFEN.Android
                     catch (Exception ex)
                     {
                         Crashes.TrackError(ex);
+                        AndHUD.Shared.Dismiss(context);
+                        UI.ShowAlert("Error", "The server is busy, please try again.", context);
                     }
                 }
                 else
@@ -156,6 +158,7 @@ namespace PELTAFEN.Android
             convertView.Tag = position;
             ((TextView)convertView.FindViewById(Resource.Id.message)).Text = item.AlertMessage;
             var alertImage = (ImageView)convertView.FindViewById(Resource.Id.image);
+            alertImage.SetImageResource(0);
             if (item.AlertImportance == 2)
             {
                 alertImage.SetImageResource(Resource.Drawable.exclamation_yellow);

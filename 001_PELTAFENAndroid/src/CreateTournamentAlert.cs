@@ -96,6 +96,7 @@ namespace PELTAFEN.Android
             var lineAlertExpires = FindViewById<View>(Resource.Id.viewLineAlertExpires);
             var lineMsgImp = FindViewById<View>(Resource.Id.viewLineMsgImp);
             var messageText = FindViewById<EditText>(Resource.Id.EditMessageText);
+            messageText.Text = Intent.GetStringExtra("Message");
 
             messageText.AfterTextChanged += (sender, e) =>
             {
@@ -112,6 +113,9 @@ namespace PELTAFEN.Android
             {
                 Intent i = new Intent(this, typeof(AdminEditAlertExpire));
                 i.PutExtra("Tourney", JsonConvert.SerializeObject(SelectedTournament));
+                i.PutExtra("Message", messageText.Text);
+                i.PutExtra("ShowTablet", FindViewById<ToggleButton>(Resource.Id.toggleTablet).Checked);
+                i.PutExtra("ShowWebApp", FindViewById<ToggleButton>(Resource.Id.toggleWebApp).Checked);
                 if (!string.IsNullOrEmpty(selectedAlertExpireLabel))
                 {
                     i.PutExtra("SelectedExpireLabel", selectedAlertExpireLabel);
@@ -137,8 +141,10 @@ namespace PELTAFEN.Android
             };
 
             var switchDeviceTablet = FindViewById<ToggleButton>(Resource.Id.toggleTablet);
+            switchDeviceTablet.Checked = Intent.GetBooleanExtra("ShowTablet", false);
 
             var switchWebApp = FindViewById<ToggleButton>(Resource.Id.toggleWebApp);
+            switchWebApp.Checked = Intent.GetBooleanExtra("ShowWebApp", false);
             switchWebApp.CheckedChange += (sender, e) =>
             {
                 if (!e.IsChecked)
@@ -237,6 +243,7 @@ namespace PELTAFEN.Android
                     {
                         AndHUD.Shared.Dismiss(instance);
                         Crashes.TrackError(ex);
+                        UI.ShowAlert("Error", "The server is busy, please try again.", instance);
                     }
                 });
                 alert.SetMessage("I agree to the PELTAFEN administrator notifications and alerts Terms and Conditions and Privacy policy.");
@@ -320,6 +327,9 @@ namespace PELTAFEN.Android
                         parentIntent.PutExtra("SelectedAELabel", rbSender.Text);
                         parentIntent.PutExtra("SelectedAILabel", selectedAI);
                         parentIntent.PutExtra("Tourney", JsonConvert.SerializeObject(model));
+                        parentIntent.PutExtra("Message", Intent.GetStringExtra("Message"));
+                        parentIntent.PutExtra("ShowTablet", Intent.GetBooleanExtra("ShowTablet", false));
+                        parentIntent.PutExtra("ShowWebApp", Intent.GetBooleanExtra("ShowWebApp", false));
                         NavigateUpTo(parentIntent);
                     }
                 };
@@ -333,6 +343,7 @@ namespace PELTAFEN.Android
             if (id == global::Android.Resource.Id.Home)
             {
                 var parentIntent = ParentActivityIntent;
+                parentIntent.PutExtra("Tourney", JsonConvert.SerializeObject(model));
                 parentIntent.SetFlags(ActivityFlags.ClearTop);
                 NavigateUpTo(parentIntent);
                 return true;

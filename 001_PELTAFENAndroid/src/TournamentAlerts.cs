@@ -84,6 +84,7 @@ namespace PELTAFEN.Android
                 }
                 view.FindViewById<TextView>(Resource.Id.AlertMessage).Text = item.AlertMessage;
                 var alertImage = view.FindViewById<ImageView>(Resource.Id.AlertImportanceImage);
+                alertImage.SetImageResource(0);
                 if (item.AlertImportance == 2)
                 {
                     alertImage.SetImageResource(Resource.Drawable.exclamation_yellow);

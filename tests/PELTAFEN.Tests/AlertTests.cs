@@ -62,6 +62,28 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
+        public void A10_ExpiryScreen_APickKeepsTheAlertBeingWritten_UpGoesBack()
+        {
+            SignIn();
+            Run("tap btnCreateAlert", "type EditMessageText Lunch moved to noon", "tap toggleTablet", "tap ContainerAlertExpires", "pick AE_RadioGroup 1");
+            Shows("== CreateTournamentAlert", "EditMessageText  EditText  \"Lunch moved to noon\"", "toggleTablet  ToggleButton  \"\"  [x]", "toggleWebApp  ToggleButton  \"\"  [ ]", "tvAlertExpires  TextView  \"1 Hour\"");
+            Run("tap ContainerAlertExpires", "up");
+            Shows("== CreateTournamentAlert");
+            DoesNotShow("crash");
+        }
+
+        [Fact]
+        public void A11_DeleteWithTheNetworkDown_TellsTheUser()
+        {
+            SignIn();
+            Run("tap btnAlerts", "swipe TournamentAlertsUI 0");
+            using (Server.Answer((ctx, server) => { if (ctx.Request.Method != "DELETE") return server(); ctx.Abort(); return Task.CompletedTask; }))
+                Run("tap trash 0");
+            Shows("== AdminTournamentAlerts", "dialog \"Error\"", "The server is busy, please try again.");
+            DoesNotShow("hud:");
+        }
+
+        [Fact]
         public void A11_DeleteAnAlert_GoneFromTheListAndThePublicScreens()
         {
             var data = JsonNode.Parse(Server.SampleJson);

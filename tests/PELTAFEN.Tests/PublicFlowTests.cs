@@ -1,5 +1,6 @@
 using System.IO;
 using Android.StandIn;
+using Android.Widget;
 using Newtonsoft.Json.Linq;
 using PELTAFEN.Android;
 using Xunit;
@@ -104,6 +105,14 @@ namespace PELTAFEN.Tests
             Shows("tournament_alert_text_two  TextView  \"Check-in opens at 8:00");
             Run("tap tournament_info_page_layout_alerts");
             Shows("TournamentAlerts \"Tournament Alerts\"", "[0] @exclamation_yellow | Check-in opens at 8:00", "[1] @exclamation_red | Field 2 is closed.");
+
+            // a row is reused for an alert of importance 1: no icon
+            var alerts = (TournamentAlerts.TournamentAlertsAdapter)Device.Current.FindViewById<ListView>(Resource.Id.AlertsUI).Adapter;
+            alerts[1].AlertImportance = 1;
+            alerts.NotifyDataSetChanged();
+            Device.WaitIdle();
+            Screen = Device.Screen();
+            Shows("[1] Field 2 is closed.");
         }
 
         [Fact]
