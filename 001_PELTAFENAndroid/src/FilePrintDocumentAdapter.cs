@@ -51,11 +51,13 @@ namespace PELTAFEN.Android
 
                 callback.OnWriteFinished(new[] { PageRange.AllPages });
             }
-            catch (FileNotFoundException)
+            catch (FileNotFoundException ex)
             {
+                callback.OnWriteFailed(ex.Message);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                callback.OnWriteFailed(ex.Message);
             }
         }
     }

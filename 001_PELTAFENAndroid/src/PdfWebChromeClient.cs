@@ -22,6 +22,7 @@ namespace PELTAFEN.Android
                 printManager?.Print(FileName, new FilePrintDocumentAdapter(FileName, Uri), null);
             }
 
+            result.Confirm();
             return true;
         }
 

@@ -25,7 +25,7 @@ namespace PELTAFEN.Android
             var lastSlash = uri?.LastIndexOf("/", StringComparison.InvariantCultureIgnoreCase);
             if (lastSlash > 0)
             {
-                return uri.Substring(lastSlash.Value, uri.Length - lastSlash.Value);
+                return uri.Substring(lastSlash.Value + 1, uri.Length - lastSlash.Value - 1);
             }
             else
             {
@@ -77,7 +77,7 @@ namespace PELTAFEN.Android
                     webView.Settings.BuiltInZoomControls = true;
                     webView.Settings.DisplayZoomControls = true;
                     webView.Settings.SetPluginState(WebSettings.PluginState.On);
-                    webView.LoadUrl($"http://docs.google.com/gview?embedded=true&url={webPush.ServerUrl}");
+                    webView.LoadUrl($"http://docs.google.com/gview?embedded=true&url={Uri.EscapeDataString(webPush.ServerUrl)}");
                 }
             }
             else

@@ -665,8 +665,9 @@ namespace Android.Webkit
 {
     public class JsResult : Java.Lang.Object
     {
-        public void Confirm() { }
-        public void Cancel() { }
+        internal bool Done;
+        public void Confirm() => Done = true;
+        public void Cancel() => Done = true;
     }
     public class WebViewClient : Java.Lang.Object
     {
@@ -697,6 +698,7 @@ namespace Android.Webkit
     {
         WebViewClient client;
         WebChromeClient chrome;
+        JsResult alert;
         readonly List<string> history = new List<string>();
         public WebView(Context context) : base(context) { }
         public WebView(Context context, IAttributeSet attrs) : base(context, attrs) { }
@@ -719,7 +721,14 @@ namespace Android.Webkit
         public void GoBack() { if (CanGoBack()) { history.RemoveAt(history.Count - 1); var u = history[^1]; history.RemoveAt(history.Count - 1); LoadUrl(u); } }
         public void StopLoading() { }
         // Stand-in hook: what a page's JavaScript alert() would raise.
-        internal bool JsAlert(string message) => chrome?.OnJsAlert(this, Url, message, new JsResult()) ?? false;
+        internal bool JsAlert(string message)
+        {
+            if (alert?.Done == false) return false;
+            alert = new JsResult();
+            if (chrome?.OnJsAlert(this, Url, message, alert) == true) return true;
+            alert = null;
+            return false;
+        }
         // A tap on the app's pdf.js viewer page presses its print button, which raises the viewer's print alert.
         public override bool PerformClick() => Url != null && Url.Contains("pdfjs/web/viewer.html") ? JsAlert("PdfViewer_app_scheme:print") : base.PerformClick();
     }

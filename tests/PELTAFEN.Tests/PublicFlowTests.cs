@@ -1,4 +1,6 @@
 using System.IO;
+using Android.OS;
+using Android.Print;
 using Android.StandIn;
 using Android.Widget;
 using Newtonsoft.Json.Linq;
@@ -86,10 +88,26 @@ namespace PELTAFEN.Tests
             Shows("printed: ");
             var printed = Screen.Substring(Screen.IndexOf("printed: ") + 9).Split('\n')[0].Trim();
             Assert.Equal(File.ReadAllText(saved), File.ReadAllText(printed));
+            Run("tap WebView1");
+            Shows("printed: ");
 
             Run("up", "pick listView 0");
             Shows("WebContainer \"Rules\"");
             Assert.Single(Server.Seen("/tournamentfiles"));
+        }
+
+        sealed class WriteResult : PrintDocumentAdapter.WriteResultCallback
+        {
+            public string Failed;
+            public override void OnWriteFailed(string error) => Failed = error;
+        }
+
+        [Fact]
+        public void P4_PrintingAFileThatIsGone_ReportsTheFailure()
+        {
+            var result = new WriteResult();
+            new FilePrintDocumentAdapter("Rules.pdf", Path.Combine(DataDir, "Rules.pdf")).OnWrite(new[] { PageRange.AllPages }, null, new CancellationSignal(), result);
+            Assert.Contains("Rules.pdf", result.Failed);
         }
 
         [Fact]
