@@ -10,6 +10,7 @@ using Android.Widget;
 using AndroidHUD;
 using Microsoft.AppCenter.Crashes;
 using Newtonsoft.Json;
+using PELTAFEN.Android.Helpers;
 using Matchup = PELTAFEN.Shared.DataObjects.DocDb.Matchup;
 using DocDbTournament = PELTAFEN.Shared.DataObjects.DocDb.Tournament;
 using TournamentGroup = PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup;
@@ -78,6 +79,7 @@ namespace PELTAFEN.Android
             catch (Exception ex)
             {
                 Crashes.TrackError(ex);
+                UI.ShowAlert("Error", "The server is busy, please try again.", this);
             }
             AndHUD.Shared.Dismiss(this);
         }

@@ -41,7 +41,7 @@ namespace PELTAFEN.Android
             {
                 selectedTournament = await LoadTournamentAsync(tourneyId);
                 if (selectedTournament == null)
-                    return; // the service has shown its error
+                    return; // its error has been shown
             }
             else
             {
@@ -83,6 +83,7 @@ namespace PELTAFEN.Android
             catch (Exception ex)
             {
                 Crashes.TrackError(ex);
+                UI.ShowAlert("Error", "The server is busy, please try again.", this);
             }
             AndHUD.Shared.Dismiss(this);
             return ret;

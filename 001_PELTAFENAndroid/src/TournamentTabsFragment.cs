@@ -422,6 +422,10 @@ namespace PELTAFEN.Android
 			}
 			else
 			{
+                if (tourneyFull == null)
+                {
+                    await ExecuteLoadTournamentFullSync();
+                }
                 await MainApplication.Current.Manager.Logic.LoadTournamentVenuesDataAsync(tourneyFull, (obj) =>
 				{
                     venues = obj.data;
@@ -665,8 +669,12 @@ namespace PELTAFEN.Android
 
 						tnName.Text = fragment.Tourney.Name;
 						tnSport.Text = string.Format("{0} - {1}", fragment.Tourney.SportName, fragment.Tourney.StartDate.ToString("M"));
-						tnPushSwitch.Checked = fragment.settings.AllowAdminPN;
-                        tnSilentSwitch.Checked = fragment.settings.AllowSilentPN;
+						tnPushSwitch.Enabled = tnSilentSwitch.Enabled = fragment.settings != null;
+						if (fragment.settings != null)
+						{
+							tnPushSwitch.Checked = fragment.settings.AllowAdminPN;
+							tnSilentSwitch.Checked = fragment.settings.AllowSilentPN;
+						}
 						tnSilentSwitch.CheckedChange += async(sender, e) => {
 							fragment.settings.AllowSilentPN = e.IsChecked;
                             tnPushSwitch.Enabled = false;

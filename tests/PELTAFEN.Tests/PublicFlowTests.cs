@@ -1,4 +1,6 @@
 using System.IO;
+using System.Threading.Tasks;
+using Android.Content;
 using Android.OS;
 using Android.Print;
 using Android.StandIn;
@@ -144,6 +146,20 @@ namespace PELTAFEN.Tests
             Shows("TournamentTabsContainer \"Peltafen Spring Cup\"", "tournament_info_page_tournament_name");
             Assert.IsType<TournamentTabsContainer>(Device.Current);
             Assert.NotSame(first, Device.Current);
+        }
+
+        [Fact]
+        public void Errors_NoPushSettings_TheInfoPageStillShows_OpenedOnVenuesTheyLoad()
+        {
+            using (Server.Answer((ctx, server) => { if (!ctx.Request.Path.Value.Contains("DeviceTournaments")) return server(); ctx.Abort(); return Task.CompletedTask; }))
+                Open();
+            Shows("tournament_info_page_tournament_name  TextView  \"Peltafen Spring Cup\"", "tournament_info_page_push_switch  ToggleButton  \"\"  [ ]  (disabled)");
+            Run("up");
+
+            Device.Current.StartActivity(new Intent(Device.Current, typeof(TournamentTabsContainer)).PutExtra("TourneyId", Tid).PutExtra("InfoPageIndex", 2));
+            Device.WaitIdle();
+            Screen = Device.Screen();
+            Shows("[0] Riverside Park | 1 River Rd", "[1] North Complex");
         }
 
         [Fact]

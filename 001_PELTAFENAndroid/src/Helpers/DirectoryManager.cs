@@ -223,9 +223,11 @@ namespace PELTAFEN.Android.Helpers
 					break;
 				case ".jpg":
 				case ".jpeg":
-				case ".png":
 					type = "image/jpeg";
 					break;	
+				case ".png":
+					type = "image/png";
+					break;
 				default:
 					type = "*/*";
 					break;
@@ -243,6 +245,8 @@ namespace PELTAFEN.Android.Helpers
 				}
 				catch (Exception ex)
 				{
+					Microsoft.AppCenter.Crashes.Crashes.TrackError(ex);
+					Toast.MakeText (ctx, "Unable to load document.", ToastLength.Short).Show ();
 				}
 			}
 			catch (System.IO.IOException ex)
