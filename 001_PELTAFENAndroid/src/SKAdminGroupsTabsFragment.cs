@@ -361,7 +361,7 @@ namespace PELTAFEN.Android
 
         public override int ViewTypeCount
         {
-            get { return 2; }
+            get { return 3; }
         }
 
         public override int GetItemViewType(int position)

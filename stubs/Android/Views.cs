@@ -615,6 +615,7 @@ namespace Android.Widget
             for (int i = 0; i < n; i++)
             {
                 int t = a.GetItemViewType(i);
+                if (t >= a.ViewTypeCount) throw new IndexOutOfRangeException("length=" + a.ViewTypeCount + "; index=" + t);
                 var conv = i < old.Count && oldTypes[i] == t ? old[i] : null;
                 if (conv != null) conv.Parent = null;
                 var v = a.GetView(i, conv, this);
