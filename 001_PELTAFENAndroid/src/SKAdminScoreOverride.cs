@@ -208,6 +208,7 @@ namespace PELTAFEN.Android
                     {
                         AndHUD.Shared.Dismiss(instance.instance);
                         Crashes.TrackError(ex);
+                        UI.ShowAlert("Error", "The server is busy, please try again.", instance.instance);
                         return;
                     }
                 });
@@ -390,6 +391,7 @@ namespace PELTAFEN.Android
                 {
                     AndHUD.Shared.Dismiss(instance.instance);
                     Crashes.TrackError(ex);
+                    UI.ShowAlert("Error", "The server is busy, please try again.", instance.instance);
                     return;
                 }
             };

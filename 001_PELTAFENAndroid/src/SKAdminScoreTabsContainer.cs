@@ -173,6 +173,7 @@ namespace PELTAFEN.Android
             catch (Exception ex)
             {
                 Crashes.TrackError(ex);
+                UI.ShowAlert("Error", "The server is busy, please try again.", this);
             }
         }
 

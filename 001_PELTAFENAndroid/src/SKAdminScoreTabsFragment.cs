@@ -410,6 +410,7 @@ namespace PELTAFEN.Android
 						{
 							AndroidHUD.AndHUD.Shared.Dismiss(view.Context);
 							Microsoft.AppCenter.Crashes.Crashes.TrackError(ee);
+							UI.ShowAlert("Error", "The server is busy, please try again.", view.Context);
 						}
 					};
 
@@ -551,6 +552,7 @@ namespace PELTAFEN.Android
 						{
 							AndroidHUD.AndHUD.Shared.Dismiss(view.Context);
 							Microsoft.AppCenter.Crashes.Crashes.TrackError(ee);
+							UI.ShowAlert("Error", "The server is busy, please try again.", view.Context);
 						}
 					};
 

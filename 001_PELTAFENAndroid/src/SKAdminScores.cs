@@ -14,6 +14,7 @@ using AndroidHUD;
 using Microsoft.AppCenter.Crashes;
 using Newtonsoft.Json;
 
+using PELTAFEN.Android.Helpers;
 using PELTAFEN.Shared.DataObjects;
 using DocDbTournament = PELTAFEN.Shared.DataObjects.DocDb.Tournament;
 using Matchup = PELTAFEN.Shared.DataObjects.DocDb.Matchup;
@@ -109,6 +110,7 @@ namespace PELTAFEN.Android
             catch (Exception ex)
             {
                 Crashes.TrackError(ex);
+                UI.ShowAlert("Error", "The server is busy, please try again.", this);
             }
             AndHUD.Shared.Dismiss(this);
 
