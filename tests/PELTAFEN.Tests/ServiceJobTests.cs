@@ -128,6 +128,28 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
+        public async Task DocumentDbQueries_EachCarryTheirOwnDate_AndOneQueryHeader()
+        {
+            var seen = new List<(string date, string isQuery)>();
+            using (server.Answer((ctx, reply) =>
+            {
+                if (ctx.Request.Path.Value.EndsWith("/docs")) seen.Add((ctx.Request.Headers["x-ms-date"], ctx.Request.Headers["x-ms-documentdb-isquery"]));
+                return reply();
+            }))
+            {
+                Assert.Equal(4, (await GroupMatchups(DocTour(-1, 2))).Single().Count);
+                await Task.Delay(1100);
+                List<D.TournamentVenue> venues = null;
+                await m.Logic.LoadTournamentVenuesDataAsync(DocTour(-1, 2), a => venues = a.data);
+                Assert.Equal(2, venues.Count);
+            }
+            Assert.Equal(2, seen.Count);
+            Assert.True(DateTime.Parse(seen[1].date) > DateTime.Parse(seen[0].date));
+            Assert.All(seen, s => Assert.Equal("True", s.isQuery));
+            Assert.Empty(errors);
+        }
+
+        [Fact]
         public async Task GroupMatchups_ComeLocallyFirst_ThenFromTheServerOnceStale()
         {
             var t = DocTour(-1, 2);

@@ -34,7 +34,7 @@ namespace PELTAFEN.Service
         {
             #region Fields
             private static Uri baseUri { get { return new Uri(Shared.Settings.AppSettings.DocDbUrl); } }
-            private static readonly string utc_date = DateTime.UtcNow.ToString("r");
+            private static string utc_date = DateTime.UtcNow.ToString("r");
             private static bool idBased = true;
             #endregion
 

@@ -96,13 +96,18 @@ namespace PELTAFEN.Service
                 resourceType = "docs";
                 resourceLink = string.Format("dbs/{0}/colls/{1}/docs", databaseId, collectionId);
                 resourceId = idBased ? string.Format("dbs/{0}/colls/{1}", databaseId, collectionId) : collectionId.ToLowerInvariant();
+                utc_date = DateTime.UtcNow.ToString("r");
                 authHeader = GenerateMasterKeyAuthorizationSignature(verb, resourceId, resourceType, "YOUR_DOCDB_MASTER_KEY", "master", "1.0");
 
                 try
                 {
+                    client.DefaultRequestHeaders.Remove("x-ms-date");
+                    client.DefaultRequestHeaders.Add("x-ms-date", utc_date);
                     client.DefaultRequestHeaders.Remove("authorization");
                     client.DefaultRequestHeaders.Add("authorization", authHeader);
+                    client.DefaultRequestHeaders.Remove("x-ms-documentdb-isquery");
                     client.DefaultRequestHeaders.Add("x-ms-documentdb-isquery", "True");
+                    client.DefaultRequestHeaders.Accept.Clear();
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
                     var content = new StringContent(JsonConvert.SerializeObject(query), Encoding.UTF8, "application/query+json");
@@ -143,13 +148,18 @@ namespace PELTAFEN.Service
                 resourceType = "docs";
                 resourceLink = string.Format("dbs/{0}/colls/{1}/docs", databaseId, collectionId);
                 resourceId = idBased ? string.Format("dbs/{0}/colls/{1}", databaseId, collectionId) : collectionId.ToLowerInvariant();
+                utc_date = DateTime.UtcNow.ToString("r");
                 authHeader = GenerateMasterKeyAuthorizationSignature(verb, resourceId, resourceType, "YOUR_DOCDB_MASTER_KEY", "master", "1.0");
 
                 try
                 {
+                    client.DefaultRequestHeaders.Remove("x-ms-date");
+                    client.DefaultRequestHeaders.Add("x-ms-date", utc_date);
                     client.DefaultRequestHeaders.Remove("authorization");
                     client.DefaultRequestHeaders.Add("authorization", authHeader);
+                    client.DefaultRequestHeaders.Remove("x-ms-documentdb-isquery");
                     client.DefaultRequestHeaders.Add("x-ms-documentdb-isquery", "True");
+                    client.DefaultRequestHeaders.Accept.Clear();
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
                     var content = new StringContent(JsonConvert.SerializeObject(query), Encoding.UTF8, "application/query+json");
