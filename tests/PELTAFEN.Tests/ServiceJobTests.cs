@@ -222,6 +222,10 @@ namespace PELTAFEN.Tests
 
             var noToken = await Assert.ThrowsAsync<MobileServiceInvalidOperationException>(() => m.Api.GetApiAsync<MatchupAdmin>("AdminScores", score));
             Assert.Equal(HttpStatusCode.Unauthorized, noToken.Response.StatusCode);
+            var staleToken = await Assert.ThrowsAsync<MobileServiceInvalidOperationException>(() => m.Api.GetApiAsync<MatchupAdmin>("AdminScores", score, "stale"));
+            Assert.Equal(HttpStatusCode.Unauthorized, staleToken.Response.StatusCode);
+            var unknown = await Assert.ThrowsAsync<MobileServiceInvalidOperationException>(() => m.Api.GetApiAsync<MatchupAdmin>("AdminScores", new Dictionary<string, string> { ["id"] = Guid.NewGuid().ToString() }, token));
+            Assert.Equal(HttpStatusCode.NotFound, unknown.Response.StatusCode);
             Assert.False(await m.Logic.SaveMatchupLocation(new Matchup { Id = Game1, MatchupLabel = "Game 1" }, null));
             Assert.Equal(new[] { "Unauthorized: Invalid UserId or Password" }, app.Alerts);
             Assert.Equal(HttpStatusCode.Unauthorized, (await m.Api.PostApiAsync("Auth", new Dictionary<string, string> { ["e"] = "admin@peltafen.test", ["p"] = "wrong" })).StatusCode);

@@ -422,6 +422,8 @@ namespace PELTAFEN.Service
             {
                 var request = buildRequest(apiName, HttpMethod.Get, parameters, null, null, authToken);
                 var resp = await Instance.Client.SendAsync(request, cancellationToken);
+                if (!resp.IsSuccessStatusCode)
+                    await ThrowInvalidResponse(request, resp);
 
                 string responseString = null;
                 if (resp.Content != null)
