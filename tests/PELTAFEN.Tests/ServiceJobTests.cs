@@ -232,6 +232,15 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
+        public async Task Sections_AFailedCall_TurnsTheNetworkIndicatorOff_AndSaysTheServerIsBusy()
+        {
+            app.NetworkActivityIndicatorVisible = true;
+            Assert.Null(await m.Logic.LoadTournamentSectionsApiAsync(Guid.NewGuid().ToString()));
+            Assert.False(app.NetworkActivityIndicatorVisible);
+            Assert.Equal(new[] { "Error: The server is busy, please try again." }, app.Alerts);
+        }
+
+        [Fact]
         public async Task WriteCalls_SaveMatchupLocationAndRegisterDevice_AreKeptByTheServer()
         {
             var token = await SignIn();

@@ -893,6 +893,9 @@ namespace PELTAFEN.Service
 				}
 				catch (MobileServiceInvalidOperationException ex)
 				{
+					Instance.AppDetails.NetworkActivityIndicatorVisible = false;
+					Instance.AppDetails.DismissLoading();
+
 					Instance.OnErrorOccurred(this, new ErrorEventArgs(ex, tourneyParams));
 
 					if (!ex.Response.IsSuccessStatusCode)
