@@ -145,13 +145,14 @@ namespace PELTAFEN.Service
                 {
                     Instance.OnErrorOccurred(this, new ErrorEventArgs(ex, metaData));
                     attach(new DataEventArgs<List<TournamentVenue>>() { data = await LoadTournamentVenuesDocDbAsync(tournament, metaData, true)});
+                    return;
                 }
 
                 // attach data
                 attach(new DataEventArgs<List<TournamentVenue>>() { data = data });
 
-                // retrieve updated data from server when pulled or when the oldest item is more than 10 minutes old
-                if ((!pulled && data.Min(s => s.ReceivedDate) >= DateTime.UtcNow.AddMinutes(-10)) == false)
+                // retrieve updated data from server when pulled, when there is none, or when the oldest item is more than 10 minutes old
+                if ((!pulled && data.Count > 0 && data.Min(s => s.ReceivedDate) >= DateTime.UtcNow.AddMinutes(-10)) == false)
                 {
                     attach(new DataEventArgs<List<TournamentVenue>>() { data = await LoadTournamentVenuesDocDbAsync(tournament, metaData, false) });
                 }
