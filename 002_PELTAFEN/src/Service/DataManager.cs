@@ -138,7 +138,7 @@ namespace PELTAFEN.Service
                 }
                 catch (Exception ex)
                 {
-
+                    Instance.OnErrorOccurred(this, new ErrorEventArgs(ex));
                 }
             }
         }
