@@ -54,6 +54,14 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
+        public async Task ATournamentWithItsPrimaryVenue_IsStoredInItsTable()
+        {
+            await manager.Connection.CreateTableAsync<Tournament>();
+            await manager.Connection.InsertAsync(new Tournament { Id = Guid.NewGuid(), Name = "Spring Cup", PrimaryVenue = new TournamentVenue { Name = "North" } });
+            Assert.Equal("Spring Cup", Assert.Single(await All<Tournament>()).Name);
+        }
+
+        [Fact]
         public async Task SaveAsync_InsertsThenUpdatesTheSameKeyForDeviceRows()
         {
             var tid = Guid.NewGuid();

@@ -53,6 +53,7 @@ namespace PELTAFEN.Shared.DataObjects
         public string Distance { get; set; }
 
         [JsonProperty(PropertyName = "pv")]
+        [Ignore]
         public TournamentVenue PrimaryVenue { get; set; }
 
         public Tournament()
