@@ -22,7 +22,7 @@ namespace PELTAFEN.Android
     [Activity(Label = "Scores", Theme = "@style/SubTheme", ScreenOrientation = ScreenOrientation.Portrait, ParentActivity = typeof(TournamentGroupTabsContainer))]
     public class Scores : AppCompatActivity
     {
-        // Up from WebSingleContainer brings no extras: the last ones are kept.
+        // An Up that brings no extras keeps the last ones.
         private static Intent lastIntent;
         global::Android.Support.V7.Widget.Toolbar mToolbar;
         Intent extras;
@@ -59,6 +59,7 @@ namespace PELTAFEN.Android
                 btnSection.Click += (sender, e) =>
                 {
                     var intent = new Intent(this, typeof(WebSingleContainer));
+                    intent.PutExtras(extras);
                     intent.PutExtra("Section", JsonConvert.SerializeObject(section));
                     StartActivity(intent);
                 };

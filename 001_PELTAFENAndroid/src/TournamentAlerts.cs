@@ -41,6 +41,7 @@ namespace PELTAFEN.Android
             if (item.ItemId == global::Android.Resource.Id.Home)
             {
                 var upIntent = ParentActivityIntent;
+                upIntent.PutExtra("Tourney", Intent.GetStringExtra("Tourney"));
                 upIntent.SetFlags(ActivityFlags.ClearTop);
                 NavigateUpTo(upIntent);
                 return true;

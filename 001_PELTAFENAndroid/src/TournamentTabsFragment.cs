@@ -654,6 +654,7 @@ namespace PELTAFEN.Android
 								layoutAlert.Click += (sender, e ) => {
 									var intentAlerts = new Intent(fragment.Activity, typeof(TournamentAlerts));
 									intentAlerts.PutExtra("Alerts", JsonConvert.SerializeObject(fragment.tourneyAlerts));
+									intentAlerts.PutExtra("Tourney", JsonConvert.SerializeObject(fragment.Tourney));
 									fragment.StartActivity(intentAlerts);
 								};
 							}

@@ -96,6 +96,7 @@ namespace PELTAFEN.Android
 			if (item.ItemId == global::Android.Resource.Id.Home)
 			{
 				var upIntent = this.ParentActivityIntent;
+				upIntent.PutExtras(this.Intent);
 				upIntent.SetFlags(ActivityFlags.ClearTop);
 				this.NavigateUpTo(upIntent);
 				return true;

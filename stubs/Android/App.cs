@@ -151,6 +151,7 @@ namespace Android.Content
         public Intent PutExtra(string name, int value) { Map[name] = value; return this; }
         public Intent PutExtra(string name, bool value) { Map[name] = value; return this; }
         public Intent PutExtra(string name, long value) { Map[name] = value; return this; }
+        public Intent PutExtras(Intent src) { foreach (var kv in src.Map) Map[kv.Key] = kv.Value; return this; }
         public bool HasExtra(string name) => Map.ContainsKey(name);
         public string GetStringExtra(string name) => Map.TryGetValue(name, out var v) ? v as string : null;
         public int GetIntExtra(string name, int defaultValue) => Map.TryGetValue(name, out var v) && v is int i ? i : defaultValue;

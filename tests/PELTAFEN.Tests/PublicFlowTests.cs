@@ -14,7 +14,7 @@ namespace PELTAFEN.Tests
     // The public tournament flow (issue 4) from the launcher's Tournament entry.
     public class PublicFlowTests : AppTest
     {
-        const string Tid = "10000000-0000-4000-8000-000000000001";
+        const string Tid = "10000000-0000-4000-8000-000000000001", Other = "10000000-0000-4000-8000-000000000002";
 
         public PublicFlowTests(ServerFixture server) : base(server) { }
 
@@ -120,6 +120,9 @@ namespace PELTAFEN.Tests
                 var second = (JObject)db["alerts"][0].DeepClone();
                 second["id"] = "c0000000-0000-4000-8000-000000000002"; second["m"] = "Field 2 is closed."; second["im"] = 3;
                 ((JArray)db["alerts"]).Add(second);
+                var other = (JObject)t.DeepClone();
+                other["id"] = Other; other["n"] = "Autumn Cup";
+                ((JArray)db["tournaments"]).Add(other);
             }));
             Open();
             Shows("tournament_alert_text_two  TextView  \"Check-in opens at 8:00");
@@ -133,6 +136,10 @@ namespace PELTAFEN.Tests
             Device.WaitIdle();
             Screen = Device.Screen();
             Shows("[1] Field 2 is closed.");
+
+            // a push opens another tournament over the alerts; back, then Up returns to this one
+            Run("push PELTAFEN_TOURNEY_GCM title=Weather message=Paused tourneyId=" + Other, "dialog Close", "back", "up");
+            Shows("TournamentTabsContainer \"Peltafen Spring Cup\"");
         }
 
         [Fact]
