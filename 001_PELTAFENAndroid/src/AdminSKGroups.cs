@@ -79,7 +79,7 @@ namespace PELTAFEN.Android
                     return true;
                 case Resource.Id.yoverlaySelectAll:
                     //All sections
-                    if (ScoringAccess.GroupIds.Split(',').Length == GroupSections.Count - 1)
+                    if (ScoringAccess.GroupIds?.Split(',').Length == GroupSections.Count - 1)
                     {
                         ScoringAccess.GroupIds = string.Empty;
                     }

@@ -47,6 +47,10 @@ namespace PELTAFEN.Tests
             OpenCodes();
             Run("menu action_add");
             Shows("tvskeGroupsTitle  TextView  \"All\"", "tvskeGroupsDesc  TextView  \"2 of 2\"", "tvskeSectionsTitle  TextView  \"All\"", "tvskeSectionsDesc  TextView  \"3 of 3\"");
+            // a new code has no group ids yet: choosing without a change keeps All
+            Run("tap skeGroups", "menu yoverlaySelectAll");
+            Shows("== AdminScoreKeeperEdit", "tvskeGroupsTitle  TextView  \"All\"");
+            DoesNotShow("! crash");
             Run("tap skeGroups", "tap sectionName 1", "menu yoverlaySelectAll");
             Shows("tvskeGroupsTitle  TextView  \"U12 Boys\"", "tvskeGroupsDesc  TextView  \"1 of 2\"", "tvskeSectionsTitle  TextView  \"All\"", "tvskeSectionsDesc  TextView  \"2 of 2\"");
 
