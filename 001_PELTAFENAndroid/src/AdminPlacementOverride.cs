@@ -99,6 +99,11 @@ namespace PELTAFEN.Android
             AndHUD.Shared.Show(this, "Loading...", -1, MaskType.Clear);
             await SyncAsync();
             AndHUD.Shared.Dismiss(this);
+            if (FullPlacement == null)
+            {
+                UI.ShowAlert("Error", "The server is busy, please try again.", this);
+                return;
+            }
 
             EditText newOrder = FindViewById<EditText>(Resource.Id.newOrder);
 

@@ -46,6 +46,19 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
+        public void A8_APlacementThatFailsToLoad_ShowsTheError_AndStaysOpen()
+        {
+            Run(AdminScoringTests.SignIn);
+            Run("tap btnPlacements", "pick listMain 0");
+            using (Canned(500, "")) Run("pick groupList 1");
+            Shows("AdminPlacementOverride", "The server is busy, please try again.");
+            Run("dialog Ok");
+            using (Server.Answer((ctx, server) => { ctx.Abort(); return System.Threading.Tasks.Task.CompletedTask; })) Run("back", "pick groupList 1");
+            Shows("AdminPlacementOverride", "The server is busy, please try again.");
+            DoesNotShow("! crash");
+        }
+
+        [Fact]
         public void Reorder_MovesOneTeamPastTheOthers_AndRenumbersAllFromOne()
         {
             // Red Hawks and Blue Jays tied for 1st: the override gives every team its own place.
