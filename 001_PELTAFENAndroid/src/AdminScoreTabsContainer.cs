@@ -119,6 +119,11 @@ namespace PELTAFEN.Android
                     await SyncAsync();
 
                     AndHUD.Shared.Dismiss(this);
+                    if (matchupMetadata == null)
+                    {
+                        UI.ShowAlert("Error", "The server is busy, please try again.", this);
+                        return;
+                    }
                 }
                 else
 				{

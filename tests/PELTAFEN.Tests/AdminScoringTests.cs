@@ -54,6 +54,20 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
+        public void AMatchupThatFailsToLoad_ShowsTheError_AndTheListStillOpensIt()
+        {
+            Run(SignIn.Concat(new[] { "tap btnGroups", "pick listMain 0", "pick list_view 0" }).ToArray());
+            using (Canned(500, "")) Run("pick listMain 0");
+            Shows("AdminScoreTabsContainer", "The server is busy, please try again.");
+            Run("dialog Ok", "up");
+            using (Server.Answer((ctx, server) => { ctx.Abort(); return Task.CompletedTask; })) Run("pick listMain 0");
+            Shows("AdminScoreTabsContainer", "The server is busy, please try again.");
+            DoesNotShow("! crash");
+            Run("dialog Ok", "up", "pick listMain 0");
+            Shows("adminScoreTeamB  TextView  \"Blue Jays\"");
+        }
+
+        [Fact]
         public void A5_AHalfThenAFinal_ShowInTheList_AndOnTheServer()
         {
             OpenGame1();
