@@ -231,13 +231,13 @@ namespace PELTAFEN.Android
             }
         }
 
-        public override void OnSaveInstanceState(Bundle outState, PersistableBundle outPersistentState)
+        protected override void OnSaveInstanceState(Bundle outState)
         {
             outState.PutString("Matchup", JsonConvert.SerializeObject(matchup));
             outState.PutString("MatchupAdmin", JsonConvert.SerializeObject(matchupMetadata));
             outState.PutString("Tourney", JsonConvert.SerializeObject(tournament));
 
-            base.OnSaveInstanceState(outState, outPersistentState);
+            base.OnSaveInstanceState(outState);
         }
 
         public override void OnRestoreInstanceState(Bundle savedInstanceState, PersistableBundle persistentState)
