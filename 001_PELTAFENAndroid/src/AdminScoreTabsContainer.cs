@@ -163,6 +163,7 @@ namespace PELTAFEN.Android
                 }
             }
 
+			if (IsDestroyed) return;
 			var ft = this.FragmentManager.BeginTransaction();
 			var fragment = new AdminScoreTabsFragment();
 
@@ -188,7 +189,7 @@ namespace PELTAFEN.Android
 			}
 
 			ft.Replace(Resource.Id.tourneyFragmentContainer, fragment);
-			if (savedInstanceState == null)
+			if (savedInstanceState == null && !FragmentManager.IsStateSaved)
 			ft.Commit();
 			else
 			ft.CommitAllowingStateLoss();

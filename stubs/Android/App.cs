@@ -357,6 +357,7 @@ namespace Android.App
         internal FragmentManager(Activity a) { activity = a; }
         public FragmentTransaction BeginTransaction() => new FragmentTransaction(activity, this);
         public Fragment FindFragmentById(int id) => Added.TryGetValue(id, out var f) ? f : null;
+        public bool IsStateSaved => false;
     }
 
     public class FragmentTransaction : Java.Lang.Object
