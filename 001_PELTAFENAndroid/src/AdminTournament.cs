@@ -41,6 +41,11 @@ namespace PELTAFEN.Android
             SupportActionBar.SetDisplayShowHomeEnabled(true);
 
             lastTourney = Intent.GetStringExtra("Tourney") ?? lastTourney;
+            if (lastTourney == null)
+            {
+                Finish();
+                return;
+            }
             Tourney = JsonConvert.DeserializeObject<TournamentFull>(lastTourney);
             SupportActionBar.Title = Tourney.Name;
 
