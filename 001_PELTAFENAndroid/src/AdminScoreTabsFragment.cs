@@ -414,8 +414,8 @@ namespace PELTAFEN.Android {
                             var parm = new Dictionary<string, string>();
 							parm.Add("id", fragment.Matchup.Id);
 							parm.Add("mlbl", etTitle.Text);
-							parm.Add("ed", fragment.Matchup.EndDateTimeUTC.ToUniversalTime().ToString("O"));
-							parm.Add("sd", fragment.Matchup.StartDateTimeUTC.ToUniversalTime().ToString("O"));
+							parm.Add("ed", DateTime.SpecifyKind(fragment.Matchup.EndDateTimeUTC, DateTimeKind.Utc).ToString("O"));
+							parm.Add("sd", DateTime.SpecifyKind(fragment.Matchup.StartDateTimeUTC, DateTimeKind.Utc).ToString("O"));
 							parm.Add("tmli", fragment.Matchup.TeamMatchupLocationId.HasValue ? fragment.Matchup.TeamMatchupLocationId.ToString() : "");
 							try {
 								var response = await MainApplication.Current.Manager.Api.PostApiAsync("AdminScores", parm, null, fragment.authToken);

@@ -91,7 +91,7 @@ namespace PELTAFEN.Tests
             Shows("AdminScores", "[0] Red Hawks  -  Blue Jays | | NC | Field A | Dec 12, 2026 2:30 PM");
             var m = ServerGame1();
             Assert.Equal("Opening Game", m.MatchupLabel);
-            Assert.Equal(new DateTime(2026, 12, 12, 14, 30, 0).ToUniversalTime(), m.StartDateTimeUTC.ToUniversalTime());
+            Assert.Equal(new DateTime(2026, 12, 12, 14, 30, 0, DateTimeKind.Utc), m.StartDateTimeUTC.ToUniversalTime());
             Assert.Equal(Guid.Parse("80000000-0000-4000-8000-000000000003"), m.TeamMatchupLocationId);
         }
 
