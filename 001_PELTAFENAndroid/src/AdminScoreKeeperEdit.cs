@@ -147,11 +147,11 @@ namespace PELTAFEN.Android
 
 			((View)skeKeyPin).KeyPress += (sender, e) =>
 			{
+				e.Handled = false;
 				if (!string.IsNullOrEmpty(((TextView)skeKeyPin).Text))
 				{
-					e.Handled &= !(((TextView)skeKeyPin).Text.Length == 4);
+					e.Handled = ((TextView)skeKeyPin).Text.Length == 4 && e.Event.IsPrintingKey;
 				}
-				e.Handled = true;
 			};
 
 			await ExecuteSync();

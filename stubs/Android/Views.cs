@@ -112,6 +112,10 @@ namespace Android.Views
 {
     public enum ViewStates { Visible = 0, Invisible = 4, Gone = 8 }
     public enum MotionEventActions { Down = 0, Up = 1, Move = 2, Cancel = 3 }
+    public class KeyEvent : Java.Lang.Object
+    {
+        public bool IsPrintingKey { get; }
+    }
     public sealed class MotionEvent : Java.Lang.Object
     {
         float x, y;
@@ -179,6 +183,7 @@ namespace Android.Views
         public class KeyEventArgs : EventArgs
         {
             public bool Handled { get; set; }
+            public KeyEvent Event { get; }
         }
     }
 
