@@ -89,6 +89,7 @@ namespace PELTAFEN.Android
                         alert.Dismiss();
                         await Task.Delay(TimeSpan.FromMilliseconds(1500));
                         await ExecuteLoadTournamentGroupsSync();
+                        mViewPager.Adapter.NotifyDataSetChanged();
                     });
                     alert.SetButton("Close", (e, o) => {
                         alert.Dismiss();
@@ -131,6 +132,7 @@ namespace PELTAFEN.Android
                         alert.Dismiss();
                         await Task.Delay(TimeSpan.FromMilliseconds(1500));
                         await ExecuteLoadTournamentVenueLocationsSync();
+                        mViewPager.Adapter.NotifyDataSetChanged();
                     });
                     alert.SetButton("Close", (e, o) => {
                         alert.Dismiss();
