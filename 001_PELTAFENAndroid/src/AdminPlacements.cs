@@ -276,6 +276,10 @@ namespace PELTAFEN.Android
                     {
                         holder.name.SetTextColor(global::Android.Graphics.Color.Red);
                     }
+                    else
+                    {
+                        holder.name.SetTextColor(global::Android.Graphics.Color.Black);
+                    }
 
                     holder.name.Text = placement.Name;
 
