@@ -295,7 +295,7 @@ namespace PELTAFEN.Android
             }
             public override bool AreAllItemsEnabled ()
             {
-                return true;
+                return false;
             }
             public override bool IsEnabled (int position)
             {
