@@ -89,6 +89,7 @@ namespace PELTAFEN.Android
             {
                 groups = new List<TournamentGroup>();
                 Microsoft.AppCenter.Crashes.Crashes.TrackError(ex);
+                UI.ShowAlert("Error", "The server is busy, please try again.", this);
             }
                        
             //Groups

@@ -98,6 +98,7 @@ namespace PELTAFEN.Android
 					{
 						AndHUD.Shared.Dismiss(this);
 						Crashes.TrackError(err);
+						UI.ShowAlert("Error", "The server is busy, please try again.", this);
 					}
 
 				}

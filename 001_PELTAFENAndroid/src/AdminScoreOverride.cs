@@ -279,6 +279,7 @@ namespace PELTAFEN.Android
                 {
                     AndHUD.Shared.Dismiss(instance);
                     Crashes.TrackError(ex);
+                    UI.ShowAlert("Error", "The server is busy, please try again.", this.instance);
                 }
 
             };
@@ -359,6 +360,7 @@ namespace PELTAFEN.Android
                     {
                         AndHUD.Shared.Dismiss(instance);
                         Crashes.TrackError(ex);
+                        UI.ShowAlert("Error", "The server is busy, please try again.", this.instance);
                     }
                 });
                 alert.SetButton2("Cancel", (e, o) =>

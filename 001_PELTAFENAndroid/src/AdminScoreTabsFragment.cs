@@ -318,6 +318,7 @@ namespace PELTAFEN.Android {
 						} catch (Exception ex) {
 						    AndHUD.Shared.Dismiss(view.Context);
 						    Crashes.TrackError(ex);
+						    Helpers.UI.ShowAlert("Error", "The server is busy, please try again.", view.Context);
 						}
                     };
 					container.AddView(view);
@@ -454,6 +455,7 @@ namespace PELTAFEN.Android {
 						    } catch (Exception ex) {
 						        AndHUD.Shared.Dismiss(view.Context);
 						        Crashes.TrackError(ex);
+						        Helpers.UI.ShowAlert("Error", "The server is busy, please try again.", view.Context);
 						    }
 						};
 					    container.AddView(view);

@@ -69,12 +69,15 @@ namespace PELTAFEN.Android
                     }
                 }
             }
-            catch (System.Threading.Tasks.TaskCanceledException)
+            catch (System.Threading.Tasks.TaskCanceledException ex)
             {
+                Crashes.TrackError(ex);
+                UI.ShowAlert("Error", "The server is busy, please try again.", this);
             }
             catch (Exception ex)
             {
                 Crashes.TrackError(ex);
+                UI.ShowAlert("Error", "The server is busy, please try again.", this);
             }
             AndHUD.Shared.Dismiss(this);
 
