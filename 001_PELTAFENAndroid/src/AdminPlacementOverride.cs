@@ -100,10 +100,7 @@ namespace PELTAFEN.Android
             await SyncAsync();
             AndHUD.Shared.Dismiss(this);
             if (FullPlacement == null)
-            {
-                UI.ShowAlert("Error", "The server is busy, please try again.", this);
-                return;
-            }
+                return; // its error has been shown
 
             EditText newOrder = FindViewById<EditText>(Resource.Id.newOrder);
 
@@ -147,6 +144,7 @@ namespace PELTAFEN.Android
             catch (Exception ex)
             {
                 Crashes.TrackError(ex);
+                UI.ShowAlert("Error", "The server is busy, please try again.", AdminPlacementOverride.instance);
             }
         }
 

@@ -120,10 +120,7 @@ namespace PELTAFEN.Android
 
                     AndHUD.Shared.Dismiss(this);
                     if (matchupMetadata == null)
-                    {
-                        UI.ShowAlert("Error", "The server is busy, please try again.", this);
-                        return;
-                    }
+                        return; // its error has been shown
                 }
                 else
 				{
@@ -229,6 +226,7 @@ namespace PELTAFEN.Android
             catch (Exception ex)
             {
                 Crashes.TrackError(ex);
+                UI.ShowAlert("Error", "The server is busy, please try again.", this);
             }
         }
 

@@ -481,8 +481,8 @@ namespace PELTAFEN.Android
 						{
 							{ "id", fragment.Matchup.Id },
 							{ "mlbl", etTitle.Text },
-							{ "ed", fragment.Matchup.EndDateTimeUTC.ToUniversalTime().ToString("O") },
-							{ "sd", fragment.Matchup.StartDateTimeUTC.ToUniversalTime().ToString("O") },
+							{ "ed", DateTime.SpecifyKind(fragment.Matchup.EndDateTimeUTC, DateTimeKind.Utc).ToString("O") },
+							{ "sd", DateTime.SpecifyKind(fragment.Matchup.StartDateTimeUTC, DateTimeKind.Utc).ToString("O") },
 							{ "tmli", fragment.Matchup.TeamMatchupLocationId.ToString() },
 							{ "skid", fragment.Access.ScoringAccessId.ToString() },
 							{ "d", string.IsNullOrEmpty(oldDeviceId) ? "0" : oldDeviceId }

@@ -59,7 +59,9 @@ namespace PELTAFEN.Tests
             Run(SignIn.Concat(new[] { "tap btnGroups", "pick listMain 0", "pick list_view 0" }).ToArray());
             using (Canned(500, "")) Run("pick listMain 0");
             Shows("AdminScoreTabsContainer", "The server is busy, please try again.");
-            Run("dialog Ok", "up");
+            Run("dialog Ok");
+            DoesNotShow("dialog \"");
+            Run("up");
             using (Server.Answer((ctx, server) => { ctx.Abort(); return Task.CompletedTask; })) Run("pick listMain 0");
             Shows("AdminScoreTabsContainer", "The server is busy, please try again.");
             DoesNotShow("! crash");

@@ -53,6 +53,7 @@ namespace PELTAFEN.Tests
             using (Canned(500, "")) Run("pick groupList 1");
             Shows("AdminPlacementOverride", "The server is busy, please try again.");
             Run("dialog Ok");
+            DoesNotShow("dialog \"");
             using (Server.Answer((ctx, server) => { ctx.Abort(); return System.Threading.Tasks.Task.CompletedTask; })) Run("back", "pick groupList 1");
             Shows("AdminPlacementOverride", "The server is busy, please try again.");
             DoesNotShow("! crash");
