@@ -66,6 +66,7 @@ namespace PELTAFEN.Android
                 var plcGrp = PlacementGroups[e.Position];
                 intent.PutExtra("PlacementGroup", JsonConvert.SerializeObject(plcGrp));
                 intent.PutExtra("Tourney", JsonConvert.SerializeObject(Tourney));
+                intent.PutExtra("PlacementGroups", Intent.GetStringExtra("PlacementGroups"));
                 StartActivity(intent);
             };
         }

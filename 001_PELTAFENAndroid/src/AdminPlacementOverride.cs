@@ -234,6 +234,7 @@ namespace PELTAFEN.Android
                     {
 
                         Intent upIntent = this.ParentActivityIntent;
+                        upIntent.PutExtras(Intent);
                         upIntent.SetFlags(ActivityFlags.ClearTop);
                         NavigateUpTo(upIntent);
 

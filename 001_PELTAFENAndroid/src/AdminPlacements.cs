@@ -110,6 +110,7 @@ namespace PELTAFEN.Android
 
                 Placement placement = (Placement)value;
 
+                intent.PutExtras(Intent);
                 intent.PutExtra("Placement", JsonConvert.SerializeObject(placement));
                 intent.PutExtra("Tourney", JsonConvert.SerializeObject(Tourney));
                 this.StartActivity(intent);
@@ -124,6 +125,7 @@ namespace PELTAFEN.Android
                     {
 
                         Intent upIntent = this.ParentActivityIntent;
+                        upIntent.PutExtras(Intent);
                         upIntent.SetFlags(ActivityFlags.ClearTop);
                         NavigateUpTo(upIntent);
 

@@ -43,6 +43,10 @@ namespace PELTAFEN.Tests
             WaitFor("AdminTournament \"Peltafen Spring Cup\"");
             Run("tap btnPlacements", "pick listMain 0", "pick groupList 1");
             Shows("newOrder  EditText  \"Gold Bears won the appeal\"", "[0] 1: Gold Bears", "[1] 2: Red Hawks", "[2] 3: Blue Jays", "[3] 4: Green Wolves");
+            Run("up");
+            Shows("AdminPlacements", "[1] Pool A standings");
+            Run("up");
+            Shows("AdminPlacementGroups", "[0] U12 Boys placements");
         }
 
         [Fact]
