@@ -323,13 +323,11 @@ namespace PELTAFEN.Android
                     if (e.IsChecked)
                     {
                         var parentIntent = ParentActivityIntent;
+                        parentIntent.PutExtras(Intent);
                         parentIntent.PutExtra("SelectedAE", rbSender.Tag.ToString());
                         parentIntent.PutExtra("SelectedAELabel", rbSender.Text);
                         parentIntent.PutExtra("SelectedAILabel", selectedAI);
                         parentIntent.PutExtra("Tourney", JsonConvert.SerializeObject(model));
-                        parentIntent.PutExtra("Message", Intent.GetStringExtra("Message"));
-                        parentIntent.PutExtra("ShowTablet", Intent.GetBooleanExtra("ShowTablet", false));
-                        parentIntent.PutExtra("ShowWebApp", Intent.GetBooleanExtra("ShowWebApp", false));
                         NavigateUpTo(parentIntent);
                     }
                 };
