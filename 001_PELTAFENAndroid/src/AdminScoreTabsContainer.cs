@@ -222,6 +222,7 @@ namespace PELTAFEN.Android
             }
             catch (TaskCanceledException)
             {
+                UI.ShowAlert("Error", "The server is busy, please try again.", this);
             }
             catch (Exception ex)
             {
