@@ -18,21 +18,21 @@ namespace PELTAFEN.Android.Helpers
     public static class RegistryUtil
     {
         // Save a setting in the registry
-        public static void SaveSet(string text, string value)
+        public static void SaveSet(string key, string value)
         {
             var editor = Application.Context.GetSharedPreferences("EBApp", FileCreationMode.Private).Edit();
             if (value == null)
-                editor.Remove(text);                
+                editor.Remove(key);                
             else
-                editor.PutString(text, value);
+                editor.PutString(key, value);
             editor.Commit();
         }
 
         // Get a setting from the registry
-        public static string GetSet(string text)
+        public static string GetSet(string key)
         {
             var prefs = Application.Context.GetSharedPreferences("EBApp", FileCreationMode.Private);
-            return prefs.GetString(text, null);
+            return prefs.GetString(key, null);
         }
     }
 
@@ -67,7 +67,7 @@ namespace PELTAFEN.Android.Helpers
             try
             {
                 if (string.IsNullOrEmpty (tourneyId)) {                    
-					UI.ShowAlert (string.IsNullOrEmpty(title)? "PELTAFEN Alert" : title, string.Format ("{0}", message), ctx);
+					UI.ShowAlert (string.IsNullOrEmpty(title)? "PELTAFEN Alert" : title, message, ctx);
 				} 
 				else 
 				{
@@ -85,7 +85,7 @@ namespace PELTAFEN.Android.Helpers
 						{
 							alert.Dismiss();
 						});               
-					alert.SetMessage(string.Format ("{0}", message));       
+					alert.SetMessage(message);       
 					alert.Show();				
 				}
             }
@@ -116,14 +116,14 @@ namespace PELTAFEN.Android.Helpers
     {
         public static bool IsNetworkAvailable(Activity activity)
         {
-            var connectivityManager = (ConnectivityManager)activity.GetSystemService ("connectivity");
+            var connectivityManager = (ConnectivityManager)activity.GetSystemService (Context.ConnectivityService);
             var activeNetworkInfo = connectivityManager.ActiveNetworkInfo;
 			return (activeNetworkInfo != null && activeNetworkInfo.IsConnected);
         }
 
 		public static bool IsNetworkAvailable(Context ctx)
 		{
-			var connectivityManager = (ConnectivityManager)ctx.GetSystemService ("connectivity");
+			var connectivityManager = (ConnectivityManager)ctx.GetSystemService (Context.ConnectivityService);
 			var activeNetworkInfo = connectivityManager.ActiveNetworkInfo;
 			return (activeNetworkInfo != null && activeNetworkInfo.IsConnected);
 		}
