@@ -419,7 +419,7 @@ namespace PELTAFEN.Shared.Fonts
         public static string BracketLoss = "\uE602";
     }
 
-    public static class eb1
+    public static class IcoMoon
     {
         public static string FileName = "icomoon";
         public static string LadderBall = "\uE975";
