@@ -8,7 +8,7 @@ using D = PELTAFEN.Shared.DataObjects.DocDb;
 
 namespace PELTAFEN.Tests
 {
-    // Issue 6 on the device: groups (A3), the AdminScores list, score entry (A5), location and time (A6), override and reset (A7).
+    // On the device: groups, the AdminScores list, score entry, location and time, override and reset.
     public class AdminScoringTests : AppTest
     {
         const string PoolA = "50000000-0000-4000-8000-000000000001", Game1 = "90000000-0000-4000-8000-000000000001";
@@ -25,7 +25,7 @@ namespace PELTAFEN.Tests
             new Dictionary<string, string> { ["id"] = PoolA, ["sid"] = PoolA })).Result.Single(m => m.Id == Game1);
 
         [Fact]
-        public void A3_Groups_OpenAGroupsSectionsAndTeams_AndASectionsMatchups()
+        public void Groups_OpenAGroupsSectionsAndTeams_AndASectionsMatchups()
         {
             Run(SignIn);
             using (Canned(401, "")) Run("tap btnGroups");
@@ -70,7 +70,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void A5_AHalfThenAFinal_ShowInTheList_AndOnTheServer()
+        public void AHalfThenAFinal_ShowInTheList_AndOnTheServer()
         {
             OpenGame1();
             Run("tap adminScoreQuarterPeriodButton", "pick lvMyOptions 0", "type adminScoreTeamAET 1", "type adminScoreTeamBET 0", "tap adminScoreSubmit");
@@ -82,7 +82,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void A6_TitleDatesTimesAndField_AreSaved_AndShowInTheList()
+        public void TitleDatesTimesAndField_AreSaved_AndShowInTheList()
         {
             OpenGame1();
             Run("page 1", "tap startsdate", "dialog OK 2026-12-12", "tap startstime", "dialog OK 14:30", "tap adminScoreLocationButton", "pick lvMyOptions 2");
@@ -98,7 +98,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void A7_OverrideTheWinner_ThenReset_ShowInTheList_AndOnTheServer()
+        public void OverrideTheWinner_ThenReset_ShowInTheList_AndOnTheServer()
         {
             Server.Reset(Server.SampleJson.Replace("\"bsti\": \"" + BlueJays + "\"", "\"bsti\": \"" + BlueJays + "\", \"lqpid\": \"H\", \"lqp\": \"1st Half\", \"latp\": 1, \"lbtp\": 0"));
             OpenGame1();
@@ -113,7 +113,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void A5A7_Checks_RefuseBadInput_AndShowTheServersRefusals()
+        public void Checks_RefuseBadInput_AndShowTheServersRefusals()
         {
             OpenGame1();
             Run("tap adminScoreQuarterPeriodButton", "pick lvMyOptions 1", "type adminScoreTeamAET 2", "type adminScoreTeamBET 2", "tap adminScoreSubmit");

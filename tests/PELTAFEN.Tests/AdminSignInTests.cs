@@ -4,7 +4,7 @@ using Xunit;
 
 namespace PELTAFEN.Tests
 {
-    // Admin sign-in, the admin's tournaments and the tournament menu (issue 5), from the launcher's Admin entry.
+    // Admin sign-in, the admin's tournaments and the tournament menu, from the launcher's Admin entry.
     public class AdminSignInTests : AppTest
     {
         public AdminSignInTests(ServerFixture server) : base(server) { }
@@ -15,7 +15,7 @@ namespace PELTAFEN.Tests
         string SignIn(string password) => Run("tap btnAdmin", "type txtEmail admin@peltafen.test", "type txtPassword " + password, "tap testButton");
 
         [Fact]
-        public void A1_SignIn_StoresTheToken_AndOpensTheAdminsTournaments()
+        public void SignIn_StoresTheToken_AndOpensTheAdminsTournaments()
         {
             SignIn("peltafen1");
             Shows("AdminTournaments", "[0] Peltafen Spring Cup");
@@ -25,7 +25,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void A1_Errors_MissingEmailOrPassword_WrongPassword_ForgotPassword()
+        public void Errors_MissingEmailOrPassword_WrongPassword_ForgotPassword()
         {
             Run("tap btnAdmin", "tap testButton");
             Shows("Missing or Invalid Email");
@@ -41,7 +41,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void A2_ARowOpensTheTournamentMenu_UpFromAChildKeepsTheTournament()
+        public void ARowOpensTheTournamentMenu_UpFromAChildKeepsTheTournament()
         {
             SignIn("peltafen1");
             Run("pick listMain 0");

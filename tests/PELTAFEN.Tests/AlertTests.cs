@@ -9,7 +9,7 @@ using Xunit;
 
 namespace PELTAFEN.Tests
 {
-    // A10 and A11: the admin's tournament alerts (CreateTournamentAlert, AdminEditAlertExpire, AdminTournamentAlerts) and the public screens.
+    // The admin's tournament alerts (CreateTournamentAlert, AdminEditAlertExpire, AdminTournamentAlerts) and the public screens.
     public class AlertTests : AppTest
     {
         const string Tid = "10000000-0000-4000-8000-000000000001";
@@ -22,7 +22,7 @@ namespace PELTAFEN.Tests
         void OpenPublic() => Run("back", "back", "back", "type txtTourneyId " + Tid, "tap btnTournament");
 
         [Fact]
-        public async Task A10_SendAHighOneHourAlert_ShowsOnThePublicScreens()
+        public async Task SendAHighOneHourAlert_ShowsOnThePublicScreens()
         {
             SignIn();
             Run("tap btnCreateAlert", "tap btnTOC");
@@ -49,7 +49,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void A10_InputChecks_RefuseAnEmptyMessageAndNoPlaceToShowIt()
+        public void InputChecks_RefuseAnEmptyMessageAndNoPlaceToShowIt()
         {
             SignIn();
             Run("tap btnCreateAlert", "tap toggleWebApp", "tap btnCreateAlert");
@@ -62,7 +62,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void A10_ExpiryScreen_APickKeepsTheAlertBeingWritten_UpGoesBack()
+        public void ExpiryScreen_APickKeepsTheAlertBeingWritten_UpGoesBack()
         {
             SignIn();
             Run("tap btnCreateAlert", "type EditMessageText Lunch moved to noon", "tap toggleTablet", "tap ContainerAlertExpires", "pick AE_RadioGroup 1");
@@ -73,7 +73,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void A11_DeleteWithTheNetworkDown_TellsTheUser()
+        public void DeleteWithTheNetworkDown_TellsTheUser()
         {
             SignIn();
             Run("tap btnAlerts", "swipe TournamentAlertsUI 0");
@@ -84,7 +84,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void A11_DeleteAnAlert_GoneFromTheListAndThePublicScreens()
+        public void DeleteAnAlert_GoneFromTheListAndThePublicScreens()
         {
             var data = JsonNode.Parse(Server.SampleJson);
             foreach (var (k, m) in new[] { (2, "Lunch at noon by the tent."), (3, "Parking lot B is full.") })

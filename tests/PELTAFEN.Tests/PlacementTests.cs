@@ -9,7 +9,7 @@ using Xunit;
 
 namespace PELTAFEN.Tests
 {
-    // Issue 7 on the device: placement groups, placements and the drag-to-reorder override (A8).
+    // On the device: placement groups, placements and the drag-to-reorder override.
     public class PlacementTests : AppTest
     {
         public PlacementTests(ServerFixture server) : base(server) { }
@@ -22,7 +22,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void A8_DragATeam_SaveWithAReason_AndReopeningShowsTheSavedOrder()
+        public void DragATeam_SaveWithAReason_AndReopeningShowsTheSavedOrder()
         {
             Run(AdminScoringTests.SignIn);
             Run("tap btnPlacements");
@@ -50,7 +50,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void A8_APlacementThatFailsToLoad_ShowsTheError_AndStaysOpen()
+        public void APlacementThatFailsToLoad_ShowsTheError_AndStaysOpen()
         {
             Run(AdminScoringTests.SignIn);
             Run("tap btnPlacements", "pick listMain 0");

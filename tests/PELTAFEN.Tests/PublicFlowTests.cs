@@ -11,7 +11,7 @@ using Xunit;
 
 namespace PELTAFEN.Tests
 {
-    // The public tournament flow (issue 4) from the launcher's Tournament entry.
+    // The public tournament flow from the launcher's Tournament entry.
     public class PublicFlowTests : AppTest
     {
         const string Tid = "10000000-0000-4000-8000-000000000001", Other = "10000000-0000-4000-8000-000000000002";
@@ -29,7 +29,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void P1_TournamentInfo_ShowsNameSportAlertSwitches_AndOpensNotificationInfo()
+        public void TournamentInfo_ShowsNameSportAlertSwitches_AndOpensNotificationInfo()
         {
             Open();
             Shows("TournamentTabsContainer \"Peltafen Spring Cup\"", "\"Info\"", "\"Docs\"", "tournament_info_page_tournament_name  TextView  \"Peltafen Spring Cup\"",
@@ -41,7 +41,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void P1_PushSwitch_IsKeptWhenTheTournamentReopens()
+        public void PushSwitch_IsKeptWhenTheTournamentReopens()
         {
             Open();
             Run("tap tournament_info_page_push_switch", "up");
@@ -51,7 +51,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void P2_Groups_GroupSectionScores_BracketOpensItsPage()
+        public void Groups_GroupSectionScores_BracketOpensItsPage()
         {
             Open();
             Run("page 1");
@@ -65,7 +65,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void P3_Venues_ATapOpensTheMap()
+        public void Venues_ATapOpensTheMap()
         {
             Open();
             Run("page 2");
@@ -75,7 +75,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void P4_Documents_DownloadSaveShowThenReuse_AndPrint()
+        public void Documents_DownloadSaveShowThenReuse_AndPrint()
         {
             Open();
             Run("page 3");
@@ -105,7 +105,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void P4_PrintingAFileThatIsGone_ReportsTheFailure()
+        public void PrintingAFileThatIsGone_ReportsTheFailure()
         {
             var result = new WriteResult();
             new FilePrintDocumentAdapter("Rules.pdf", Path.Combine(DataDir, "Rules.pdf")).OnWrite(new[] { PageRange.AllPages }, null, new CancellationSignal(), result);
@@ -113,7 +113,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void P5_TwoAlerts_TheBannerOpensTournamentAlertsWithImportanceIcons()
+        public void TwoAlerts_TheBannerOpensTournamentAlertsWithImportanceIcons()
         {
             Server.Reset(Sample((db, t) =>
             {
@@ -143,7 +143,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void P6_PushAlert_OpensTheTournamentWithGoToClose_GoToOpensItAgain()
+        public void PushAlert_OpensTheTournamentWithGoToClose_GoToOpensItAgain()
         {
             Run("push PELTAFEN_TOURNEY_GCM title=Weather \"message=Games paused for lightning\" tourneyId=" + Tid);
             Shows("TournamentTabsContainer \"Peltafen Spring Cup\"", "dialog \"Weather\"", "Games paused for lightning", "[Go To] [Close]");

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace PELTAFEN.Tests
 {
-    // A9: the admin's score-keeper codes (AdminScoreKeepers, AdminScoreKeeperEdit, AdminSKGroups, AdminSKSections, AdminSKCodeExpire).
+    // The admin's score-keeper codes (AdminScoreKeepers, AdminScoreKeeperEdit, AdminSKGroups, AdminSKSections, AdminSKCodeExpire).
     public class ScoreKeeperCodeTests : AppTest
     {
         public ScoreKeeperCodeTests(ServerFixture server) : base(server) { }
@@ -11,7 +11,7 @@ namespace PELTAFEN.Tests
         void OpenCodes() => Run("tap btnAdmin", "type txtEmail admin@peltafen.test", "type txtPassword peltafen1", "tap testButton", "pick listMain 0", "tap btnScoreKeepers");
 
         [Fact]
-        public void A9_CreateEditAndDeleteACode_TheListFollows()
+        public void CreateEditAndDeleteACode_TheListFollows()
         {
             Server.Reset(Server.SampleJson.Replace("\"ed\": \"@3\"", "\"ed\": \"@-1\""));
             OpenCodes();
@@ -42,7 +42,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void A9_Editor_LabelsGroupsAndSections_RefusesNoPermissionAndATakenPin()
+        public void Editor_LabelsGroupsAndSections_RefusesNoPermissionAndATakenPin()
         {
             OpenCodes();
             Run("menu action_add");

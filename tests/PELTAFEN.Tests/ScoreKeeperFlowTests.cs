@@ -15,7 +15,7 @@ using Xunit;
 
 namespace PELTAFEN.Tests
 {
-    // Issue 10: the admin's Edit Scores By tabs (A4) and the score keeper's flow (K1-K5).
+    // The admin's Edit Scores By tabs and the score keeper's flow.
     public class ScoreKeeperFlowTests : AppTest
     {
         const string Tid = "10000000-0000-4000-8000-000000000001", Skid = "b0000000-0000-4000-8000-000000000001";
@@ -73,7 +73,7 @@ namespace PELTAFEN.Tests
                 .AsArray().First(m => (string)m["id"] == id);
 
         [Fact]
-        public void A4_EditScoresBy_ListsGroups_AndAVenueLocationsMatchups()
+        public void EditScoresBy_ListsGroups_AndAVenueLocationsMatchups()
         {
             AdminSignIn();
             Run("tap btnEditScores");
@@ -87,7 +87,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void K1_SignIn_StoresTheAccess_AndKeepsItWhenReopened()
+        public void SignIn_StoresTheAccess_AndKeepsItWhenReopened()
         {
             SignIn();
             Shows("SKAdminTournament \"Peltafen Spring Cup\"", "btnSKEditScores");
@@ -101,7 +101,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void K1K3_Refusals_WrongOrExpiredCode_AndACodeDeletedWhileScoring()
+        public void Refusals_WrongOrExpiredCode_AndACodeDeletedWhileScoring()
         {
             SignIn("NOPE");
             Shows("Invalid code or pin, or the access code is expired or deleted.", "txtSKCode");
@@ -129,7 +129,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void K2_Browse_OnlyWhatTheAccessAllows()
+        public void Browse_OnlyWhatTheAccessAllows()
         {
             Server.Reset(Sample(a =>
             {
@@ -164,7 +164,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void K3_ScoreEntry_HalftimeThenFinal_TheAdminSeesIt()
+        public void ScoreEntry_HalftimeThenFinal_TheAdminSeesIt()
         {
             SignIn();
             OpenMatchup(0);
@@ -184,7 +184,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void K3_PlacementsReply_OverrideMenuWhenAllowed_ElseTheAdminIsAlerted()
+        public void PlacementsReply_OverrideMenuWhenAllowed_ElseTheAdminIsAlerted()
         {
             using (PlacementsReply())
             {
@@ -209,7 +209,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void K4_LocationAndTime_ChangesTheField_TheAdminSeesIt()
+        public void LocationAndTime_ChangesTheField_TheAdminSeesIt()
         {
             SignIn();
             OpenMatchup(0);
@@ -231,7 +231,7 @@ namespace PELTAFEN.Tests
         }
 
         [Fact]
-        public void K5_OverrideAndReset_NeedTheAdminTokenOnTheDevice()
+        public void OverrideAndReset_NeedTheAdminTokenOnTheDevice()
         {
             const string game2 = "90000000-0000-4000-8000-000000000002";
             SignIn();

@@ -13,7 +13,7 @@ using D = PELTAFEN.Shared.DataObjects.DocDb;
 
 namespace PELTAFEN.Tests
 {
-    // The service layer's reads and writes (issue 3 jobs) through Manager as the app builds it, against the replacement server.
+    // The service layer's reads and writes through Manager as the app builds it, against the replacement server.
     [Collection("Server")]
     public class ServiceJobTests : IDisposable
     {

@@ -9,7 +9,7 @@ namespace PELTAFEN.Tests
         public StartTests(ServerFixture server) : base(server) { }
 
         [Fact]
-        public void S0_AppStarts_RegistersTheDevice_AndOpensTheLauncher()
+        public void AppStarts_RegistersTheDevice_AndOpensTheLauncher()
         {
             Screen = global::Android.StandIn.Device.Screen();
             Shows("MainActivity", "btnAdmin", "btnScoreKeeper", "txtTourneyId", "btnTournament");
