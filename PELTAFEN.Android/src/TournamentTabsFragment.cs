@@ -43,7 +43,7 @@ namespace PELTAFEN.Android
         private List<TournamentVenue> venues { get; set; }
         private List<TournamentDocument> documents { get; set; }
 		public global::PELTAFEN.Shared.DataObjects.Tournament Tourney { get; set; }
-        private global::PELTAFEN.Shared.DataObjects.DocDb.Tournament tourneyFull { get; set; }
+        private global::PELTAFEN.Shared.DataObjects.DocDb.Tournament tourneyDocDb { get; set; }
         private List<global::PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup> tourneyGroups { get; set; }
 		private List<global::PELTAFEN.Shared.DataObjects.TournamentAlert> tourneyAlerts { get; set; }
         private LayoutInflater inflate;
@@ -59,10 +59,10 @@ namespace PELTAFEN.Android
             if (savedInstanceState != null)
             {
                 PageIndex = savedInstanceState.GetInt("infoPageIndex");
-                var obj = savedInstanceState.GetString("Tourney", "");
-                if (!string.IsNullOrEmpty(obj))
+                var tourneyJson = savedInstanceState.GetString("Tourney", "");
+                if (!string.IsNullOrEmpty(tourneyJson))
                 {
-					Tourney = JsonConvert.DeserializeObject<global::PELTAFEN.Shared.DataObjects.Tournament>(obj);
+					Tourney = JsonConvert.DeserializeObject<global::PELTAFEN.Shared.DataObjects.Tournament>(tourneyJson);
                 }
             }
             venues = new List<TournamentVenue>();
@@ -81,13 +81,13 @@ namespace PELTAFEN.Android
             switch (PageIndex)
             {
 				case 0:
-					if (tourneyFull == null)
+					if (tourneyDocDb == null)
 					{
 						await ExecuteLoadTournamentFullSync();
 					}
 					break;
 				case 1:
-					if (tourneyFull == null)
+					if (tourneyDocDb == null)
 					{
 						await ExecuteLoadTournamentFullSync();
 					}
@@ -129,13 +129,13 @@ namespace PELTAFEN.Android
                 }
                 
                 if (e.Position == 0) {
-                    if (tourneyFull == null)
+                    if (tourneyDocDb == null)
 					{
 						await ExecuteLoadTournamentFullSync();
                     }
 				} 
                 if (e.Position == 1) {
-                    if (tourneyFull == null) {
+                    if (tourneyDocDb == null) {
 						await ExecuteLoadTournamentFullSync();
                     }
 					if (tourneyGroups == null || tourneyGroups.Count == 0)
@@ -199,31 +199,31 @@ namespace PELTAFEN.Android
                             if (Activity != null && !Activity.IsFinishing) {
                                 Activity.RunOnUiThread(() =>
                                 {
-                                    var tv1 = (TextView)viewContainer.FindViewWithTag("nores");
+                                    var tv = (TextView)viewContainer.FindViewWithTag("nores");
                                     if (documents == null || documents.Count == 0)
                                     {
-                                        if (tv1 == null)
+                                        if (tv == null)
                                         {
-                                            tv1 = new TextView(inflate.Context);
-                                            tv1.Gravity = GravityFlags.Center;
-                                            tv1.SetTextSize(ComplexUnitType.Dip, 30f);
-                                            tv1.Text = documents == null ? "No Documents\r\n(No Connection)" : "No Documents";
-                                            tv1.Tag = "nores";
-											tv1.LayoutParameters = new ViewGroup.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent);
-                                            viewContainer.AddView(tv1);
+                                            tv = new TextView(inflate.Context);
+                                            tv.Gravity = GravityFlags.Center;
+                                            tv.SetTextSize(ComplexUnitType.Dip, 30f);
+                                            tv.Text = documents == null ? "No Documents\r\n(No Connection)" : "No Documents";
+                                            tv.Tag = "nores";
+											tv.LayoutParameters = new ViewGroup.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent);
+                                            viewContainer.AddView(tv);
                                             return;
                                         }
                                     }
 
-                                    if (tv1 != null)
+                                    if (tv != null)
                                     {
-                                        viewContainer.RemoveView(tv1);
+                                        viewContainer.RemoveView(tv);
                                     }
 
-                                    View hmm = view.FindViewWithTag("documentsTag");
-                                    if (hmm != null) {
-                                        var list1 = hmm.FindViewById<ListView>(Resource.Id.listView);
-                                        list1.Adapter = new TournamentDocumentsAdapter(inflate.Context, documents);
+                                    View documentsPage = view.FindViewWithTag("documentsTag");
+                                    if (documentsPage != null) {
+                                        var documentsList = documentsPage.FindViewById<ListView>(Resource.Id.listView);
+                                        documentsList.Adapter = new TournamentDocumentsAdapter(inflate.Context, documents);
                                     }
                                 });
                             }
@@ -268,7 +268,7 @@ namespace PELTAFEN.Android
                 await MainApplication.Current.Manager.Logic.LoadTournamentInfoDataAsync(Tourney, (obj) =>
 				{
                     if (obj.data != null) {
-                        tourneyFull = obj.data;
+                        tourneyDocDb = obj.data;
                     }
                 });
 
@@ -315,73 +315,73 @@ namespace PELTAFEN.Android
 							{
                                 if (obj.IsTableRefresh && viewContainer != null)
                                 {
-									var tv2 = (TextView)viewContainer.FindViewWithTag("nores");
+									var tv = (TextView)viewContainer.FindViewWithTag("nores");
 									if (tourneyGroups == null || tourneyGroups.Count == 0)
 									{
-                                        if (tv2 == null)
+                                        if (tv == null)
                                         {
-											tv2 = new TextView(inflate.Context);
-											tv2.Gravity = GravityFlags.Center;
-											tv2.SetTextSize(ComplexUnitType.Dip, 30f);
-                                            tv2.Text = tourneyGroups == null ? ("No Groups\r\n(No Connection)") : "No Groups";
-											tv2.Tag = "nores";
-											tv2.LayoutParameters = new ViewGroup.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent);
-											viewContainer.AddView(tv2);
+											tv = new TextView(inflate.Context);
+											tv.Gravity = GravityFlags.Center;
+											tv.SetTextSize(ComplexUnitType.Dip, 30f);
+                                            tv.Text = tourneyGroups == null ? ("No Groups\r\n(No Connection)") : "No Groups";
+											tv.Tag = "nores";
+											tv.LayoutParameters = new ViewGroup.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent);
+											viewContainer.AddView(tv);
                                         }
                                         else
                                         {
-                                            tv2.Text = tourneyGroups == null ? ("No Groups\r\n(No Connection)") : "No Groups";
+                                            tv.Text = tourneyGroups == null ? ("No Groups\r\n(No Connection)") : "No Groups";
                                         }
 									}
 									else
 									{
-                                        Dictionary<string, string> dic = new Dictionary<string, string>();
-                                        dic.Add("tourneyId", Tourney.Id.ToString());
+                                        Dictionary<string, string> errorProperties = new Dictionary<string, string>();
+                                        errorProperties.Add("tourneyId", Tourney.Id.ToString());
 										try
                                         {
-											if (tv2 != null)
+											if (tv != null)
 											{
                                                 if (viewContainer != null)
                                                 {
-													viewContainer.RemoveView(tv2);
+													viewContainer.RemoveView(tv);
                                                 }
 											}
 
                                             if (view != null) {
-                                                View hrm = view.FindViewWithTag("groupsTag");
-                                                if (hrm != null) {
-                                                    var list2 = hrm.FindViewById<ListView>(Resource.Id.listView);
+                                                View groupsPage = view.FindViewWithTag("groupsTag");
+                                                if (groupsPage != null) {
+                                                    var groupsList = groupsPage.FindViewById<ListView>(Resource.Id.listView);
                                                     if (tourneyGroups != null && tourneyGroups.Count > 0) {
-														list2.Adapter = new TournamentInfoGroupAdapter(inflate.Context, tourneyGroups);
+														groupsList.Adapter = new TournamentInfoGroupAdapter(inflate.Context, tourneyGroups);
                                                     }
                                                 }
                                             } else {
-                                                Crashes.TrackError(new Exception("groupsTag view is null"), dic);
+                                                Crashes.TrackError(new Exception("groupsTag view is null"), errorProperties);
                                             }
 										}
 										catch (Exception ex)
 										{
-											Crashes.TrackError(ex, dic);
+											Crashes.TrackError(ex, errorProperties);
 										}
 									}
 								} else {
                                     if (viewContainer != null) {
-										var tv5 = (TextView)viewContainer.FindViewWithTag("nores");
+										var tv = (TextView)viewContainer.FindViewWithTag("nores");
 										if (tourneyGroups == null || tourneyGroups.Count == 0)
 										{
-											if (tv5 == null)
+											if (tv == null)
 											{
-												tv5 = new TextView(inflate.Context);
-												tv5.Gravity = GravityFlags.Center;
-												tv5.SetTextSize(ComplexUnitType.Dip, 20f);
-												tv5.Text = "No Groups\r\n(No Connection)";
-												tv5.Tag = "nores";
-												tv5.LayoutParameters = new ViewGroup.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent);
-												viewContainer.AddView(tv5);
+												tv = new TextView(inflate.Context);
+												tv.Gravity = GravityFlags.Center;
+												tv.SetTextSize(ComplexUnitType.Dip, 20f);
+												tv.Text = "No Groups\r\n(No Connection)";
+												tv.Tag = "nores";
+												tv.LayoutParameters = new ViewGroup.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent);
+												viewContainer.AddView(tv);
 											}
 											else
 											{
-												tv5.Text = "No Groups\r\n(No Connection)";
+												tv.Text = "No Groups\r\n(No Connection)";
 											}
 										}
                                     }
@@ -422,17 +422,17 @@ namespace PELTAFEN.Android
 			}
 			else
 			{
-                if (tourneyFull == null)
+                if (tourneyDocDb == null)
                 {
                     await ExecuteLoadTournamentFullSync();
                 }
-                await MainApplication.Current.Manager.Logic.LoadTournamentVenuesDataAsync(tourneyFull, (obj) =>
+                await MainApplication.Current.Manager.Logic.LoadTournamentVenuesDataAsync(tourneyDocDb, (obj) =>
 				{
                     venues = obj.data;
 					try
 					{
 						var tv = (TextView)viewContainer.FindViewWithTag("nores");
-						View hmm = view.FindViewWithTag("venuesTag");
+						View venuesPage = view.FindViewWithTag("venuesTag");
 						if (venues == null || venues.Count == 0)
 						{
 							if (tv == null)
@@ -452,8 +452,8 @@ namespace PELTAFEN.Android
 							viewContainer.RemoveView(tv);
 						}
 
-						var list1 = hmm.FindViewById<ListView>(Resource.Id.listView);
-						list1.Adapter = new TournamentVenuesAdapter(inflate.Context, venues);
+						var venuesList = venuesPage.FindViewById<ListView>(Resource.Id.listView);
+						venuesList.Adapter = new TournamentVenuesAdapter(inflate.Context, venues);
 					}
 					catch (Exception ex)
 					{
@@ -719,10 +719,10 @@ namespace PELTAFEN.Android
 
 					if (position == 1)
 					{
-						var lv = LayoutInflater.From(container.Context).Inflate(Resource.Layout.generic_listview, container, false);
-						lv.Tag = "groupsTag";
-						view = lv;
-						var listGroups = lv.FindViewById<ListView>(Resource.Id.listView);
+						var page = LayoutInflater.From(container.Context).Inflate(Resource.Layout.generic_listview, container, false);
+						page.Tag = "groupsTag";
+						view = page;
+						var listGroups = page.FindViewById<ListView>(Resource.Id.listView);
                         if (fragment.tourneyGroups != null && fragment.tourneyGroups.Count > 0) {
                             listGroups.Adapter = new TournamentInfoGroupAdapter(container.Context, fragment.tourneyGroups);
 							listGroups.ItemClick += (sender, e) => {
@@ -730,21 +730,21 @@ namespace PELTAFEN.Android
                                 var item = ((TournamentInfoGroupAdapter)listGroups.Adapter)[e.Position];
 								intentScores.PutExtra("TourneyGroup", JsonConvert.SerializeObject(item));
 								intentScores.PutExtra("InfoPageIndex", fragment.PageIndex);
-                                intentScores.PutExtra("TourneyDocDb", JsonConvert.SerializeObject(fragment.tourneyFull));
+                                intentScores.PutExtra("TourneyDocDb", JsonConvert.SerializeObject(fragment.tourneyDocDb));
                                 intentScores.PutExtra("Tourney", JsonConvert.SerializeObject(fragment.Tourney));
 								fragment.StartActivity(intentScores);
 							};
                         }
-						container.AddView(lv);
+						container.AddView(page);
 					}
 
 					if (position == 2)
 					{
-						var lv = LayoutInflater.From(container.Context).Inflate(Resource.Layout.generic_listview, container, false);
-						lv.Tag = "venuesTag";
-						view = lv;
+						var page = LayoutInflater.From(container.Context).Inflate(Resource.Layout.generic_listview, container, false);
+						page.Tag = "venuesTag";
+						view = page;
 
-						var listVenues = lv.FindViewById<ListView>(Resource.Id.listView);
+						var listVenues = page.FindViewById<ListView>(Resource.Id.listView);
 						listVenues.Adapter = new TournamentVenuesAdapter(container.Context, fragment.venues);
 						listVenues.ItemClick += (sender, e) =>
 						{
@@ -766,18 +766,18 @@ namespace PELTAFEN.Android
                                 Crashes.TrackError(ex);
                             }
 						};
-						container.AddView(lv);
+						container.AddView(page);
 					}
 
 					if (position == 3) {
-                        var lv = LayoutInflater.From(container.Context).Inflate(Resource.Layout.fragment_tournament_date, container, false);
-                        lv.Tag = "documentsTag";
-                        view = lv;
+                        var page = LayoutInflater.From(container.Context).Inflate(Resource.Layout.fragment_tournament_date, container, false);
+                        page.Tag = "documentsTag";
+                        view = page;
                     
-                        var listViewItem = lv.FindViewById<ListView>(Resource.Id.listView);
-						listViewItem.Adapter = new TournamentDocumentsAdapter(container.Context, fragment.documents);
+                        var listDocuments = page.FindViewById<ListView>(Resource.Id.listView);
+						listDocuments.Adapter = new TournamentDocumentsAdapter(container.Context, fragment.documents);
 						
-						listViewItem.ItemClick += async(sender, e) => {
+						listDocuments.ItemClick += async(sender, e) => {
                             try
                             {
                                 var doc = fragment.documents[e.Position];
@@ -836,8 +836,8 @@ namespace PELTAFEN.Android
                                                 var result = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, currentToken.Token);
                                                 if (result.IsSuccessStatusCode)
                                                 {
-                                                    var name = await MainApplication.Current.Manager.Directory.SaveFileAsync(result.Content, fragment.Tourney.Id.ToString(), doc.FullFileName, currentToken.Token);
-                                                    if (string.IsNullOrEmpty(name))
+                                                    var saveError = await MainApplication.Current.Manager.Directory.SaveFileAsync(result.Content, fragment.Tourney.Id.ToString(), doc.FullFileName, currentToken.Token);
+                                                    if (string.IsNullOrEmpty(saveError))
                                                     {
                                                         var tournamentDoc = new MobileTournamentDocument();
                                                         tournamentDoc.DocumentId = doc.Id;
@@ -846,14 +846,14 @@ namespace PELTAFEN.Android
                                                         tournamentDoc.DownloadDate = DateTime.UtcNow;
                                                         tournamentDoc.TournamentId = fragment.Tourney.Id;
                                                         await MainApplication.Current.Manager.Data.SaveAsync(tournamentDoc);
-                                                        var dir = MainApplication.Current.Manager.Directory.GetFilePath(fragment.Tourney.Id.ToString(), doc.FullFileName);
+                                                        var filePath = MainApplication.Current.Manager.Directory.GetFilePath(fragment.Tourney.Id.ToString(), doc.FullFileName);
                                                         dialog.Dismiss();
                                                         try
                                                         {
                                                             var intentWebContainer = new Intent(container.Context, typeof(WebContainer));
                                                             var webPush = new WebPush();
                                                             webPush.EnableJS = true;
-                                                            webPush.Url = dir;
+                                                            webPush.Url = filePath;
                                                             webPush.IsPdf = true;
                                                             webPush.Title = doc.FileName;
                                                             intentWebContainer.PutExtra("WebPush", JsonConvert.SerializeObject(webPush));
@@ -867,7 +867,7 @@ namespace PELTAFEN.Android
                                                     }
                                                     else
                                                     {
-                                                        UI.ShowAlert("Document Error", name, container.Context);
+                                                        UI.ShowAlert("Document Error", saveError, container.Context);
                                                     }
                                                 }
                                                 else
@@ -897,7 +897,7 @@ namespace PELTAFEN.Android
 								Crashes.TrackError(ex);
 							}
 						};
-						container.AddView(lv);
+						container.AddView(page);
 					}
 			   }
 				catch (Exception ex)
