@@ -911,7 +911,7 @@ namespace PELTAFEN.Android
 			void HandleDocumentDownloadProgress(long bytes, 
 			                                    long totalBytes, 
 			                                    long totalBytesExpected) {
-				((Activity)fragment.TabsContainer).RunOnUiThread(() =>
+				fragment.TabsContainer.RunOnUiThread(() =>
 				{
 					dialog.Max = 10000;
 					var progress = Convert.ToInt32(((float)totalBytes / (float)totalBytesExpected) * 10000);
