@@ -126,12 +126,12 @@ namespace PELTAFEN.Android
             
             resetButton.Click += (sender, e) =>
             {
-                global::Android.App.AlertDialog.Builder alert = new global::Android.App.AlertDialog.Builder(instance);
-                global::Android.App.AlertDialog alert2 = alert.Create();
-                alert2.SetTitle("Confirmation");
-                alert2.SetButton("OK", async (c, ev) =>
+                global::Android.App.AlertDialog.Builder builder = new global::Android.App.AlertDialog.Builder(instance);
+                global::Android.App.AlertDialog alert = builder.Create();
+                alert.SetTitle("Confirmation");
+                alert.SetButton("OK", async (c, ev) =>
                 {
-                    AndHUD.Shared.Show(instance.instance, "Saving...", maskType: MaskType.Clear);
+                    AndHUD.Shared.Show(instance, "Saving...", maskType: MaskType.Clear);
 
                     IDictionary<String, String> param = new Dictionary<string, string>();
                     param.Add("id", instance.matchup.Id);
@@ -140,15 +140,15 @@ namespace PELTAFEN.Android
                     try
                     {
                         System.Net.Http.HttpResponseMessage webResponse = await MainApplication.Current.Manager.Api.PostApiAsync("AdminScores", param, null, instance.authToken);
-                        String s3 = await webResponse.Content.ReadAsStringAsync();
+                        String responseBody = await webResponse.Content.ReadAsStringAsync();
 
                         if (webResponse.IsSuccessStatusCode)
                         {
-                            AndHUD.Shared.Dismiss(instance.instance);
+                            AndHUD.Shared.Dismiss(instance);
 
-                            if (s3.Contains("AlreadyInPlay"))
+                            if (responseBody.Contains("AlreadyInPlay"))
                             {
-                                UI.ShowAlert("Error", "We are unable to override. One of the teams is already playing in a game resulting from this matchup.", instance.instance);
+                                UI.ShowAlert("Error", "We are unable to override. One of the teams is already playing in a game resulting from this matchup.", instance);
                                 return;
                             }
                             Intent intent = new Intent(this, typeof(AdminScores));
@@ -165,21 +165,21 @@ namespace PELTAFEN.Android
                         }
                         else
                         {
-                            AndHUD.Shared.Dismiss(instance.instance);
+                            AndHUD.Shared.Dismiss(instance);
 
                             if (webResponse.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                             {
-                                UI.ShowAlert("Unauthorized", "Invalid UserId or Password", instance.instance);
+                                UI.ShowAlert("Unauthorized", "Invalid UserId or Password", instance);
                                 return;
                             }
 
                             if (webResponse.StatusCode == System.Net.HttpStatusCode.Forbidden)
                             {
-                                UI.ShowAlert("Error", "We are unable to override. One of the teams is already playing in a game resulting from this matchup.", instance.instance);
+                                UI.ShowAlert("Error", "We are unable to override. One of the teams is already playing in a game resulting from this matchup.", instance);
                                 return;
                             }
 
-                            UI.ShowAlert("Error", "The server is busy, please try again.", instance.instance);
+                            UI.ShowAlert("Error", "The server is busy, please try again.", instance);
                             return;
                         }
                     }
@@ -187,36 +187,36 @@ namespace PELTAFEN.Android
                     {
                         Crashes.TrackError(msioe);
 
-                        AndHUD.Shared.Dismiss(instance.instance);
+                        AndHUD.Shared.Dismiss(instance);
 
                         if (msioe.Response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                         {
-                            UI.ShowAlert("Unauthorized", "Invalid UserId or Password", instance.instance);
+                            UI.ShowAlert("Unauthorized", "Invalid UserId or Password", instance);
                             return;
                         }
 
                         if (msioe.Response.StatusCode == System.Net.HttpStatusCode.Forbidden)
                         {
-                            UI.ShowAlert("Error", "We are unable to override. One of the teams is already playing in a game resulting from this matchup.", instance.instance);
+                            UI.ShowAlert("Error", "We are unable to override. One of the teams is already playing in a game resulting from this matchup.", instance);
                             return;
                         }
 
-                        UI.ShowAlert("Error", "The server is busy, please try again.", instance.instance);
+                        UI.ShowAlert("Error", "The server is busy, please try again.", instance);
                         return;
                     }
                     catch(Exception ex)
                     {
-                        AndHUD.Shared.Dismiss(instance.instance);
+                        AndHUD.Shared.Dismiss(instance);
                         Crashes.TrackError(ex);
-                        UI.ShowAlert("Error", "The server is busy, please try again.", instance.instance);
+                        UI.ShowAlert("Error", "The server is busy, please try again.", instance);
                         return;
                     }
                 });
-                alert2.SetButton2("Cancel", (c, ev) => { alert2.Dismiss(); });
+                alert.SetButton2("Cancel", (c, ev) => { alert.Dismiss(); });
 
-                alert2.SetMessage("Resets the scores as if the matchup never started. Resetting the scores will alter any pool or bracket placements.");
+                alert.SetMessage("Resets the scores as if the matchup never started. Resetting the scores will alter any pool or bracket placements.");
 
-                alert2.Show();
+                alert.Show();
             };
 
             submitButton.Click += async (sender, e) =>
@@ -226,13 +226,13 @@ namespace PELTAFEN.Android
 
                 if (string.IsNullOrEmpty(etReason.Text))
                 {
-                    UI.ShowAlert("Invalid", "Missing Override Reason.  A reason is required when overriding the winner.", instance.instance);
+                    UI.ShowAlert("Invalid", "Missing Override Reason.  A reason is required when overriding the winner.", instance);
                     return;
                 }
 
                 if (etReason.Text.Length > 50)
                 {
-                    UI.ShowAlert("Invalid", "The override reason is too long.  Shorten your reason to less than 50 characters.", instance.instance);
+                    UI.ShowAlert("Invalid", "The override reason is too long.  Shorten your reason to less than 50 characters.", instance);
                     return;
                 }
 
@@ -240,7 +240,7 @@ namespace PELTAFEN.Android
                 {
                     if (!instance.matchup.ASectionTeamId.HasValue)
                     {
-                        UI.ShowAlert("Invalid", "The team has not been assigned yet.", instance.instance);
+                        UI.ShowAlert("Invalid", "The team has not been assigned yet.", instance);
                         return;
                     }
                 }
@@ -249,7 +249,7 @@ namespace PELTAFEN.Android
                 {
                     if (!instance.matchup.BSectionTeamId.HasValue)
                     {
-                        UI.ShowAlert("Invalid", "The team has not been assigned yet.", instance.instance);
+                        UI.ShowAlert("Invalid", "The team has not been assigned yet.", instance);
                         return;
                     }
                 }
@@ -258,7 +258,7 @@ namespace PELTAFEN.Android
 
                 var deviceId = manager.AppDetails.DeviceStoreId;
 
-                AndHUD.Shared.Show(instance.instance, "Saving...", maskType: MaskType.Clear);
+                AndHUD.Shared.Show(instance, "Saving...", maskType: MaskType.Clear);
 
                 IDictionary<String, String> param = new Dictionary<string, string>();
                 param.Add("id", instance.matchup.Id);
@@ -273,27 +273,27 @@ namespace PELTAFEN.Android
                 try
                 {
                     System.Net.Http.HttpResponseMessage webResponse = await MainApplication.Current.Manager.Api.PostApiAsync("AdminScores", param, null, instance.authToken);
-                    String s3 = await webResponse.Content.ReadAsStringAsync();
+                    String responseBody = await webResponse.Content.ReadAsStringAsync();
 
                     if (webResponse.IsSuccessStatusCode)
                     {
-                        AndHUD.Shared.Dismiss(instance.instance);
+                        AndHUD.Shared.Dismiss(instance);
 
-                        if (s3.Contains("Placements"))
+                        if (responseBody.Contains("Placements"))
                         {
-                            global::Android.App.AlertDialog.Builder alert = new global::Android.App.AlertDialog.Builder(instance.instance);
-                            global::Android.App.AlertDialog alert2 = alert.Create();
-                            alert2.SetTitle("Override Required");
-                            alert2.SetButton2("OK", (c, ev) =>
+                            global::Android.App.AlertDialog.Builder builder = new global::Android.App.AlertDialog.Builder(instance);
+                            global::Android.App.AlertDialog alert = builder.Create();
+                            alert.SetTitle("Override Required");
+                            alert.SetButton2("OK", (c, ev) =>
                             {
-                                Intent intent = new Intent(instance.instance, typeof(AdminTournament));
+                                Intent intent = new Intent(instance, typeof(AdminTournament));
                                 intent.PutExtra("Tourney", JsonConvert.SerializeObject(instance.tournament));
                                 instance.StartActivity(intent);
                             });
-                            alert2.SetButton("Skip", (c, ev) =>
+                            alert.SetButton("Skip", (c, ev) =>
                             {
-                                alert2.Dismiss();
-                                Intent intent = new Intent(instance.instance, typeof(AdminScores));
+                                alert.Dismiss();
+                                Intent intent = new Intent(instance, typeof(AdminScores));
                                 intent.PutExtra("Matchup", JsonConvert.SerializeObject(instance.matchup));
                                 intent.PutExtra("MatchupAdmin", JsonConvert.SerializeObject(instance.matchupAdmin));
                                 intent.PutExtra("Tourney", JsonConvert.SerializeObject(instance.tournament));
@@ -306,53 +306,53 @@ namespace PELTAFEN.Android
                                 NavigateUpTo(intent);
                             });
 
-                            alert2.SetMessage("Based on the tie breaker rules, the placements are undetermined.  We're going to take you to the override menu.");
+                            alert.SetMessage("Based on the tie breaker rules, the placements are undetermined.  We're going to take you to the override menu.");
 
-                            alert2.Show();
+                            alert.Show();
                             return;
                         }
 
-                        if (s3.Contains("AlreadyInPlay"))
+                        if (responseBody.Contains("AlreadyInPlay"))
                         {
-                            UI.ShowAlert("Error", "We are unable to override. One of the teams is already playing in a game resulting from this matchup.", instance.instance);
+                            UI.ShowAlert("Error", "We are unable to override. One of the teams is already playing in a game resulting from this matchup.", instance);
                             return;
                         }
 
-                        Intent intent2 = new Intent(this, typeof(AdminScores));
-                        intent2.PutExtra("Matchup", JsonConvert.SerializeObject(matchup));
-                        intent2.PutExtra("MatchupAdmin", JsonConvert.SerializeObject(matchupAdmin));
-                        intent2.PutExtra("Tourney", JsonConvert.SerializeObject(tournament));
-                        intent2.PutExtra("TourneyGroup", JsonConvert.SerializeObject(selectedTournamentGroup));
-                        intent2.PutExtra("TourneySection", selectedTournamentSection != null ? JsonConvert.SerializeObject(selectedTournamentSection) : "");
-                        intent2.PutExtra("TourneyGroupTeam", selectedTournamentGroupTeam != null ? JsonConvert.SerializeObject(selectedTournamentGroupTeam) : "");
-                        intent2.PutExtra("Access", JsonConvert.SerializeObject(selectedAccess));
-                        intent2.PutExtra("TourneyVenueLocId", selectedTournamentVenueLocId.HasValue ? selectedTournamentVenueLocId.Value.ToString() : "");
-                        NavigateUpTo(intent2);
+                        Intent scoresIntent = new Intent(this, typeof(AdminScores));
+                        scoresIntent.PutExtra("Matchup", JsonConvert.SerializeObject(matchup));
+                        scoresIntent.PutExtra("MatchupAdmin", JsonConvert.SerializeObject(matchupAdmin));
+                        scoresIntent.PutExtra("Tourney", JsonConvert.SerializeObject(tournament));
+                        scoresIntent.PutExtra("TourneyGroup", JsonConvert.SerializeObject(selectedTournamentGroup));
+                        scoresIntent.PutExtra("TourneySection", selectedTournamentSection != null ? JsonConvert.SerializeObject(selectedTournamentSection) : "");
+                        scoresIntent.PutExtra("TourneyGroupTeam", selectedTournamentGroupTeam != null ? JsonConvert.SerializeObject(selectedTournamentGroupTeam) : "");
+                        scoresIntent.PutExtra("Access", JsonConvert.SerializeObject(selectedAccess));
+                        scoresIntent.PutExtra("TourneyVenueLocId", selectedTournamentVenueLocId.HasValue ? selectedTournamentVenueLocId.Value.ToString() : "");
+                        NavigateUpTo(scoresIntent);
                     }
                     else
                     {
-                        AndHUD.Shared.Dismiss(instance.instance);
+                        AndHUD.Shared.Dismiss(instance);
 
                         if (webResponse.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                         {
-                            UI.ShowAlert("Unauthorized", "Invalid UserId or Password", instance.instance);
+                            UI.ShowAlert("Unauthorized", "Invalid UserId or Password", instance);
                             return;
                         }
 
 
                         if (webResponse.StatusCode == System.Net.HttpStatusCode.Forbidden)
                         {
-                            UI.ShowAlert("Error", "We are unable to override. One of the teams is already playing in a game resulting from this matchup.", instance.instance);
+                            UI.ShowAlert("Error", "We are unable to override. One of the teams is already playing in a game resulting from this matchup.", instance);
                             return;
                         }
 
                         if (webResponse.StatusCode == System.Net.HttpStatusCode.Conflict)
                         {
-                            UI.ShowAlert("Error", "Invalid override, please try again.", instance.instance);
+                            UI.ShowAlert("Error", "Invalid override, please try again.", instance);
                             return;
                         }
 
-                        UI.ShowAlert("Error", "The server is busy, please try again.", instance.instance);
+                        UI.ShowAlert("Error", "The server is busy, please try again.", instance);
                         return;
 
                     }
@@ -361,37 +361,37 @@ namespace PELTAFEN.Android
                 {
                     Crashes.TrackError(msioe);
 
-                    AndHUD.Shared.Dismiss(instance.instance);
+                    AndHUD.Shared.Dismiss(instance);
                     if (!msioe.Response.IsSuccessStatusCode)
                     {
                         if (msioe.Response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                         {
-                            UI.ShowAlert("Unauthorized", "Invalid UserId or Password", instance.instance);
+                            UI.ShowAlert("Unauthorized", "Invalid UserId or Password", instance);
                             return;
                         }
 
 
                         if (msioe.Response.StatusCode == System.Net.HttpStatusCode.Forbidden)
                         {
-                            UI.ShowAlert("Error", "We are unable to override. One of the teams is already playing in a game resulting from this matchup.", instance.instance);
+                            UI.ShowAlert("Error", "We are unable to override. One of the teams is already playing in a game resulting from this matchup.", instance);
                             return;
                         }
 
                         if (msioe.Response.StatusCode == System.Net.HttpStatusCode.Conflict)
                         {
-                            UI.ShowAlert("Error", "Invalid override, please try again.", instance.instance);
+                            UI.ShowAlert("Error", "Invalid override, please try again.", instance);
                             return;
                         }
 
-                        UI.ShowAlert("Error", "The server is busy, please try again.", instance.instance);
+                        UI.ShowAlert("Error", "The server is busy, please try again.", instance);
                         return;
                     }
                 }
                 catch(Exception ex)
                 {
-                    AndHUD.Shared.Dismiss(instance.instance);
+                    AndHUD.Shared.Dismiss(instance);
                     Crashes.TrackError(ex);
-                    UI.ShowAlert("Error", "The server is busy, please try again.", instance.instance);
+                    UI.ShowAlert("Error", "The server is busy, please try again.", instance);
                     return;
                 }
             };
