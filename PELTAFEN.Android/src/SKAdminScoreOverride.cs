@@ -14,7 +14,6 @@ using AndroidHUD;
 using PELTAFEN.Shared;
 using Microsoft.AppCenter.Crashes;
 using Newtonsoft.Json;
-using ZXing.Mobile;
 using PELTAFEN.Android.Helpers;
 using PELTAFEN.Shared.DataObjects;
 using Plugin.CurrentActivity;

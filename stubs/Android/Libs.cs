@@ -1,4 +1,4 @@
-// Stand-in for the Android support libraries (V4/V7) and the Android-only libraries: AndroidHUD, Xamarin.Auth, Plugin.CurrentActivity, Plugin.DeviceInfo, AndroidSwipeLayout, ModernHttpClient, Android.Gms.Ads, ZXing.Mobile.
+// Stand-in for the Android support libraries (V4/V7) and the Android-only libraries: AndroidHUD, Xamarin.Auth, Plugin.CurrentActivity, Plugin.DeviceInfo, AndroidSwipeLayout, ModernHttpClient, Android.Gms.Ads.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -189,8 +189,6 @@ namespace Android.Gms.Ads
         public void LoadAd(AdRequest adRequest) { }
     }
 }
-
-namespace ZXing.Mobile { public class MobileBarcodeScanner { } }
 
 namespace AndroidHUD
 {
