@@ -200,11 +200,11 @@ namespace PELTAFEN.Android
 							fragment.requiredPeriodAttemptFinal = fragment.Matchup.LastQuarterPeriodId;
 
 							KeyValuePair<string, string> validatePeriod = new KeyValuePair<string, string>("XXXXX", "");
-							foreach (KeyValuePair<string, string> items in fragment.MatchupMetadata.QuarterPeriods)
+							foreach (KeyValuePair<string, string> period in fragment.MatchupMetadata.QuarterPeriods)
 							{
-								if (items.Key == fragment.MatchupMetadata.RequiredPeriods[0])
+								if (period.Key == fragment.MatchupMetadata.RequiredPeriods[0])
 								{
-									validatePeriod = items;
+									validatePeriod = period;
 								}
 							}
 
@@ -238,7 +238,7 @@ namespace PELTAFEN.Android
 						fragment.Matchup.LastBTeamPoints = iTempTeamScore;
 
 						AndroidHUD.AndHUD.Shared.Show(view.Context, "Saving...", -1, AndroidHUD.MaskType.Clear);
-						string oldDeviceId = RegistryUtil.GetSet("DeviceStoreId");
+						string deviceId = RegistryUtil.GetSet("DeviceStoreId");
 
 						IDictionary<string, string> parameters = new Dictionary<string, string>
 						{
@@ -248,7 +248,7 @@ namespace PELTAFEN.Android
 							{ "latp", fragment.Matchup.LastATeamPoints.HasValue ? fragment.Matchup.LastATeamPoints.Value.ToString() : "0" },
 							{ "lbtp", fragment.Matchup.LastBTeamPoints.HasValue ? fragment.Matchup.LastBTeamPoints.Value.ToString() : "0" },
 							{ "skid", fragment.Access.ScoringAccessId.ToString() },
-							{ "d", string.IsNullOrEmpty(oldDeviceId) ? "0" : oldDeviceId }
+							{ "d", string.IsNullOrEmpty(deviceId) ? "0" : deviceId }
 						};
 
 						try
@@ -319,7 +319,7 @@ namespace PELTAFEN.Android
 										IDictionary<string, string> placementAlertParams = new Dictionary<string, string>
 										{
 											{ "skid", fragment.Access.ScoringAccessId.ToString() },
-											{ "d", string.IsNullOrEmpty(oldDeviceId) ? "0" : oldDeviceId },
+											{ "d", string.IsNullOrEmpty(deviceId) ? "0" : deviceId },
 											{ "id", fragment.Matchup.Id }
 										};
 
@@ -341,13 +341,13 @@ namespace PELTAFEN.Android
 
 								if (fragment.MatchupMetadata.RequiredPeriods.Count > 0)
 								{
-									foreach (KeyValuePair<string, string> items in fragment.MatchupMetadata.QuarterPeriods)
+									foreach (KeyValuePair<string, string> period in fragment.MatchupMetadata.QuarterPeriods)
 									{
-										if (items.Key == fragment.MatchupMetadata.RequiredPeriods[0])
+										if (period.Key == fragment.MatchupMetadata.RequiredPeriods[0])
 										{
-											fragment.Matchup.LastQuarterPeriodId = items.Key;
-											fragment.Matchup.LastQuarterPeriodName = items.Value;
-											tvQuarterPeriodSelected.Text = items.Value;
+											fragment.Matchup.LastQuarterPeriodId = period.Key;
+											fragment.Matchup.LastQuarterPeriodName = period.Value;
+											tvQuarterPeriodSelected.Text = period.Value;
 										}
 									}
 
@@ -357,12 +357,12 @@ namespace PELTAFEN.Android
 								{
 									fragment.Matchup.LastQuarterPeriodId = fragment.requiredPeriodAttemptFinal;
 
-									foreach (KeyValuePair<string, string> items in fragment.MatchupMetadata.QuarterPeriods)
+									foreach (KeyValuePair<string, string> period in fragment.MatchupMetadata.QuarterPeriods)
 									{
-										if (items.Key == fragment.requiredPeriodAttemptFinal)
+										if (period.Key == fragment.requiredPeriodAttemptFinal)
 										{
-											fragment.Matchup.LastQuarterPeriodName = items.Value;
-											tvQuarterPeriodSelected.Text = items.Value;
+											fragment.Matchup.LastQuarterPeriodName = period.Value;
+											tvQuarterPeriodSelected.Text = period.Value;
 										}
 									}
 
@@ -421,7 +421,7 @@ namespace PELTAFEN.Android
 					view = global::Android.Views.LayoutInflater.From(container.Context).Inflate(Resource.Layout.LocationAdmin, container, false);
 
 					var etTitle = view.FindViewById<EditText>(Resource.Id.sklocationTitleET);
-					entitySetTime(view, etTitle);
+					SetUpDateTimeFields(view, etTitle);
 
 					LinearLayout llLocationLayout = view.FindViewById<LinearLayout>(Resource.Id.skAdminLocationLayout);
 					TextView tvTitleLocationLabel = view.FindViewById<TextView>(Resource.Id.skLocationTitleLocationLabelTV);
@@ -460,7 +460,7 @@ namespace PELTAFEN.Android
 
 					view.FindViewById<Button>(Resource.Id.skLocationButton).Click += async (sender, e) =>
 					{
-						string oldDeviceId = RegistryUtil.GetSet("DeviceStoreId");
+						string deviceId = RegistryUtil.GetSet("DeviceStoreId");
 
 						if (!fragment.Access.IsLocations)
 						{
@@ -485,7 +485,7 @@ namespace PELTAFEN.Android
 							{ "sd", DateTime.SpecifyKind(fragment.Matchup.StartDateTimeUTC, DateTimeKind.Utc).ToString("O") },
 							{ "tmli", fragment.Matchup.TeamMatchupLocationId.ToString() },
 							{ "skid", fragment.Access.ScoringAccessId.ToString() },
-							{ "d", string.IsNullOrEmpty(oldDeviceId) ? "0" : oldDeviceId }
+							{ "d", string.IsNullOrEmpty(deviceId) ? "0" : deviceId }
 						};
 
 						try
@@ -566,7 +566,7 @@ namespace PELTAFEN.Android
 				return items[position];
 			}
 
-			private void entitySetTime(View view, EditText etTitle)
+			private void SetUpDateTimeFields(View view, EditText etTitle)
 			{
 				TextView etStartsDate = view.FindViewById<TextView>(Resource.Id.skAdminLocationStartsDateET);
 				TextView etStartsTime = view.FindViewById<TextView>(Resource.Id.skAdminLocationStartsTimeET);
