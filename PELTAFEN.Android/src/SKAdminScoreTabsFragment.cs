@@ -116,12 +116,12 @@ namespace PELTAFEN.Android
 							AlertDialog.Builder builder = new AlertDialog.Builder(container.Context);
 							builder.SetTitle("Select Inning Half");
 							builder.SetSingleChoiceItems(items, string.IsNullOrEmpty(fragment.Matchup.LastInningTopBottom) ? 0 : 
-							                             fragment.Matchup.LastInningTopBottom == "T" ? 1 : 2, (EventHandler<DialogClickEventArgs>)((sndr, edc) =>
+							                             fragment.Matchup.LastInningTopBottom == "T" ? 1 : 2, (sndr, edc) =>
 							{
 								tvInningHalfSelected.Text = edc.Which == 0 ? "Unselected" : edc.Which == 1 ? "Top" : "Bottom";
 								fragment.Matchup.LastInningTopBottom = edc.Which == 0 ? "" : edc.Which == 1 ? "T" : "B";
 								alert.Cancel();
-							}));
+							});
 							alert = builder.Create();
 							alert.Show();
 						};
@@ -139,13 +139,13 @@ namespace PELTAFEN.Android
 					etTeamA.AfterTextChanged += (sender, args) =>
 					{
 						short iTeamAScore;
-						var success = short.TryParse(etTeamA.Text, out iTeamAScore);
+						short.TryParse(etTeamA.Text, out iTeamAScore);
 						fragment.Matchup.LastATeamPoints = iTeamAScore;
 					};
 					etTeamB.AfterTextChanged += (sender, args) =>
 					{
 						short iTeamBScore;
-						var success = short.TryParse(etTeamB.Text, out iTeamBScore);
+						short.TryParse(etTeamB.Text, out iTeamBScore);
 						fragment.Matchup.LastBTeamPoints = iTeamBScore;
 					};
 					view.FindViewById<Button>(Resource.Id.skOverrideButton).Click += (sender, e) =>
@@ -286,13 +286,13 @@ namespace PELTAFEN.Android
 									AlertDialog.Builder builder = new AlertDialog.Builder(view.Context);
 									AlertDialog alert = builder.Create();
 									alert.SetTitle("Override Required");
-									alert.SetButton("OK", (EventHandler<DialogClickEventArgs>)((sender2, o) =>
+									alert.SetButton("OK", (sender2, o) =>
 									{
 										Intent nextScreenInner = new Intent(view.Context, typeof(SKAdminTournament));
 										nextScreenInner.PutExtra("Tourney", Newtonsoft.Json.JsonConvert.SerializeObject(fragment.Tourney));
 										view.Context.StartActivity(nextScreenInner);
-									}));
-									alert.SetButton2("Skip", (EventHandler<DialogClickEventArgs>)((sender2, o) =>
+									});
+									alert.SetButton2("Skip", (sender2, o) =>
 									{
 										alert.Dismiss();
 
@@ -306,7 +306,7 @@ namespace PELTAFEN.Android
 										nextScreenInner.PutExtra("Access", Newtonsoft.Json.JsonConvert.SerializeObject(fragment.Access));
 										nextScreenInner.PutExtra("TourneyVenueLocId", fragment.selectedTournamentVenueLocId.HasValue ? fragment.selectedTournamentVenueLocId.Value.ToString() : "");
 										fragment.Activity.NavigateUpTo(nextScreenInner);
-									}));
+									});
 									alert.SetMessage("Based on the tie breaker rules, the placements are undetermined.  We're going to take you to the override menu.");
 									alert.Show();
 									return;
@@ -323,7 +323,7 @@ namespace PELTAFEN.Android
 											{ "id", fragment.Matchup.Id }
 										};
 
-										var placementAlertResp = await MainApplication.Current.Manager.Api.PostApiAsync("SKPlacementAlert", placementAlertParams);
+										await MainApplication.Current.Manager.Api.PostApiAsync("SKPlacementAlert", placementAlertParams);
 									}
 									catch (Exception ex) {
 										Microsoft.AppCenter.Crashes.Crashes.TrackError(ex);
