@@ -219,11 +219,11 @@ namespace PELTAFEN.Android
 
                     if (fragment.groups != null)
                     {
-                        var groupslst = viewLoaded.FindViewById<ListView>(Resource.Id.lstGroup);
+                        var listView = viewLoaded.FindViewById<ListView>(Resource.Id.lstGroup);
                         {
-                            groupslst.Adapter = new SKAdminGroupsAdapter(container.Context, fragment.groups);
+                            listView.Adapter = new SKAdminGroupsAdapter(container.Context, fragment.groups);
 
-                            groupslst.ItemClick += (sender, e) =>
+                            listView.ItemClick += (sender, e) =>
                             {
                                 var intent = new Intent(fragment.Activity, typeof(SKAdminGroupTabsContainer));
                                 
@@ -243,7 +243,7 @@ namespace PELTAFEN.Android
                     viewLoaded = LayoutInflater.From(container.Context).Inflate(Resource.Layout.view_admin_score_groups, container, false);
                     if (fragment.venueLocs != null)
                     {
-                        var vLocal = viewLoaded.FindViewById<ListView>(Resource.Id.lstGroup);
+                        var listView = viewLoaded.FindViewById<ListView>(Resource.Id.lstGroup);
                         {
                             var adapter = new SKAdminTournamentVenueLocsAdapter(container.Context);
 
@@ -252,12 +252,12 @@ namespace PELTAFEN.Android
                                 adapter.AddSection(item.Name, item.Locations);
                             }
 
-                            vLocal.Adapter = adapter;
+                            listView.Adapter = adapter;
 
-                            vLocal.ItemClick += (sender, e) =>
+                            listView.ItemClick += (sender, e) =>
                             {
                                 var intent = new Intent(fragment.Activity, typeof(SKAdminScores));
-                                var item = (Helpers.Converters.JavaObjectWrapper<KeyValuePair<Guid, string>>)vLocal.GetItemAtPosition(e.Position);
+                                var item = (Helpers.Converters.JavaObjectWrapper<KeyValuePair<Guid, string>>)listView.GetItemAtPosition(e.Position);
                                 KeyValuePair<Guid, string> venueLoc = item.Obj;
                                 intent.PutExtra("Tourney", JsonConvert.SerializeObject(fragment.Tourney));
                                 intent.PutExtra("TourneyVenueLocId", venueLoc.Key.ToString());
