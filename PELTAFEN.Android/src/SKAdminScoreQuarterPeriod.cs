@@ -67,10 +67,10 @@ namespace PELTAFEN.Android
             {
                 this.selectedTournamentGroupTeam = Newtonsoft.Json.JsonConvert.DeserializeObject<PELTAFEN.Shared.DataObjects.DocDb.TournamentGroupTeam>(gtJson);
             }
-            string tvlIdJson = this.Intent.GetStringExtra("TourneyVenueLocId");
-            if (!String.IsNullOrEmpty(tvlIdJson))
+            string tourneyVenueLocId = this.Intent.GetStringExtra("TourneyVenueLocId");
+            if (!String.IsNullOrEmpty(tourneyVenueLocId))
             {
-                this.selectedTournamentVenueLocId = Guid.Parse(tvlIdJson);
+                this.selectedTournamentVenueLocId = Guid.Parse(tourneyVenueLocId);
             }
 
             this.SupportActionBar.Title = String.Format("Select {0}", matchupAdmin.QuarterPeriodLabel);
