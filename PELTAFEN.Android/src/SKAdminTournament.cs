@@ -65,15 +65,15 @@ namespace PELTAFEN.Android
 
             FindViewById<Button>(Resource.Id.btnSKPlacements).Click += async (sender, e) => await AdminTournament.OpenPlacementGroupsAsync(this, tournament);
 
-            var t = Intent.GetStringExtra("Tourney");
-            if (!string.IsNullOrEmpty(t))
+            var tourneyJson = Intent.GetStringExtra("Tourney");
+            if (!string.IsNullOrEmpty(tourneyJson))
             {
-                tournament = JsonConvert.DeserializeObject<TournamentFull>(t);
+                tournament = JsonConvert.DeserializeObject<TournamentFull>(tourneyJson);
             }
-            var a = Intent.GetStringExtra("Access");
-            if (!string.IsNullOrEmpty(a))
+            var accessJson = Intent.GetStringExtra("Access");
+            if (!string.IsNullOrEmpty(accessJson))
             {
-                access = JsonConvert.DeserializeObject<ScoreKeeperAccess>(a);
+                access = JsonConvert.DeserializeObject<ScoreKeeperAccess>(accessJson);
             }
 
             if (access == null)
