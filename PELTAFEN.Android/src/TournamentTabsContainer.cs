@@ -33,7 +33,7 @@ namespace PELTAFEN.Android
             SupportActionBar.Title = "Tournament";
 
             PageIndex = Intent.GetIntExtra("InfoPageIndex", 0);
-            var tourney = Intent.GetStringExtra("Tourney");
+            var tourneyJson = Intent.GetStringExtra("Tourney");
             var tourneyId = Intent.GetStringExtra("TourneyId");
             Tournament selectedTournament = null;
 
@@ -45,7 +45,7 @@ namespace PELTAFEN.Android
             }
             else
             {
-                selectedTournament = tourney != null ? JsonConvert.DeserializeObject<Tournament>(tourney) : lastTourney;
+                selectedTournament = tourneyJson != null ? JsonConvert.DeserializeObject<Tournament>(tourneyJson) : lastTourney;
             }
             lastTourney = selectedTournament;
             SupportActionBar.Title = selectedTournament.Name;
