@@ -61,8 +61,7 @@ namespace PELTAFEN.Android
             {
                 IDictionary<string, string> parameters = new Dictionary<string, string>();
                 parameters.Add("id", TourneyFull.Id.ToString());
-                var y = await MainApplication.Current.Manager.Api.GetApiAsync<List<TournamentGroup>>("Groups", parameters);
-                groups = y;
+                groups = await MainApplication.Current.Manager.Api.GetApiAsync<List<TournamentGroup>>("Groups", parameters);
             }
             catch (MobileServiceInvalidOperationException msioe)
             {
