@@ -395,45 +395,45 @@ namespace PELTAFEN.Android
 
         public override View GetView(int position, View convertView, ViewGroup parent)
         {
-            ViewHolder view = null;
+            ViewHolder holder = null;
             var viewType = GetItemViewType(position);
 
             if (convertView == null)
             {
-                view = new ViewHolder();
+                holder = new ViewHolder();
 
                 switch (viewType)
                 {
                     case 1:
                         //Section
                         convertView = LayoutInflater.From(context).Inflate(Resource.Layout.RegularSectionLayout, null);
-                        view.name= convertView.FindViewById<TextView>(Resource.Id.vpp_header_title_field);
+                        holder.name= convertView.FindViewById<TextView>(Resource.Id.vpp_header_title_field);
                         break;
                     case 2:
                         //Row
                         convertView = LayoutInflater.From(context).Inflate(global::Android.Resource.Layout.SimpleListItem1, null);
-                        view.name = convertView.FindViewById<TextView>(global::Android.Resource.Id.Text1);
+                        holder.name = convertView.FindViewById<TextView>(global::Android.Resource.Id.Text1);
                         break;
                 }
 
-                convertView.Tag = view;
+                convertView.Tag = holder;
             }
             else
             {
-                view = convertView.Tag as ViewHolder;
+                holder = convertView.Tag as ViewHolder;
             }
 
-            var group = rows[position];
+            var rowObj = rows[position];
 
-            if (group is ListViewHeader)
+            if (rowObj is ListViewHeader)
             {
-                var access = (ListViewHeader)group;
-                view.name.Text = access.Name;
+                var header = (ListViewHeader)rowObj;
+                holder.name.Text = header.Name;
             }
             else
             {
-                var access = (KeyValuePair<Guid, String>)group;
-                view.name.Text = access.Value;
+                var venueLoc = (KeyValuePair<Guid, String>)rowObj;
+                holder.name.Text = venueLoc.Value;
             }
 
             return convertView;
