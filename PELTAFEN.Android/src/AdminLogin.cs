@@ -33,8 +33,8 @@ namespace PELTAFEN.Android
 			SupportActionBar.SetDisplayShowHomeEnabled(true);
 			this.SupportActionBar.Title = "";
 
-			Button tCButton = FindViewById<Button>(Resource.Id.testButton);
-			tCButton.Click += async delegate (object sender, EventArgs e)
+			Button loginButton = FindViewById<Button>(Resource.Id.testButton);
+			loginButton.Click += async delegate (object sender, EventArgs e)
 			{
 				EditText txtEmail = FindViewById<EditText>(Resource.Id.txtEmail);
 				EditText password = FindViewById<EditText>(Resource.Id.txtPassword);
