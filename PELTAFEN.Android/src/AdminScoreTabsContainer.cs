@@ -75,32 +75,32 @@ namespace PELTAFEN.Android
 				matchup = JsonConvert.DeserializeObject<Matchup>(Intent.GetStringExtra("Matchup"));
 				tournament = JsonConvert.DeserializeObject<TournamentFull>(Intent.GetStringExtra("Tourney"));
 
-				string _selectedTournamentGroup = this.Intent.GetStringExtra("TourneyGroup");
-				if (!string.IsNullOrEmpty(_selectedTournamentGroup))
+				string tourneyGroupJson = this.Intent.GetStringExtra("TourneyGroup");
+				if (!string.IsNullOrEmpty(tourneyGroupJson))
 				{
-					selectedTournamentGroup = JsonConvert.DeserializeObject<TournamentGroup>(_selectedTournamentGroup);
+					selectedTournamentGroup = JsonConvert.DeserializeObject<TournamentGroup>(tourneyGroupJson);
 				}
 
-				string selectedTournamentSection1 = this.Intent.GetStringExtra("TourneySection");
-				if ((!string.IsNullOrEmpty(selectedTournamentSection1)))
+				string tourneySectionJson = this.Intent.GetStringExtra("TourneySection");
+				if ((!string.IsNullOrEmpty(tourneySectionJson)))
 				{
-					selectedTournamentSection = JsonConvert.DeserializeObject<TournamentSection>(selectedTournamentSection1);
+					selectedTournamentSection = JsonConvert.DeserializeObject<TournamentSection>(tourneySectionJson);
 				}
 
-				string selectedTournamentGroupTeam1 = this.Intent.GetStringExtra("TourneyGroupTeam");
-				if ((!string.IsNullOrEmpty(selectedTournamentGroupTeam1)))
+				string tourneyGroupTeamJson = this.Intent.GetStringExtra("TourneyGroupTeam");
+				if ((!string.IsNullOrEmpty(tourneyGroupTeamJson)))
 				{
-					selectedTournamentGroupTeam = JsonConvert.DeserializeObject<TournamentGroupTeam>(selectedTournamentGroupTeam1);
+					selectedTournamentGroupTeam = JsonConvert.DeserializeObject<TournamentGroupTeam>(tourneyGroupTeamJson);
 				}
 
-                string selectedTournamentVenueLocId2 = this.Intent.GetStringExtra("TourneyVenueLocId");
-                if ((!string.IsNullOrEmpty(selectedTournamentVenueLocId2)))
+                string tourneyVenueLocId = this.Intent.GetStringExtra("TourneyVenueLocId");
+                if ((!string.IsNullOrEmpty(tourneyVenueLocId)))
                 {
-                    selectedTournamentVenueLocId = Guid.Parse(selectedTournamentVenueLocId2);
+                    selectedTournamentVenueLocId = Guid.Parse(tourneyVenueLocId);
                 }
 
-                var m = this.Intent.GetStringExtra("MatchupAdmin");
-                if (m == null)
+                var matchupAdminJson = this.Intent.GetStringExtra("MatchupAdmin");
+                if (matchupAdminJson == null)
                 {
                     //from admin scores
                     var store = AccountStore.Create(this);
@@ -125,14 +125,14 @@ namespace PELTAFEN.Android
                 else
 				{
                     //from user's my scores
-                    matchupMetadata = JsonConvert.DeserializeObject<MatchupAdmin>(m);
+                    matchupMetadata = JsonConvert.DeserializeObject<MatchupAdmin>(matchupAdminJson);
                 }
 
 
-                string pageIndex1 = this.Intent.GetStringExtra("PageIndex");
-                if (pageIndex1 != null)
+                string pageIndexExtra = this.Intent.GetStringExtra("PageIndex");
+                if (pageIndexExtra != null)
                 {
-                    pageIndex = int.Parse(pageIndex1);
+                    pageIndex = int.Parse(pageIndexExtra);
                 }
 
                 string selectedQP = this.Intent.GetStringExtra("SelectedQP");
@@ -202,8 +202,7 @@ namespace PELTAFEN.Android
             param.Add("tid", tournament.Id.ToString());
             try
             {
-                var m = await MainApplication.Current.Manager.Api.GetApiAsync<MatchupAdmin>("AdminScores", param, authToken);
-                matchupMetadata = m;
+                matchupMetadata = await MainApplication.Current.Manager.Api.GetApiAsync<MatchupAdmin>("AdminScores", param, authToken);
             }
             catch (MobileServiceInvalidOperationException ex)
             {

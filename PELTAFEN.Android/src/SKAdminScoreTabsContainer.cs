@@ -73,8 +73,8 @@ namespace PELTAFEN.Android
                 selectedTournamentVenueLocId = Guid.Parse(s);
             }
 
-            var m = Intent.GetStringExtra("MatchupAdmin");
-            if (m == null)
+            var matchupAdminJson = Intent.GetStringExtra("MatchupAdmin");
+            if (matchupAdminJson == null)
             {
                 //from score keeper scores
                 AndHUD.Shared.Show(this, "Loading...", maskType: MaskType.Clear);
@@ -87,13 +87,13 @@ namespace PELTAFEN.Android
             }
             else
             {
-                matchupMetadata = JsonConvert.DeserializeObject<MatchupAdmin>(m);
+                matchupMetadata = JsonConvert.DeserializeObject<MatchupAdmin>(matchupAdminJson);
             }
 
-            string pageIndex1 = Intent.GetStringExtra("PageIndex");
-            if (pageIndex1 != null)
+            string pageIndexExtra = Intent.GetStringExtra("PageIndex");
+            if (pageIndexExtra != null)
             {
-                pageIndex = int.Parse(pageIndex1);
+                pageIndex = int.Parse(pageIndexExtra);
             }
 
             string selectedQP = Intent.GetStringExtra("SelectedQP");
