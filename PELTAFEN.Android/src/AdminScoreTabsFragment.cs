@@ -63,9 +63,9 @@ namespace PELTAFEN.Android {
             var accounts = AccountStore.Create(view.Context).FindAccountsForService("PELTAFEN");
             var account = accounts.FirstOrDefault();
             if (account != null) {
-                var savedUser = account.Properties.SingleOrDefault(x => x.Key == "EBAToken");
-                if (!savedUser.Equals(default(KeyValuePair<string, string>))) {
-                    authToken = savedUser.Value;
+                var authProp = account.Properties.SingleOrDefault(x => x.Key == "EBAToken");
+                if (!authProp.Equals(default(KeyValuePair<string, string>))) {
+                    authToken = authProp.Value;
                 }
 	        }
         }
@@ -196,8 +196,8 @@ namespace PELTAFEN.Android {
 
                         // Team A
                         short aPoints = fragment.Matchup.LastATeamPoints ?? 0;
-                        Regex aisNumber = new Regex(@"^[0-9]+$");
-                        if (!short.TryParse(etTeamA.Text, out aPoints) || !aisNumber.IsMatch(etTeamA.Text)) {
+                        Regex regex = new Regex(@"^[0-9]+$");
+                        if (!short.TryParse(etTeamA.Text, out aPoints) || !regex.IsMatch(etTeamA.Text)) {
                             Helpers.UI.ShowAlert("Invalid", string.Format("The score you entered for {0} is invalid. Numbers only.", fragment.Matchup.ATeamName), view.Context);
                             return;
                         }
@@ -205,7 +205,7 @@ namespace PELTAFEN.Android {
 
                         // Team B
                         short bPoints = fragment.Matchup.LastBTeamPoints ?? 0;
-                        if (!short.TryParse(etTeamB.Text, out bPoints) || !aisNumber.IsMatch(etTeamB.Text)) {
+                        if (!short.TryParse(etTeamB.Text, out bPoints) || !regex.IsMatch(etTeamB.Text)) {
                             Helpers.UI.ShowAlert("Invalid", string.Format("The score you entered for {0} is invalid. Numbers only.", fragment.Matchup.BTeamName), view.Context);
                             return;
                         }
@@ -240,9 +240,9 @@ namespace PELTAFEN.Android {
 									AlertDialog alert = dlg.Create();
 									alert.SetTitle("Override Required");
 									alert.SetButton("OK", (s, ev) => {
-										var intent1 = new Intent(view.Context, typeof(AdminTournament));
-										intent1.PutExtra("Tourney", JsonConvert.SerializeObject(fragment.Tourney));
-										view.Context.StartActivity(intent1);
+										var tournamentIntent = new Intent(view.Context, typeof(AdminTournament));
+										tournamentIntent.PutExtra("Tourney", JsonConvert.SerializeObject(fragment.Tourney));
+										view.Context.StartActivity(tournamentIntent);
 									});
 									alert.SetButton2("Skip", (s, ev) => {
 										alert.Dismiss();
@@ -341,8 +341,8 @@ namespace PELTAFEN.Android {
 						etStartsDate.Text = fragment.Matchup.StartDateTimeUTC.ToString("MMM d, yyyy");
                         etStartsTime.Text = fragment.Matchup.StartDateTimeUTC.ToString("h:mm tt");
                         etStartsDate.Click += (sender, e) => {
-                            new DatePickerDialog(container.Context, (sd1, ed1) => {
-					            fragment.Matchup.StartDateTimeUTC = new DateTime(ed1.Date.Year, ed1.Date.Month, ed1.Date.Day, fragment.Matchup.StartDateTimeUTC.Hour, fragment.Matchup.StartDateTimeUTC.Minute, 0);
+                            new DatePickerDialog(container.Context, (picker, dateArgs) => {
+					            fragment.Matchup.StartDateTimeUTC = new DateTime(dateArgs.Date.Year, dateArgs.Date.Month, dateArgs.Date.Day, fragment.Matchup.StartDateTimeUTC.Hour, fragment.Matchup.StartDateTimeUTC.Minute, 0);
                                 etStartsDate.Text = fragment.Matchup.StartDateTimeUTC.ToString("MMM d, yyyy");
                                 fragment.Matchup.EndDateTimeUTC = fragment.Matchup.StartDateTimeUTC + fragment.MatchupTimeSpan;
 					            etEndsDate.Text = fragment.Matchup.EndDateTimeUTC.ToString("MMM d, yyyy");
@@ -350,8 +350,8 @@ namespace PELTAFEN.Android {
                             }, fragment.Matchup.StartDateTimeUTC.Year, fragment.Matchup.StartDateTimeUTC.Month - 1, fragment.Matchup.StartDateTimeUTC.Day).Show();
                         };
                         etStartsTime.Click += (sender, e) => {
-                            new TimePickerDialog(container.Context, (sd2, ed2) => {
-                                fragment.Matchup.StartDateTimeUTC = new DateTime(fragment.Matchup.StartDateTimeUTC.Year, fragment.Matchup.StartDateTimeUTC.Month, fragment.Matchup.StartDateTimeUTC.Day, ed2.HourOfDay, ed2.Minute, 0);
+                            new TimePickerDialog(container.Context, (picker, timeArgs) => {
+                                fragment.Matchup.StartDateTimeUTC = new DateTime(fragment.Matchup.StartDateTimeUTC.Year, fragment.Matchup.StartDateTimeUTC.Month, fragment.Matchup.StartDateTimeUTC.Day, timeArgs.HourOfDay, timeArgs.Minute, 0);
                                 etStartsTime.Text = fragment.Matchup.StartDateTimeUTC.ToString("h:mm tt");
 					            fragment.Matchup.EndDateTimeUTC = fragment.Matchup.StartDateTimeUTC + fragment.MatchupTimeSpan;
 					            etEndsDate.Text = fragment.Matchup.EndDateTimeUTC.ToString("MMM d, yyyy");
@@ -362,8 +362,8 @@ namespace PELTAFEN.Android {
                         etEndsDate.Text = fragment.Matchup.EndDateTimeUTC.ToString("MMM d, yyyy");
                         etEndsTime.Text = fragment.Matchup.EndDateTimeUTC.ToString("h:mm tt");
                         etEndsDate.Click += (sender, e) => {
-                            new DatePickerDialog(container.Context, (sd1, ed1) => {
-                                fragment.Matchup.EndDateTimeUTC = new DateTime(ed1.Date.Year, ed1.Date.Month, ed1.Date.Day, fragment.Matchup.EndDateTimeUTC.Hour, fragment.Matchup.EndDateTimeUTC.Minute, 0);
+                            new DatePickerDialog(container.Context, (picker, dateArgs) => {
+                                fragment.Matchup.EndDateTimeUTC = new DateTime(dateArgs.Date.Year, dateArgs.Date.Month, dateArgs.Date.Day, fragment.Matchup.EndDateTimeUTC.Hour, fragment.Matchup.EndDateTimeUTC.Minute, 0);
                                 etEndsDate.Text = fragment.Matchup.EndDateTimeUTC.ToString("MMM d, yyyy");
 					            fragment.MatchupTimeSpan = fragment.Matchup.EndDateTimeUTC - fragment.Matchup.StartDateTimeUTC;
                                 if (fragment.Matchup.StartDateTimeUTC.Date != fragment.Matchup.EndDateTimeUTC.Date) {
@@ -375,8 +375,8 @@ namespace PELTAFEN.Android {
                             }, fragment.Matchup.EndDateTimeUTC.Year, fragment.Matchup.EndDateTimeUTC.Month - 1, fragment.Matchup.EndDateTimeUTC.Day).Show();
                         };
                         etEndsTime.Click += (sender, e) => {
-                            new TimePickerDialog(container.Context, (sd2, ed2) => {
-                                fragment.Matchup.EndDateTimeUTC = new DateTime(fragment.Matchup.EndDateTimeUTC.Year, fragment.Matchup.EndDateTimeUTC.Month, fragment.Matchup.EndDateTimeUTC.Day, ed2.HourOfDay, ed2.Minute, 0);
+                            new TimePickerDialog(container.Context, (picker, timeArgs) => {
+                                fragment.Matchup.EndDateTimeUTC = new DateTime(fragment.Matchup.EndDateTimeUTC.Year, fragment.Matchup.EndDateTimeUTC.Month, fragment.Matchup.EndDateTimeUTC.Day, timeArgs.HourOfDay, timeArgs.Minute, 0);
                                 etEndsTime.Text = fragment.Matchup.EndDateTimeUTC.ToString("h:mm tt");
 					            fragment.MatchupTimeSpan = fragment.Matchup.EndDateTimeUTC - fragment.Matchup.StartDateTimeUTC;
                             }, fragment.Matchup.EndDateTimeUTC.Hour, fragment.Matchup.EndDateTimeUTC.Minute, false).Show();
