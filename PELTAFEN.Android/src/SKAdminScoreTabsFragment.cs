@@ -587,9 +587,9 @@ namespace PELTAFEN.Android
 				etStartsTime.Text = fragment.Matchup.StartDateTimeUTC.ToString("h:mm tt");
 				etStartsDate.Click += (sender, e) =>
 				{
-					new DatePickerDialog(view.Context, (sd1, ed1) =>
+					new DatePickerDialog(view.Context, (picker, dateArgs) =>
 					{
-						fragment.Matchup.StartDateTimeUTC = new DateTime(ed1.Date.Year, ed1.Date.Month, ed1.Date.Day, fragment.Matchup.StartDateTimeUTC.Hour, fragment.Matchup.StartDateTimeUTC.Minute, 0);
+						fragment.Matchup.StartDateTimeUTC = new DateTime(dateArgs.Date.Year, dateArgs.Date.Month, dateArgs.Date.Day, fragment.Matchup.StartDateTimeUTC.Hour, fragment.Matchup.StartDateTimeUTC.Minute, 0);
 						etStartsDate.Text = fragment.Matchup.StartDateTimeUTC.ToString("MMM d, yyyy");
 						fragment.Matchup.EndDateTimeUTC = fragment.Matchup.StartDateTimeUTC + fragment.MatchupTimeSpan;
 						etEndsDate.Text = fragment.Matchup.EndDateTimeUTC.ToString("MMM d, yyyy");
@@ -598,9 +598,9 @@ namespace PELTAFEN.Android
 				};
 				etStartsTime.Click += (sender, e) =>
 				{
-					new TimePickerDialog(view.Context, (sd2, ed2) =>
+					new TimePickerDialog(view.Context, (picker, timeArgs) =>
 					{
-						fragment.Matchup.StartDateTimeUTC = new DateTime(fragment.Matchup.StartDateTimeUTC.Year, fragment.Matchup.StartDateTimeUTC.Month, fragment.Matchup.StartDateTimeUTC.Day, ed2.HourOfDay, ed2.Minute, 0);
+						fragment.Matchup.StartDateTimeUTC = new DateTime(fragment.Matchup.StartDateTimeUTC.Year, fragment.Matchup.StartDateTimeUTC.Month, fragment.Matchup.StartDateTimeUTC.Day, timeArgs.HourOfDay, timeArgs.Minute, 0);
 						etStartsTime.Text = fragment.Matchup.StartDateTimeUTC.ToString("h:mm tt");
 						fragment.Matchup.EndDateTimeUTC = fragment.Matchup.StartDateTimeUTC + fragment.MatchupTimeSpan;
 						etEndsDate.Text = fragment.Matchup.EndDateTimeUTC.ToString("MMM d, yyyy");
@@ -612,9 +612,9 @@ namespace PELTAFEN.Android
 				etEndsTime.Text = fragment.Matchup.EndDateTimeUTC.ToString("h:mm tt");
 				etEndsDate.Click += (sender, e) =>
 				{
-					new DatePickerDialog(view.Context, (sd1, ed1) =>
+					new DatePickerDialog(view.Context, (picker, dateArgs) =>
 					{
-						fragment.Matchup.EndDateTimeUTC = new DateTime(ed1.Date.Year, ed1.Date.Month, ed1.Date.Day, fragment.Matchup.EndDateTimeUTC.Hour, fragment.Matchup.EndDateTimeUTC.Minute, 0);
+						fragment.Matchup.EndDateTimeUTC = new DateTime(dateArgs.Date.Year, dateArgs.Date.Month, dateArgs.Date.Day, fragment.Matchup.EndDateTimeUTC.Hour, fragment.Matchup.EndDateTimeUTC.Minute, 0);
 						etEndsDate.Text = fragment.Matchup.EndDateTimeUTC.ToString("MMM d, yyyy");
 						fragment.MatchupTimeSpan = fragment.Matchup.EndDateTimeUTC - fragment.Matchup.StartDateTimeUTC;
 						if (fragment.Matchup.StartDateTimeUTC.Date != fragment.Matchup.EndDateTimeUTC.Date)
@@ -629,9 +629,9 @@ namespace PELTAFEN.Android
 				};
 				etEndsTime.Click += (sender, e) =>
 				{
-					new TimePickerDialog(view.Context, (sd2, ed2) =>
+					new TimePickerDialog(view.Context, (picker, timeArgs) =>
 					{
-						fragment.Matchup.EndDateTimeUTC = new DateTime(fragment.Matchup.EndDateTimeUTC.Year, fragment.Matchup.EndDateTimeUTC.Month, fragment.Matchup.EndDateTimeUTC.Day, ed2.HourOfDay, ed2.Minute, 0);
+						fragment.Matchup.EndDateTimeUTC = new DateTime(fragment.Matchup.EndDateTimeUTC.Year, fragment.Matchup.EndDateTimeUTC.Month, fragment.Matchup.EndDateTimeUTC.Day, timeArgs.HourOfDay, timeArgs.Minute, 0);
 						etEndsTime.Text = fragment.Matchup.EndDateTimeUTC.ToString("h:mm tt");
 						fragment.MatchupTimeSpan = fragment.Matchup.EndDateTimeUTC - fragment.Matchup.StartDateTimeUTC;
 					}, fragment.Matchup.EndDateTimeUTC.Hour, fragment.Matchup.EndDateTimeUTC.Minute, false).Show();
