@@ -416,28 +416,28 @@ namespace PELTAFEN.Android
 
 		public class SwitchAnimatorListenerAdapter : AnimatorListenerAdapter
 		{
-			private readonly LinearLayout ll;
-			private readonly View v;
+			private readonly LinearLayout layout;
+			private readonly View line;
 
 			public SwitchAnimatorListenerAdapter(LinearLayout layout, View line)
 			{
-				this.ll = layout;
-				this.v = line;
+				this.layout = layout;
+				this.line = line;
 			}
 
 			public override void OnAnimationEnd(Animator animation)
 			{
 				base.OnAnimationEnd(animation);
 
-				if (this.ll.Visibility == ViewStates.Gone)
+				if (this.layout.Visibility == ViewStates.Gone)
 				{
-					this.ll.Visibility = ViewStates.Visible;
-					v.Visibility = ViewStates.Visible;
+					this.layout.Visibility = ViewStates.Visible;
+					line.Visibility = ViewStates.Visible;
 				}
 				else
 				{
-					this.ll.Visibility = ViewStates.Gone;
-					v.Visibility = ViewStates.Gone;
+					this.layout.Visibility = ViewStates.Gone;
+					line.Visibility = ViewStates.Gone;
 				}
 			}
 		}

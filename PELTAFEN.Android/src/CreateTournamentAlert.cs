@@ -25,22 +25,22 @@ namespace PELTAFEN.Android
     {
         public class SwitchAnimatorListenerAdapter : AnimatorListenerAdapter
         {
-            readonly LinearLayout ll;
-            readonly View v;
+            readonly LinearLayout layout;
+            readonly View line;
             public SwitchAnimatorListenerAdapter(LinearLayout layout, View line)
             {
-                ll = layout;
-                v = line;
+                this.layout = layout;
+                this.line = line;
             }
 
             public override void OnAnimationEnd(Animator animation)
             {
                 base.OnAnimationEnd(animation);
-                if (ll.Visibility == ViewStates.Gone)
+                if (layout.Visibility == ViewStates.Gone)
                 {
-                    ll.Visibility = ViewStates.Visible; v.Visibility = ViewStates.Visible;
+                    layout.Visibility = ViewStates.Visible; line.Visibility = ViewStates.Visible;
                 }
-                else { ll.Visibility = ViewStates.Gone; v.Visibility = ViewStates.Gone; }
+                else { layout.Visibility = ViewStates.Gone; line.Visibility = ViewStates.Gone; }
             }
         }
 
