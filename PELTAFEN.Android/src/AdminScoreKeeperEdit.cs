@@ -499,7 +499,7 @@ namespace PELTAFEN.Android
 			}
 			else
 			{
-				var labels = groups.Where(s => groupIds.Contains(s.Id)).Select(s2 => s2.Name).ToArray();
+				var labels = groups.Where(s => groupIds.Contains(s.Id)).Select(s => s.Name).ToArray();
 				tvskeGroupsTitle.Text = string.Join(", ", labels);
 				tvskeGroupsDesc.Text = $"{labels.Length} of {groups.Count}";
 			}
@@ -508,16 +508,16 @@ namespace PELTAFEN.Android
 			List<TournamentSection> sections = new List<TournamentSection>();
 			if (groupIds.Length == 0)
 			{
-				foreach (var section1 in groups.Select(s => s.Sections))
+				foreach (var groupSections in groups.Select(s => s.Sections))
 				{
-					sections.AddRange(section1.ToList());
+					sections.AddRange(groupSections.ToList());
 				}
 			}
 			else
 			{
-				foreach (var section2 in groups.Where(s => groupIds.Contains(s.Id)).Select(s => s.Sections))
+				foreach (var groupSections in groups.Where(s => groupIds.Contains(s.Id)).Select(s => s.Sections))
 				{
-					sections.AddRange(section2.ToList());
+					sections.AddRange(groupSections.ToList());
 				}
 			}
 
@@ -528,7 +528,7 @@ namespace PELTAFEN.Android
 				return;
 			}
 
-			var sectionTitles = sections.Where(s => sectionIds.Contains(s.Id)).Select(s2 => s2.Name).ToArray();
+			var sectionTitles = sections.Where(s => sectionIds.Contains(s.Id)).Select(s => s.Name).ToArray();
 			tvskeSectionsTitle.Text = string.Join(", ", sectionTitles);
 			tvskeSectionsDesc.Text = $"{sectionTitles.Length} of {sections.Count}";
 		}
