@@ -88,10 +88,10 @@ namespace PELTAFEN.Android
 			SelectedTournament = JsonConvert.DeserializeObject<Tournament>(Intent.GetStringExtra("Tourney"));
 			ScoringAccess = JsonConvert.DeserializeObject<ScoringAccess>(Intent.GetStringExtra("ScoringAccess"));
 
-			((TextView)skeKeyPin).Text = ScoringAccess.KeyPin;
-			((CompoundButton)changeScores).Checked = ScoringAccess.IsScores;
-			((CompoundButton)changeLocation).Checked = ScoringAccess.IsLocations;
-			((CompoundButton)changePlacements).Checked = ScoringAccess.IsPlacementOverride;
+			skeKeyPin.Text = ScoringAccess.KeyPin;
+			changeScores.Checked = ScoringAccess.IsScores;
+			changeLocation.Checked = ScoringAccess.IsLocations;
+			changePlacements.Checked = ScoringAccess.IsPlacementOverride;
 
 			tvskeGroupsTitle.Text = "Loading...";
 			tvskeGroupsDesc.Text = "";
@@ -103,17 +103,17 @@ namespace PELTAFEN.Android
 				FindViewById<Button>(Resource.Id.skeBtnDelete).Visibility = ViewStates.Invisible;
 			}
 
-			((CompoundButton)changeScores).CheckedChange += (sender, e) =>
+			changeScores.CheckedChange += (sender, e) =>
 			{
 				ScoringAccess.IsScores = e.IsChecked;
 			};
 
-			((CompoundButton)changeLocation).CheckedChange += (sender, e) =>
+			changeLocation.CheckedChange += (sender, e) =>
 			{
 				ScoringAccess.IsLocations = e.IsChecked;
 			};
 
-			((CompoundButton)changePlacements).CheckedChange += (sender, e) =>
+			changePlacements.CheckedChange += (sender, e) =>
 			{
 				ScoringAccess.IsPlacementOverride = e.IsChecked;
 			};
@@ -145,12 +145,12 @@ namespace PELTAFEN.Android
 				StartActivity(intent);
 			};
 
-			((View)skeKeyPin).KeyPress += (sender, e) =>
+			skeKeyPin.KeyPress += (sender, e) =>
 			{
 				e.Handled = false;
-				if (!string.IsNullOrEmpty(((TextView)skeKeyPin).Text))
+				if (!string.IsNullOrEmpty(skeKeyPin.Text))
 				{
-					e.Handled = ((TextView)skeKeyPin).Text.Length == 4 && e.Event.IsPrintingKey;
+					e.Handled = skeKeyPin.Text.Length == 4 && e.Event.IsPrintingKey;
 				}
 			};
 
@@ -329,14 +329,14 @@ namespace PELTAFEN.Android
 			FindViewById<Button>(Resource.Id.skeBtnSave).Click += async (sender, e) =>
 			{
 				readyToSave |= ScoringAccess.ScoringAccessId == Guid.Empty;
-				readyToSave |= ScoringAccess.KeyPin != ((TextView)skeKeyPin).Text;
-				readyToSave |= ScoringAccess.IsScores != ((CompoundButton)changeScores).Checked;
-				readyToSave |= ScoringAccess.IsLocations != ((CompoundButton)changeLocation).Checked;
+				readyToSave |= ScoringAccess.KeyPin != skeKeyPin.Text;
+				readyToSave |= ScoringAccess.IsScores != changeScores.Checked;
+				readyToSave |= ScoringAccess.IsLocations != changeLocation.Checked;
 
 				if (readyToSave)
 				{
 					//validate
-					if (!((CompoundButton)changeScores).Checked && !((CompoundButton)changeLocation).Checked && !((CompoundButton)changePlacements).Checked)
+					if (!changeScores.Checked && !changeLocation.Checked && !changePlacements.Checked)
 					{
 						UI.ShowAlert("Invalid Settings", "You must checkmark at least one of the change options, scores, locations or placement override.", this);
 						return;
@@ -350,11 +350,11 @@ namespace PELTAFEN.Android
 							{ "tid", SelectedTournament.Id.ToString() },
 							{ "id", ScoringAccess.ScoringAccessId.ToString() },
 							{ "c", ScoringAccess.Code },
-							{ "p", ((TextView)skeKeyPin).Text },
+							{ "p", skeKeyPin.Text },
 							{ "ed", selectedExpire.Value.Ticks.ToString() },
-							{ "bs", ((CompoundButton)changeScores).Checked.ToString() },
-							{ "bl", ((CompoundButton)changeLocation).Checked.ToString() },
-							{ "bp", ((CompoundButton)changePlacements).Checked.ToString() },
+							{ "bs", changeScores.Checked.ToString() },
+							{ "bl", changeLocation.Checked.ToString() },
+							{ "bp", changePlacements.Checked.ToString() },
 							{ "g", string.IsNullOrEmpty(ScoringAccess.GroupIds) ? "" : ScoringAccess.GroupIds },
 							{ "s", string.IsNullOrEmpty(ScoringAccess.SectionIds) ? "" : ScoringAccess.SectionIds }
 						};
