@@ -471,8 +471,7 @@ namespace PELTAFEN.Android
 
 			try
 			{
-				var updatedTournamentGroups = await MainApplication.Current.Manager.Api.GetApiAsync<List<TournamentSectionsGroup>>("SKAdminSectionsGroup", updateParameters);
-				groups = updatedTournamentGroups;
+				groups = await MainApplication.Current.Manager.Api.GetApiAsync<List<TournamentSectionsGroup>>("SKAdminSectionsGroup", updateParameters);
 				setGroupSectionLabels();
 			}
 			catch (TaskCanceledException)
