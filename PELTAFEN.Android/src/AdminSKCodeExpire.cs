@@ -57,24 +57,24 @@ namespace PELTAFEN.Android
             SelectedExpireName = TimeSpans[0];
             try
             {
-                var selectedExpireAlert = Intent.GetStringExtra("SelectedExpireLabel");
-                if (TimeSpans.Where(w => w.Key == selectedExpireAlert).ToList().Count > 0)
+                var selectedExpireLabel = Intent.GetStringExtra("SelectedExpireLabel");
+                if (TimeSpans.Where(w => w.Key == selectedExpireLabel).ToList().Count > 0)
                 {
-                    SelectedExpireName = TimeSpans.Where(w => w.Key == selectedExpireAlert).First();
+                    SelectedExpireName = TimeSpans.Where(w => w.Key == selectedExpireLabel).First();
                 }
             }
             catch { }
-            var mSection = FindViewById<RadioGroup>(Resource.Id.sourceList);
+            var expireOptions = FindViewById<RadioGroup>(Resource.Id.sourceList);
             foreach (var c in TimeSpans)
             {
-                var sectionButton = new RadioButton(this);
-                sectionButton.Text = c.Key;
-                sectionButton.Tag = c.Value.Ticks.ToString();
+                var expireButton = new RadioButton(this);
+                expireButton.Text = c.Key;
+                expireButton.Tag = c.Value.Ticks.ToString();
                 if (c.Key == SelectedExpireName.Key)
                 {
-                    sectionButton.Checked = true;
+                    expireButton.Checked = true;
                 }
-                sectionButton.CheckedChange += delegate (object sender, CompoundButton.CheckedChangeEventArgs e)
+                expireButton.CheckedChange += delegate (object sender, CompoundButton.CheckedChangeEventArgs e)
                 {
                     var rb = (RadioButton)sender;
                     if (e.IsChecked)
@@ -88,7 +88,7 @@ namespace PELTAFEN.Android
                         NavigateUpTo(ret);
                     }
                 };
-                mSection.AddView(sectionButton);
+                expireOptions.AddView(expireButton);
             }
         }
 
