@@ -102,9 +102,9 @@ namespace PELTAFEN.Android
             if (FullPlacement == null)
                 return; // its error has been shown
 
-            EditText newOrder = FindViewById<EditText>(Resource.Id.newOrder);
+            EditText overrideReason = FindViewById<EditText>(Resource.Id.newOrder);
 
-            newOrder.Text = FullPlacement.OverrideReason;
+            overrideReason.Text = FullPlacement.OverrideReason;
 
             placementsList.Adapter = new AdminPlacementsDraggableListAdapter(this, FullPlacement.Teams);
         }
@@ -119,8 +119,7 @@ namespace PELTAFEN.Android
 
             try
             {
-                var results = await MainApplication.Current.Manager.Api.GetApiAsync<PlacementFull>("AdminPlacements", parameters, authToken, new CancellationToken());
-                FullPlacement = results;
+                FullPlacement = await MainApplication.Current.Manager.Api.GetApiAsync<PlacementFull>("AdminPlacements", parameters, authToken, new CancellationToken());
             }
             catch (MobileServiceInvalidOperationException msioe)
             {
@@ -165,15 +164,15 @@ namespace PELTAFEN.Android
 
             FullPlacement.Teams = placementTeams;
 
-            EditText newOrder = FindViewById<EditText>(Resource.Id.newOrder);
+            EditText overrideReason = FindViewById<EditText>(Resource.Id.newOrder);
 
-            if (String.IsNullOrEmpty(newOrder.Text))
+            if (String.IsNullOrEmpty(overrideReason.Text))
             {
                 UI.ShowAlert("Invalid", "Missing Override Reason.  A reason is required when overriding the placements.", this);
                 return;
             }
 
-            FullPlacement.OverrideReason = newOrder.Text;
+            FullPlacement.OverrideReason = overrideReason.Text;
 
             AndHUD.Shared.Show(this, "Saving...", -1, MaskType.Clear);
 
