@@ -160,8 +160,7 @@ namespace PELTAFEN.Android
 
                 IDictionary<string, string> parameters = new Dictionary<string, string>();
                 parameters.Add ("id", Tourney.Id.ToString());
-                var accessesTask = MainApplication.Current.Manager.Api.GetApiAsync<List<ScoringAccess>>("SKAdmin", parameters, authToken);
-                accesses = await accessesTask;
+                accesses = await MainApplication.Current.Manager.Api.GetApiAsync<List<ScoringAccess>>("SKAdmin", parameters, authToken);
 
                 foreach(var access in accesses)
                 {
@@ -227,7 +226,7 @@ namespace PELTAFEN.Android
 
                 if (adapter.GetItemViewType (e.Position) == 0)
                 {
-                    var access = (ScoringAccess)((JavaObjectWrapper<ScoringAccess>)scoreKeeperList.GetItemAtPosition(e.Position)).Obj;
+                    var access = ((JavaObjectWrapper<ScoringAccess>)scoreKeeperList.GetItemAtPosition(e.Position)).Obj;
                     intent.PutExtra ("Tourney", JsonConvert.SerializeObject (Tourney));
                     intent.PutExtra ("ScoringAccess", JsonConvert.SerializeObject (access));
                     StartActivity (intent);
