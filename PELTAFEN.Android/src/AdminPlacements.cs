@@ -106,9 +106,7 @@ namespace PELTAFEN.Android
             {
                 global::Android.Content.Intent intent = new Intent(this, typeof(AdminPlacementOverride));
 
-                var value = ((JavaObjectWrapper<Placement>)groupsList.GetItemAtPosition(e.Position)).Obj;
-
-                Placement placement = (Placement)value;
+                Placement placement = ((JavaObjectWrapper<Placement>)groupsList.GetItemAtPosition(e.Position)).Obj;
 
                 intent.PutExtras(Intent);
                 intent.PutExtra("Placement", JsonConvert.SerializeObject(placement));
@@ -188,9 +186,9 @@ namespace PELTAFEN.Android
             public override int GetItemViewType(int position)
             {
                 if (!sectionHeader.Contains(position))
-                    return 0;
+                    return TypeSectionBody;
 
-                return 1;
+                return TypeSectionHeader;
             }
 
             public override long GetItemId(int position)
@@ -274,7 +272,7 @@ namespace PELTAFEN.Android
                 {
                     Placement placement = ((Placement)rowItem);
 
-                    if (placement.StatusId == 7)
+                    if (placement.StatusId == (int)PlacementStatus.PlacementOverrideConflicted)
                     {
                         holder.name.SetTextColor(global::Android.Graphics.Color.Red);
                     }
