@@ -341,7 +341,7 @@ namespace PELTAFEN.Server
             return code;
         }
 
-        // The client signs with HMACSHA256 over the UTF-8 bytes of the key literal (Manager.2.cs GenerateMasterKeyAuthorizationSignature).
+        // The client signs with HMACSHA256 over the UTF-8 bytes of the key literal (Manager.RealtimeAndApi.cs GenerateMasterKeyAuthorizationSignature).
         R DocDb(string body)
         {
             var date = c.Request.Headers["x-ms-date"].FirstOrDefault() ?? "";
