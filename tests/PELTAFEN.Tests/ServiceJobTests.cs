@@ -191,8 +191,8 @@ namespace PELTAFEN.Tests
             Assert.True(settings.AllowSilentPN);
 
             var ids = new List<Service.EventArgs.DataEventArgs<MobileDeviceTournament>>();
-            await m.Logic.GetTournamentIdAsync(Tour(Tid, -1, 2), ids.Add);
-            await m.Logic.GetTournamentIdAsync(Tour(Tid, -1, 2), ids.Add);
+            await m.Logic.GetDeviceTournamentSettingsAsync(Tour(Tid, -1, 2), ids.Add);
+            await m.Logic.GetDeviceTournamentSettingsAsync(Tour(Tid, -1, 2), ids.Add);
             Assert.Equal(2, ids.Count);
             Assert.True(ids[0].BoolOption && ids[0].IsTableRefresh);
             Assert.False(ids[1].BoolOption);

@@ -100,7 +100,7 @@ namespace PELTAFEN.Service
         Task LoadTournamentMatchesDocDbAsync(D.Tournament tournament, D.TournamentSection section, D.TournamentGroupTeam groupTeam, D.TournamentGroup group, Action<DataEventArgs<List<D.Matchup>>> attach);
         Task LoadTournamentGroupsFromLocalDbAsync(D.Tournament tournament, Action<DataEventArgs<List<D.TournamentGroup>>> attach, bool pulled = false);
         Task GetTournamentGroupsDocDb(S.TournamentFull tournament, Action<DataEventArgs<List<D.TournamentGroup>>> attach, bool pulled = false);
-        Task GetTournamentIdAsync(S.Tournament tournament, Action<DataEventArgs<S.MobileDeviceTournament>> attach);
+        Task GetDeviceTournamentSettingsAsync(S.Tournament tournament, Action<DataEventArgs<S.MobileDeviceTournament>> attach);
         Task RefreshTournamentDataAsync(S.TournamentFull tournament, Action<DataEventArgs<List<D.TournamentGroup>>> attach, bool pulled = false);
         Task LoadTournamentVenueLocationsFromLocalDbAsync(Guid tournamentId, Action<DataEventArgs<List<S.TournamentVenueLocations>>> attach, bool pulled = false);
         Task LoadTournamentVenuesFromLocalDbAsync(D.Tournament tournament, Action<DataEventArgs<List<D.TournamentVenue>>> attach, bool pulled = false);

@@ -12,7 +12,7 @@ namespace PELTAFEN.Service
 	{
 		partial class LogicManager : ILogicManager
 		{
-			public async Task GetTournamentIdAsync(Tournament tournament, Action<EventArgs.DataEventArgs<MobileDeviceTournament>> attach)
+			public async Task GetDeviceTournamentSettingsAsync(Tournament tournament, Action<EventArgs.DataEventArgs<MobileDeviceTournament>> attach)
 			{
 				var checkNow = true;
 				var addToLocalSet = false;
