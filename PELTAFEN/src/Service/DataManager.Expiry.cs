@@ -25,7 +25,7 @@ namespace PELTAFEN.Service
     {
         private partial class DataManager : IDataManager
         {
-            private async Task DeleteMDTournaments()
+            private async Task DeleteExpiredDataAsync()
             {
                 try
                 {

@@ -562,7 +562,7 @@ namespace PELTAFEN.Service
             /// </summary>
             public Task ClearExpiredDataAsync()
             {
-                return DeleteMDTournaments();
+                return DeleteExpiredDataAsync();
             }
         }
     }
