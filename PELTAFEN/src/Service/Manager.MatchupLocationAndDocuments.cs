@@ -31,10 +31,10 @@ namespace PELTAFEN.Service
                     {
                         Instance.AppDetails.ShowLoading("Saving...");
                     }
-                    catch (System.Exception ex1)
+                    catch (System.Exception ex)
                     {
-                        var oDic = new Dictionary<string, string> { { "matchupId", matchup.Id } };
-                        Instance.OnErrorOccurred(this, new ErrorEventArgs(ex1, oDic));
+                        var errorParams = new Dictionary<string, string> { { "matchupId", matchup.Id } };
+                        Instance.OnErrorOccurred(this, new ErrorEventArgs(ex, errorParams));
                     }
                     Instance.AppDetails.NetworkActivityIndicatorVisible = true;
 
@@ -93,10 +93,10 @@ namespace PELTAFEN.Service
                             }
                         }
                     }
-                    catch (System.Exception ex2)
+                    catch (System.Exception ex)
                     {
                         Instance.AppDetails.DismissLoading();
-                        Instance.OnErrorOccurred(this, new ErrorEventArgs(ex2, urlParamsLoc));
+                        Instance.OnErrorOccurred(this, new ErrorEventArgs(ex, urlParamsLoc));
                     }
                     Instance.AppDetails.NetworkActivityIndicatorVisible = false;
                 }
@@ -112,15 +112,15 @@ namespace PELTAFEN.Service
                             { "d", string.IsNullOrEmpty(Instance.AppDetails.DeviceStoreId) ? "" : Instance.AppDetails.DeviceStoreId }
                         };
 
-                DocDbTournament netSettings = null;
+                DocDbTournament remoteTournament = null;
                 try
                 {
                     var localData = await Instance.Connection.Table<DocDbTournament>().Where(
                                 (i) => i.Id == strTournamentId).FirstOrDefaultAsync();
                     if (localData == null)
                     {
-                        netSettings = await LoadTournamentInfoDocDbAsync(tournament, urlParams);
-                        attach(new DataEventArgs<DocDbTournament> { data = netSettings });
+                        remoteTournament = await LoadTournamentInfoDocDbAsync(tournament, urlParams);
+                        attach(new DataEventArgs<DocDbTournament> { data = remoteTournament });
                     }
                     else//get local first, but then grab from remote
                     {
@@ -128,8 +128,8 @@ namespace PELTAFEN.Service
                         {
                             if (localData.ReceivedDate < DateTime.UtcNow.AddMinutes(-10))
                             {
-                                netSettings = await LoadTournamentInfoDocDbAsync(tournament, urlParams, false);
-                                attach(new DataEventArgs<DocDbTournament> { data = netSettings });
+                                remoteTournament = await LoadTournamentInfoDocDbAsync(tournament, urlParams, false);
+                                attach(new DataEventArgs<DocDbTournament> { data = remoteTournament });
                             }
                             else
                             {
@@ -144,15 +144,15 @@ namespace PELTAFEN.Service
                 }
                 catch (System.InvalidOperationException)
                 {
-                    netSettings = await LoadTournamentInfoDocDbAsync(tournament, urlParams);
-                    attach(new DataEventArgs<DocDbTournament> { data = netSettings });
+                    remoteTournament = await LoadTournamentInfoDocDbAsync(tournament, urlParams);
+                    attach(new DataEventArgs<DocDbTournament> { data = remoteTournament });
                 }
                 catch (System.Exception ex)
                 {
                     Instance.OnErrorOccurred(this, new ErrorEventArgs(ex, urlParams));
 
-                    netSettings = await LoadTournamentInfoDocDbAsync(tournament, urlParams);
-                    attach(new DataEventArgs<DocDbTournament> { data = netSettings });
+                    remoteTournament = await LoadTournamentInfoDocDbAsync(tournament, urlParams);
+                    attach(new DataEventArgs<DocDbTournament> { data = remoteTournament });
                 }
             }
 
@@ -164,30 +164,30 @@ namespace PELTAFEN.Service
                             { "d", Instance.AppDetails.DeviceStoreId}
                         };
 
-                List<TournamentDocument> tournaments = null;
+                List<TournamentDocument> documents = null;
                 try
                 {
-                    tournaments = await Instance.Connection.Table<TournamentDocument>().Where(w => w.TournamentId == tournamentId).ToListAsync();
-                    if (tournaments == null || tournaments.Count == 0)
+                    documents = await Instance.Connection.Table<TournamentDocument>().Where(w => w.TournamentId == tournamentId).ToListAsync();
+                    if (documents == null || documents.Count == 0)
                     {
-                        tournaments = await LoadTournamentDocumentsDocDbAsync(startDate, endDate, urlParams);
-                        attach(new DataEventArgs<List<TournamentDocument>> { data = tournaments });
+                        documents = await LoadTournamentDocumentsDocDbAsync(startDate, endDate, urlParams);
+                        attach(new DataEventArgs<List<TournamentDocument>> { data = documents });
                     }
                     else
                     {
-                        attach(new DataEventArgs<List<TournamentDocument>> { data = tournaments });
-                        if (pulled || tournaments.Min(s => s.ReceivedDate) < DateTime.UtcNow.AddMinutes(-10))
+                        attach(new DataEventArgs<List<TournamentDocument>> { data = documents });
+                        if (pulled || documents.Min(s => s.ReceivedDate) < DateTime.UtcNow.AddMinutes(-10))
                         {
-                            tournaments = await LoadTournamentDocumentsDocDbAsync(startDate, endDate, urlParams, false);
-                            attach(new DataEventArgs<List<TournamentDocument>> { data = tournaments });
+                            documents = await LoadTournamentDocumentsDocDbAsync(startDate, endDate, urlParams, false);
+                            attach(new DataEventArgs<List<TournamentDocument>> { data = documents });
                         }
                     }
                 }
                 catch (System.Exception ex)
                 {
                     Instance.OnErrorOccurred(this, new ErrorEventArgs(ex, urlParams));
-                    tournaments = await LoadTournamentDocumentsDocDbAsync(startDate, endDate, urlParams);
-                    attach(new DataEventArgs<List<TournamentDocument>> { data = tournaments });
+                    documents = await LoadTournamentDocumentsDocDbAsync(startDate, endDate, urlParams);
+                    attach(new DataEventArgs<List<TournamentDocument>> { data = documents });
                 }
             }
         }
