@@ -28,9 +28,9 @@ namespace PELTAFEN.Service
             {
                 string tourneyId = tournament.Id.ToString();
 
-                Dictionary<string, string> errors = new Dictionary<string, string>();
-                errors.Add("id", tourneyId);
-                errors.Add("d", String.IsNullOrEmpty(this.Instance.AppDetails.DeviceStoreId)?"":this.Instance.AppDetails.DeviceStoreId);
+                Dictionary<string, string> reqParams = new Dictionary<string, string>();
+                reqParams.Add("id", tourneyId);
+                reqParams.Add("d", String.IsNullOrEmpty(this.Instance.AppDetails.DeviceStoreId)?"":this.Instance.AppDetails.DeviceStoreId);
 
                 List<PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup> localList = null;
 
@@ -40,7 +40,7 @@ namespace PELTAFEN.Service
 
                     if (items == null || items.Count == 0)
                     {
-                        localList = await this.LoadTournamentGroupsDocDbAsync(tournament, errors, true);
+                        localList = await this.LoadTournamentGroupsDocDbAsync(tournament, reqParams, true);
 
                         attach(new DataEventArgs<List<PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup>>() { data = localList });
 
@@ -59,7 +59,7 @@ namespace PELTAFEN.Service
                         }
                         catch (Exception loadEx)
                         {
-                            this.Instance.OnErrorOccurred(this, new ErrorEventArgs(loadEx, errors));
+                            this.Instance.OnErrorOccurred(this, new ErrorEventArgs(loadEx, reqParams));
                         }
 
                         localList = items.OrderBy(o => o.SortIndex).ToList();
@@ -68,7 +68,7 @@ namespace PELTAFEN.Service
 
                         if (pulled == true || localList.Min(s => s.ReceivedDate) < DateTime.UtcNow.AddMinutes(-10))
                         {
-                            List<PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup> remoteList = (await this.LoadTournamentGroupsDocDbAsync(tournament, errors, false));
+                            List<PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup> remoteList = (await this.LoadTournamentGroupsDocDbAsync(tournament, reqParams, false));
 
                             attach(new DataEventArgs<List<PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup>>() { data = remoteList });
 
@@ -78,9 +78,9 @@ namespace PELTAFEN.Service
                 }
                 catch (Exception ex)
                 {
-                    this.Instance.OnErrorOccurred(this, new ErrorEventArgs(ex, errors));
+                    this.Instance.OnErrorOccurred(this, new ErrorEventArgs(ex, reqParams));
 
-                    List<PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup> remoteList = (await this.LoadTournamentGroupsDocDbAsync(tournament, errors, true));
+                    List<PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup> remoteList = (await this.LoadTournamentGroupsDocDbAsync(tournament, reqParams, true));
 
                     attach(new DataEventArgs<List<PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup>>() { data = remoteList });
                 }
