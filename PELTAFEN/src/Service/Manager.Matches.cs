@@ -89,27 +89,27 @@ namespace PELTAFEN.Service
                     additionalParams.Add("rdr", "0");
 
                     //Check local first
-                    var op = section != null
+                    var localQuery = section != null
                         ? Instance.Connection.Table<Matchup>().Where(w => w.SectionId == section.Id)
                         : groupTeam != null
                             ? Instance.Connection.Table<Matchup>().Where(w => w.ATeamId == groupTeam.Id || w.BTeamId == groupTeam.Id)
                             : Instance.Connection.Table<Matchup>().Where(w => w.GroupId == group.Id);
 
-                    var tmpData = await op.OrderBy(o => o.StartDateUnixUTC).ToListAsync();
+                    var localMatchups = await localQuery.OrderBy(o => o.StartDateUnixUTC).ToListAsync();
 
-                    if (tmpData == null || tmpData.Count == 0)
+                    if (localMatchups == null || localMatchups.Count == 0)
                     {
                         var data = await LoadTournamentScoresDocDbAsync(tournament, additionalParams, true);
                         attach(new DataEventArgs<List<Matchup>> { data = data });
                         return;
                     }
 
-                    attach(new DataEventArgs<List<Matchup>> { data = tmpData });
-                    if (!pulled && tmpData.Min(s => s.ReceivedDate) >= DateTime.UtcNow.AddMinutes(-2)) return;
+                    attach(new DataEventArgs<List<Matchup>> { data = localMatchups });
+                    if (!pulled && localMatchups.Min(s => s.ReceivedDate) >= DateTime.UtcNow.AddMinutes(-2)) return;
 
                     //We'll need to pull info from server
-                    var data2 = await LoadTournamentScoresDocDbAsync(tournament, additionalParams, false);
-                    attach(new DataEventArgs<List<Matchup>> { data = data2 });
+                    var remoteMatchups = await LoadTournamentScoresDocDbAsync(tournament, additionalParams, false);
+                    attach(new DataEventArgs<List<Matchup>> { data = remoteMatchups });
                 }
                 catch (Exception ex)
                 {
