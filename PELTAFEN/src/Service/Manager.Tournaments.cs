@@ -65,14 +65,14 @@ namespace PELTAFEN.Service
 					if (!Instance.AppDetails.IsNetworkAvailable)
 						return;
 
-					var q = new Dictionary<string, string>();
-					q.Add("t", tournament.Id.ToString());
+					var reqParams = new Dictionary<string, string>();
+					reqParams.Add("t", tournament.Id.ToString());
 					#region Call to web
 					try
 					{
-						var devBan = Instance.AppDetails.DeviceStoreId;
-						q.Add("i", String.IsNullOrEmpty(devBan) ? "" : devBan);
-						var netSettings = await Instance.Api.GetApiAsync<Shared.DataObjects.MobileDeviceTournament>("DeviceTournamentSettings", q);
+						var deviceStoreId = Instance.AppDetails.DeviceStoreId;
+						reqParams.Add("i", String.IsNullOrEmpty(deviceStoreId) ? "" : deviceStoreId);
+						var netSettings = await Instance.Api.GetApiAsync<Shared.DataObjects.MobileDeviceTournament>("DeviceTournamentSettings", reqParams);
 
 						record.AllowFavPN = netSettings.AllowFavPN;
 						record.AllowAdminPN = netSettings.AllowAdminPN;
@@ -118,7 +118,7 @@ namespace PELTAFEN.Service
 						}
 						else
 						{
-							Instance.OnErrorOccurred(this, new ErrorEventArgs(ex, q));
+							Instance.OnErrorOccurred(this, new ErrorEventArgs(ex, reqParams));
 						}
 					}
 					catch (TaskCanceledException)
@@ -126,7 +126,7 @@ namespace PELTAFEN.Service
 					}
 					catch (Exception ex)
 					{
-						Instance.OnErrorOccurred(this, new ErrorEventArgs(ex, q));
+						Instance.OnErrorOccurred(this, new ErrorEventArgs(ex, reqParams));
 					}
 					#endregion
 				}
