@@ -28,16 +28,16 @@ namespace PELTAFEN.Service
                 List<TournamentGroup> dbGroups = null;
                 var tourneyId = tournament.Id.ToString();
 
-                Dictionary<string, string> data = new Dictionary<string, string>();
-                data.Add("id", tourneyId);
-                data.Add("d", Instance.AppDetails.DeviceStoreId);
+                Dictionary<string, string> reqParams = new Dictionary<string, string>();
+                reqParams.Add("id", tourneyId);
+                reqParams.Add("d", Instance.AppDetails.DeviceStoreId);
 
                 try
                 {
                     var local = await Instance.Connection.Table<TournamentGroup>().Where(w => w.TournamentId == tourneyId).ToListAsync();
                     if (local == null || local.Count == 0)
                     {
-                        dbGroups = await LoadTournamentGroupsDocDbAsync(tournament, data, true);
+                        dbGroups = await LoadTournamentGroupsDocDbAsync(tournament, reqParams, true);
                         attach(new DataEventArgs<List<TournamentGroup>> { data = dbGroups });
                         return;
                     }
@@ -52,7 +52,7 @@ namespace PELTAFEN.Service
                     }
                     catch (Exception ex)
                     {
-                        Instance.OnErrorOccurred(this, new ErrorEventArgs(ex, data));
+                        Instance.OnErrorOccurred(this, new ErrorEventArgs(ex, reqParams));
                     }
 
                     dbGroups = local.OrderBy(o => o.SortIndex).ToList();
@@ -61,16 +61,16 @@ namespace PELTAFEN.Service
 
                     if (pulled || dbGroups.Min(s => s.ReceivedDate) < DateTime.UtcNow.AddMinutes(-10))
                     {
-                        var web = await LoadTournamentGroupsDocDbAsync(tournament, data, false);
-                        attach(new DataEventArgs<List<TournamentGroup>> { data = web });
+                        var remoteGroups = await LoadTournamentGroupsDocDbAsync(tournament, reqParams, false);
+                        attach(new DataEventArgs<List<TournamentGroup>> { data = remoteGroups });
                     }
 
                 }
                 catch (Exception ex)
                 {
-                    Instance.OnErrorOccurred(this, new ErrorEventArgs(ex, data));
-                    var web = await LoadTournamentGroupsDocDbAsync(tournament, data, true);
-                    attach(new DataEventArgs<List<TournamentGroup>> { data = web });
+                    Instance.OnErrorOccurred(this, new ErrorEventArgs(ex, reqParams));
+                    var remoteGroups = await LoadTournamentGroupsDocDbAsync(tournament, reqParams, true);
+                    attach(new DataEventArgs<List<TournamentGroup>> { data = remoteGroups });
                 }
             }
         }
