@@ -144,8 +144,8 @@ namespace PELTAFEN.Service
                 {
                     Instance.OnErrorOccurred(this, new ErrorEventArgs(error, parms));
 
-                    var tempRealTime = await LoadTournamentGroupDocDbAsync(tournamentStart, tournamentEnd, parms, true, false);
-                    attach(new DataEventArgs<TournamentGroup>() { data = tempRealTime });
+                    var remoteGroup = await LoadTournamentGroupDocDbAsync(tournamentStart, tournamentEnd, parms, true, false);
+                    attach(new DataEventArgs<TournamentGroup>() { data = remoteGroup });
                 }
             }
 
