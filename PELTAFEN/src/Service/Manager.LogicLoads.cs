@@ -241,9 +241,9 @@ namespace PELTAFEN.Service
 
 						try
 						{
-							MobileDeviceTournament list = await Instance.Api.GetApiAsync<MobileDeviceTournament>("DeviceTournaments", mdReqParams, cancellationToken: default(CancellationToken));
+							MobileDeviceTournament settings = await Instance.Api.GetApiAsync<MobileDeviceTournament>("DeviceTournaments", mdReqParams, cancellationToken: default(CancellationToken));
 
-							DataEventArgs<MobileDeviceTournament> args = new DataEventArgs<MobileDeviceTournament>(list);
+							DataEventArgs<MobileDeviceTournament> args = new DataEventArgs<MobileDeviceTournament>(settings);
 
 							if (attach != null)
 							{
@@ -593,9 +593,9 @@ namespace PELTAFEN.Service
 						tourneyParams.Add("id", group.Id.ToString());
 						tourneyParams.Add("t", group.TournamentId);
 
-						PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup list = await LoadTournamentGroupDocDbAsync(tournamentStart, tournamentEnd, tourneyParams, false, realtime);
+						PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup loadedGroup = await LoadTournamentGroupDocDbAsync(tournamentStart, tournamentEnd, tourneyParams, false, realtime);
 
-						DataEventArgs<PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup> args = new DataEventArgs<PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup>(list);
+						DataEventArgs<PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup> args = new DataEventArgs<PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup>(loadedGroup);
 
 						if (attach != null)
 						{
