@@ -386,18 +386,18 @@ namespace PELTAFEN.Service
                         {
                             var tasks = new List<Task>();
 
-                            foreach (var scr in docDbResultDiv.GroupSections)
+                            foreach (var section in docDbResultDiv.GroupSections)
                             {
-                                scr.ReceivedDate = DateTime.UtcNow;
-                                scr.TournamentGroupId = docDbResultDiv.Id;
-                                tasks.Add(Instance.Data.SaveAsync(scr));
+                                section.ReceivedDate = DateTime.UtcNow;
+                                section.TournamentGroupId = docDbResultDiv.Id;
+                                tasks.Add(Instance.Data.SaveAsync(section));
 
                                 var pl = new List<Task>();
 
-                                foreach(var p in scr.Placements)
+                                foreach(var p in section.Placements)
                                 {
                                     p.ReceivedDate = DateTime.UtcNow;
-                                    p.TournamentSectionId = scr.Id;
+                                    p.TournamentSectionId = section.Id;
                                     tasks.Add(Instance.Data.SaveAsync(p)); 
                                 }
 
@@ -415,11 +415,11 @@ namespace PELTAFEN.Service
                         {
                             var tasks = new List<Task>();
 
-                            foreach (var ctm in docDbResultDiv.GroupTeams)
+                            foreach (var groupTeam in docDbResultDiv.GroupTeams)
                             {
-                                ctm.ReceivedDate = DateTime.UtcNow;
-                                ctm.TournamentGroupId = docDbResultDiv.Id;
-                                tasks.Add(Instance.Data.SaveAsync(ctm));
+                                groupTeam.ReceivedDate = DateTime.UtcNow;
+                                groupTeam.TournamentGroupId = docDbResultDiv.Id;
+                                tasks.Add(Instance.Data.SaveAsync(groupTeam));
                             }
                             
                             if (tasks.Count > 0)
