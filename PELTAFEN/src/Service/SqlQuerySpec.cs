@@ -25,10 +25,10 @@ namespace PELTAFEN.Service
 		
 		}
 
-		public SqlQueryParams(string nm, string val)
+		public SqlQueryParams(string name, string value)
 		{
-			name = nm;
-			value = val;
+			this.name = name;
+			this.value = value;
 		}
 	};
 }
