@@ -12,19 +12,19 @@ namespace PELTAFEN.Service
         {
             public async Task UpsertTournamentSection(TournamentSection item)
             {
-                var i = await Instance.Connection.Table<TournamentSection>().Where(w => w.Id == item.Id).FirstOrDefaultAsync();
-                if (i != null)
+                var existing = await Instance.Connection.Table<TournamentSection>().Where(w => w.Id == item.Id).FirstOrDefaultAsync();
+                if (existing != null)
                 {
-                    i.Name = item.Name;
-                    i.Placements = item.Placements;
-                    i.SectionType = item.SectionType;
-                    i.SortIndex = item.SortIndex;
-                    i.ReceivedDate = item.ReceivedDate;
-                    i.LastMatchupRequest = item.LastMatchupRequest;
-                    i.ModifiedDate = item.ModifiedDate;
-                    i.TournamentGroupId = item.TournamentGroupId;
+                    existing.Name = item.Name;
+                    existing.Placements = item.Placements;
+                    existing.SectionType = item.SectionType;
+                    existing.SortIndex = item.SortIndex;
+                    existing.ReceivedDate = item.ReceivedDate;
+                    existing.LastMatchupRequest = item.LastMatchupRequest;
+                    existing.ModifiedDate = item.ModifiedDate;
+                    existing.TournamentGroupId = item.TournamentGroupId;
 
-                    await Instance.Connection.UpdateAsync(i);
+                    await Instance.Connection.UpdateAsync(existing);
                 }
                 else
                 {
@@ -34,15 +34,15 @@ namespace PELTAFEN.Service
 
             public async Task UpsertPlacement(Placement item)
             {
-                var i = await Instance.Connection.Table<Placement>().Where(w => w.Id == item.Id).FirstOrDefaultAsync();
-                if (i != null)
+                var existing = await Instance.Connection.Table<Placement>().Where(w => w.Id == item.Id).FirstOrDefaultAsync();
+                if (existing != null)
                 {
-                    i.Name = item.Name;
-                    i.ReceivedDate = item.ReceivedDate;
-                    i.TournamentSectionId = item.TournamentSectionId;
-                    i.StatusId = item.StatusId;
-                    i.Type = item.Type;
-                    await Instance.Connection.UpdateAsync(i);
+                    existing.Name = item.Name;
+                    existing.ReceivedDate = item.ReceivedDate;
+                    existing.TournamentSectionId = item.TournamentSectionId;
+                    existing.StatusId = item.StatusId;
+                    existing.Type = item.Type;
+                    await Instance.Connection.UpdateAsync(existing);
                 }
                 else
                 {
@@ -64,15 +64,15 @@ namespace PELTAFEN.Service
 
             public async Task UpsertMobileDeviceTournament(PELTAFEN.Shared.DataObjects.MobileDeviceTournament item)
             {
-                var i = await Instance.Connection.Table<PELTAFEN.Shared.DataObjects.MobileDeviceTournament>().Where(w => w.TournamentId == item.TournamentId).FirstOrDefaultAsync();
-                if (i != null)
+                var existing = await Instance.Connection.Table<PELTAFEN.Shared.DataObjects.MobileDeviceTournament>().Where(w => w.TournamentId == item.TournamentId).FirstOrDefaultAsync();
+                if (existing != null)
                 {
-                    i.AllowFavPN = item.AllowFavPN;
-                    i.AllowAdminPN = item.AllowAdminPN;
-                    i.AllowSilentPN = item.AllowSilentPN;
-                    i.ModifiedDate = item.ModifiedDate;
+                    existing.AllowFavPN = item.AllowFavPN;
+                    existing.AllowAdminPN = item.AllowAdminPN;
+                    existing.AllowSilentPN = item.AllowSilentPN;
+                    existing.ModifiedDate = item.ModifiedDate;
 
-                    await Instance.Connection.UpdateAsync(i);
+                    await Instance.Connection.UpdateAsync(existing);
                 }
                 else
                 {
@@ -82,14 +82,14 @@ namespace PELTAFEN.Service
 
             public async Task UpsertMobileTournamentDocument(PELTAFEN.Shared.DataObjects.MobileTournamentDocument item)
             {
-                var i = await Instance.Connection.Table<PELTAFEN.Shared.DataObjects.MobileTournamentDocument>().Where(w => w.DocumentId == item.DocumentId).FirstOrDefaultAsync();
-                if (i != null)
+                var existing = await Instance.Connection.Table<PELTAFEN.Shared.DataObjects.MobileTournamentDocument>().Where(w => w.DocumentId == item.DocumentId).FirstOrDefaultAsync();
+                if (existing != null)
                 {
-                    i.DownloadDate = item.DownloadDate;
-                    i.FileExt = item.FileExt;
-                    i.FileName = item.FileName;
-                    i.TournamentId = item.TournamentId;
-                    await Instance.Connection.UpdateAsync(i);
+                    existing.DownloadDate = item.DownloadDate;
+                    existing.FileExt = item.FileExt;
+                    existing.FileName = item.FileName;
+                    existing.TournamentId = item.TournamentId;
+                    await Instance.Connection.UpdateAsync(existing);
                 }
                 else
                 {
@@ -99,19 +99,19 @@ namespace PELTAFEN.Service
 
             public async Task UpsertScoreKeeperAccess(PELTAFEN.Shared.DataObjects.ScoreKeeperAccess item)
             {
-                var i = await Instance.Connection.Table<PELTAFEN.Shared.DataObjects.ScoreKeeperAccess>().Where(w => w.ScoringAccessId == item.ScoringAccessId).FirstOrDefaultAsync();
-                if (i != null)
+                var existing = await Instance.Connection.Table<PELTAFEN.Shared.DataObjects.ScoreKeeperAccess>().Where(w => w.ScoringAccessId == item.ScoringAccessId).FirstOrDefaultAsync();
+                if (existing != null)
                 {
-                    i.Code = item.Code;
-                    i.ExpireDate = item.ExpireDate;
-                    i.GroupIds = item.GroupIds;
-                    i.IsLocations = item.IsLocations;
-                    i.IsPlacementOverride = item.IsPlacementOverride;
-                    i.IsScores = item.IsScores;
-                    i.KeyPin = item.KeyPin;
-                    i.SectionIds = item.SectionIds;
-                    i.TournamentId = item.TournamentId;
-                    await Instance.Connection.UpdateAsync(i);
+                    existing.Code = item.Code;
+                    existing.ExpireDate = item.ExpireDate;
+                    existing.GroupIds = item.GroupIds;
+                    existing.IsLocations = item.IsLocations;
+                    existing.IsPlacementOverride = item.IsPlacementOverride;
+                    existing.IsScores = item.IsScores;
+                    existing.KeyPin = item.KeyPin;
+                    existing.SectionIds = item.SectionIds;
+                    existing.TournamentId = item.TournamentId;
+                    await Instance.Connection.UpdateAsync(existing);
                 }
                 else
                 {
@@ -123,13 +123,13 @@ namespace PELTAFEN.Service
             {
                 try
                 {
-                    var i = await Instance.Connection.Table<PELTAFEN.Shared.DataObjects.TournamentVenueLocations>().Where(w => w.Id == item.Id).FirstOrDefaultAsync();
-                    if (i != null)
+                    var existing = await Instance.Connection.Table<PELTAFEN.Shared.DataObjects.TournamentVenueLocations>().Where(w => w.Id == item.Id).FirstOrDefaultAsync();
+                    if (existing != null)
                     {
-                        i.Name = item.Name;
-                        i.TournamentId = item.TournamentId;
-                        i.Type = item.Type;
-                        await Instance.Connection.UpdateAsync(i);
+                        existing.Name = item.Name;
+                        existing.TournamentId = item.TournamentId;
+                        existing.Type = item.Type;
+                        await Instance.Connection.UpdateAsync(existing);
                     }
                     else
                     {
