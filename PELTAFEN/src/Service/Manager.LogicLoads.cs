@@ -55,12 +55,10 @@ namespace PELTAFEN.Service
 						{
 							PELTAFEN.Shared.DataObjects.DocDb.Tournament initTourney = null;
 
-							Task task = Task.Factory.StartNew(() =>
+							await Task.Factory.StartNew(() =>
 							{
 								initTourney = Instance.DbManager.GetTournament(tournament.Id);
 							});
-
-							await task;
 
 							if (initTourney == null)
 							{
