@@ -123,8 +123,7 @@ namespace PELTAFEN.Service
 
                         foreach (var j in o["Documents"])
                         {
-                            var myObj = JsonConvert.DeserializeObject<T>(j[joinKey].ToString());
-                            rtnList.Add(myObj);
+                            rtnList.Add(JsonConvert.DeserializeObject<T>(j[joinKey].ToString()));
                         }
 
                         return rtnList;
