@@ -391,17 +391,12 @@ namespace PELTAFEN.Service
                                 section.TournamentGroupId = docDbResultDiv.Id;
                                 tasks.Add(Instance.Data.SaveAsync(section));
 
-                                var pl = new List<Task>();
-
                                 foreach(var p in section.Placements)
                                 {
                                     p.ReceivedDate = DateTime.UtcNow;
                                     p.TournamentSectionId = section.Id;
                                     tasks.Add(Instance.Data.SaveAsync(p)); 
                                 }
-
-                                if (pl.Count > 0)
-                                    await Task.WhenAll(pl);
                             }
 
                             if (tasks.Count > 0)
