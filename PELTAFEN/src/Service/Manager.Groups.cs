@@ -50,12 +50,10 @@ namespace PELTAFEN.Service
                         foreach (TournamentGroup group in groups)
                         {
                             // get teams
-                            List<TournamentGroupTeam> groupTeams = await Instance.Connection.Table<TournamentGroupTeam>().Where(w => w.TournamentGroupId == group.Id).ToListAsync();
-                            group.GroupTeams = groupTeams;
+                            group.GroupTeams = await Instance.Connection.Table<TournamentGroupTeam>().Where(w => w.TournamentGroupId == group.Id).ToListAsync();
 
                             // get sections
-                            List<TournamentSection> sections = await Instance.Connection.Table<TournamentSection>().Where(w => w.TournamentGroupId == group.Id).ToListAsync();
-                            group.GroupSections = sections;
+                            group.GroupSections = await Instance.Connection.Table<TournamentSection>().Where(w => w.TournamentGroupId == group.Id).ToListAsync();
                         }
                     }
                     catch (Exception ex) { Instance.OnErrorOccurred(this, new ErrorEventArgs(ex, metaData)); }
@@ -96,12 +94,10 @@ namespace PELTAFEN.Service
                     foreach (TournamentGroup group in groups)
                     {
                         // get teams
-                        List<TournamentGroupTeam> groupTeams = await Instance.Connection.Table<TournamentGroupTeam>().Where(w => w.TournamentGroupId == group.Id).ToListAsync();
-                        group.GroupTeams = groupTeams;
+                        group.GroupTeams = await Instance.Connection.Table<TournamentGroupTeam>().Where(w => w.TournamentGroupId == group.Id).ToListAsync();
 
                         // get sections
-                        List<TournamentSection> sections = await Instance.Connection.Table<TournamentSection>().Where(w => w.TournamentGroupId == group.Id).ToListAsync();
-                        group.GroupSections = sections;
+                        group.GroupSections = await Instance.Connection.Table<TournamentSection>().Where(w => w.TournamentGroupId == group.Id).ToListAsync();
                     }
 
                     // retrieve data
