@@ -128,14 +128,12 @@ namespace PELTAFEN.Service
                     foreach (TournamentVenue venue in venues)
                     {
                         // get entrances
-                        List<TournamentVenue.Entrance> teamEntrances = await Instance.Connection.Table<TournamentVenue.Entrance>()
+                        venue.Entrances = await Instance.Connection.Table<TournamentVenue.Entrance>()
                                 .Where(w => w.TournamentVenueId == venue.Id).ToListAsync(); 
-                        venue.Entrances = teamEntrances;
 
                         // get sections
-                        List<TournamentVenue.Obstacle> obstacles = await Instance.Connection.Table<TournamentVenue.Obstacle>()
+                        venue.Obstacles = await Instance.Connection.Table<TournamentVenue.Obstacle>()
                                 .Where(w => w.TournamentVenueId == venue.Id).ToListAsync();
-                        venue.Obstacles = obstacles;
                     }
 
                     // retrieve data
