@@ -409,7 +409,6 @@ namespace PELTAFEN.Service
                     t.Scores = item.Scores;
                     t.SectionId = item.SectionId;
                     t.SeedingRank = item.SeedingRank;
-                    t.SectionId = item.SectionId;
                     t.TeamId = item.TeamId;
                     t.TournamentId = item.TournamentId;
 
