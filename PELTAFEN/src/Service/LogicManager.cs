@@ -54,7 +54,7 @@ namespace PELTAFEN.Service
                         {
                             attach(new DataEventArgs<List<TournamentVenue>>() { data = local });
 
-                            if (pulled || local.Min(s => s.ReceivedDate) < DateTime.UtcNow.AddMinutes(-10))
+                            if (pulled || local.Min(s => s.ReceivedDate) < DateTime.UtcNow.AddMinutes(-DataReceivedRefreshMinutes))
                             {
                                 var remote = await LoadTournamentVenuesDocDbAsync(tournament, parms, false);
                                 attach(new DataEventArgs<List<TournamentVenue>>() { data = remote });
@@ -132,7 +132,7 @@ namespace PELTAFEN.Service
                         {
                             attach(new DataEventArgs<TournamentGroup>() { data = t });
 
-                            if (pulled || t.GroupSections.Min(s => s.ReceivedDate) < DateTime.UtcNow.AddMinutes(-10) || t.GroupTeams.Min(s => s.ReceivedDate) < DateTime.UtcNow.AddMinutes(-10))
+                            if (pulled || t.GroupSections.Min(s => s.ReceivedDate) < DateTime.UtcNow.AddMinutes(-DataReceivedRefreshMinutes) || t.GroupTeams.Min(s => s.ReceivedDate) < DateTime.UtcNow.AddMinutes(-DataReceivedRefreshMinutes))
                             {
                                 t = await LoadTournamentGroupDocDbAsync(tournamentStart, tournamentEnd, parms, false, false);
                                 attach(new DataEventArgs<TournamentGroup>() { data = t });

@@ -65,7 +65,7 @@ namespace PELTAFEN.Service
                     attach(new DataEventArgs<List<TournamentGroup>>() { data = data });
 
                     // retrieve updated data from server when pulled or when the oldest item is more than 10 minutes old
-                    if ((!pulled && data.Min(s => s.ReceivedDate) >= DateTime.UtcNow.AddMinutes(-10)) == false)
+                    if ((!pulled && data.Min(s => s.ReceivedDate) >= DateTime.UtcNow.AddMinutes(-DataReceivedRefreshMinutes)) == false)
                     {
                         attach(new DataEventArgs<List<TournamentGroup>>() { data = await LoadTournamentGroupsDocDbAsync(tournament, metaData, false) });
                     }
@@ -114,7 +114,7 @@ namespace PELTAFEN.Service
                 attach(new DataEventArgs<List<TournamentGroup>>() { data = data });
 
                 // retrieve updated data from server when pulled, when there is none, or when the oldest item is more than 10 minutes old
-                if ((!pulled && data.Count > 0 && data.Min(s => s.ReceivedDate) >= DateTime.UtcNow.AddMinutes(-10)) == false)
+                if ((!pulled && data.Count > 0 && data.Min(s => s.ReceivedDate) >= DateTime.UtcNow.AddMinutes(-DataReceivedRefreshMinutes)) == false)
                 {
                     attach(new DataEventArgs<List<TournamentGroup>>() { data = await LoadTournamentGroupsDocDbAsync(tournament, metaData, false) });
                 }

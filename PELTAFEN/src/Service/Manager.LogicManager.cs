@@ -59,7 +59,7 @@ namespace PELTAFEN.Service
 
                     attach(new DataEventArgs<List<TournamentGroup>> { data = dbGroups });
 
-                    if (pulled || dbGroups.Min(s => s.ReceivedDate) < DateTime.UtcNow.AddMinutes(-10))
+                    if (pulled || dbGroups.Min(s => s.ReceivedDate) < DateTime.UtcNow.AddMinutes(-DataReceivedRefreshMinutes))
                     {
                         var remoteGroups = await LoadTournamentGroupsDocDbAsync(tournament, reqParams, false);
                         attach(new DataEventArgs<List<TournamentGroup>> { data = remoteGroups });

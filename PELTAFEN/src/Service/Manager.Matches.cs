@@ -42,7 +42,7 @@ namespace PELTAFEN.Service
                                 .Where(w => w.Id == section.Id)
                                 .FirstOrDefaultAsync();
 
-                            if (!fromDb_section.LastMatchupRequest.HasValue || fromDb_section.LastMatchupRequest.Value < DateTime.UtcNow.AddMinutes(-2))
+                            if (!fromDb_section.LastMatchupRequest.HasValue || fromDb_section.LastMatchupRequest.Value < DateTime.UtcNow.AddMinutes(-ScoresReceivedRefreshMinutes))
                                 pulled = true;
 
                             fromDb_section.LastMatchupRequest = DateTime.UtcNow;
@@ -56,7 +56,7 @@ namespace PELTAFEN.Service
                             .Where(w => w.Id == groupTeam.Id)
                             .FirstOrDefaultAsync();
 
-                            if (!fromDb_groupTeam.LastMatchupRequest.HasValue || fromDb_groupTeam.LastMatchupRequest.Value < DateTime.UtcNow.AddMinutes(-2))
+                            if (!fromDb_groupTeam.LastMatchupRequest.HasValue || fromDb_groupTeam.LastMatchupRequest.Value < DateTime.UtcNow.AddMinutes(-ScoresReceivedRefreshMinutes))
                                 pulled = true;
 
                             fromDb_groupTeam.LastMatchupRequest = DateTime.UtcNow;
@@ -105,7 +105,7 @@ namespace PELTAFEN.Service
                     }
 
                     attach(new DataEventArgs<List<Matchup>> { data = localMatchups });
-                    if (!pulled && localMatchups.Min(s => s.ReceivedDate) >= DateTime.UtcNow.AddMinutes(-2)) return;
+                    if (!pulled && localMatchups.Min(s => s.ReceivedDate) >= DateTime.UtcNow.AddMinutes(-ScoresReceivedRefreshMinutes)) return;
 
                     //We'll need to pull info from server
                     var remoteMatchups = await LoadTournamentScoresDocDbAsync(tournament, additionalParams, false);

@@ -126,7 +126,7 @@ namespace PELTAFEN.Service
                     {
                         if (Instance.AppDetails.IsNetworkAvailable)
                         {
-                            if (localData.ReceivedDate < DateTime.UtcNow.AddMinutes(-10))
+                            if (localData.ReceivedDate < DateTime.UtcNow.AddMinutes(-DataReceivedRefreshMinutes))
                             {
                                 remoteTournament = await LoadTournamentInfoDocDbAsync(tournament, urlParams, false);
                                 attach(new DataEventArgs<DocDbTournament> { data = remoteTournament });
@@ -176,7 +176,7 @@ namespace PELTAFEN.Service
                     else
                     {
                         attach(new DataEventArgs<List<TournamentDocument>> { data = documents });
-                        if (pulled || documents.Min(s => s.ReceivedDate) < DateTime.UtcNow.AddMinutes(-10))
+                        if (pulled || documents.Min(s => s.ReceivedDate) < DateTime.UtcNow.AddMinutes(-DataReceivedRefreshMinutes))
                         {
                             documents = await LoadTournamentDocumentsDocDbAsync(startDate, endDate, urlParams, false);
                             attach(new DataEventArgs<List<TournamentDocument>> { data = documents });

@@ -66,7 +66,7 @@ namespace PELTAFEN.Service
 
                         attach(new DataEventArgs<List<PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup>>() { data = localList });
 
-                        if (pulled == true || localList.Min(s => s.ReceivedDate) < DateTime.UtcNow.AddMinutes(-10))
+                        if (pulled == true || localList.Min(s => s.ReceivedDate) < DateTime.UtcNow.AddMinutes(-DataReceivedRefreshMinutes))
                         {
                             List<PELTAFEN.Shared.DataObjects.DocDb.TournamentGroup> remoteList = (await this.LoadTournamentGroupsDocDbAsync(tournament, reqParams, false));
 

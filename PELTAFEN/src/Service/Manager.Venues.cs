@@ -53,7 +53,7 @@ namespace PELTAFEN.Service
                     attach(new DataEventArgs<List<TournamentVenueLocations>>() { data = data });
 
                     // retrieve updated data from server when pulled or when the oldest item is more than 10 minutes old
-                    if ((!pulled && data.Min(s => s.ReceivedDate) >= DateTime.UtcNow.AddMinutes(-10)) == false)
+                    if ((!pulled && data.Min(s => s.ReceivedDate) >= DateTime.UtcNow.AddMinutes(-DataReceivedRefreshMinutes)) == false)
                     {
                         attach(new DataEventArgs<List<TournamentVenueLocations>>() { data = await LoadTournamentVenueLocationsDocDbAsync(tournamentId, metaData, false) });
                     }
@@ -99,7 +99,7 @@ namespace PELTAFEN.Service
                     attach(new DataEventArgs<List<TournamentVenue>>() { data = data });
 
                     // retrieve updated data from server when pulled or when the oldest item is more than 10 minutes old
-                    if ((!pulled && data.Min(s => s.ReceivedDate) >= DateTime.UtcNow.AddMinutes(-10)) == false)
+                    if ((!pulled && data.Min(s => s.ReceivedDate) >= DateTime.UtcNow.AddMinutes(-DataReceivedRefreshMinutes)) == false)
                     {
                         attach(new DataEventArgs<List<TournamentVenue>>() { data = await LoadTournamentVenuesDocDbAsync(tournament, metaData, false) });
                     }
@@ -150,7 +150,7 @@ namespace PELTAFEN.Service
                 attach(new DataEventArgs<List<TournamentVenue>>() { data = data });
 
                 // retrieve updated data from server when pulled, when there is none, or when the oldest item is more than 10 minutes old
-                if ((!pulled && data.Count > 0 && data.Min(s => s.ReceivedDate) >= DateTime.UtcNow.AddMinutes(-10)) == false)
+                if ((!pulled && data.Count > 0 && data.Min(s => s.ReceivedDate) >= DateTime.UtcNow.AddMinutes(-DataReceivedRefreshMinutes)) == false)
                 {
                     attach(new DataEventArgs<List<TournamentVenue>>() { data = await LoadTournamentVenuesDocDbAsync(tournament, metaData, false) });
                 }
